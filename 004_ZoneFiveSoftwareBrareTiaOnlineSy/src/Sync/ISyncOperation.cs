@@ -1,0 +1,5 @@
+namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync {
+    interface ISyncOperation {
+        void Do();
+    }
+}
