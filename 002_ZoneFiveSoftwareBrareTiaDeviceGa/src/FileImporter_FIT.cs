@@ -106,7 +106,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 				{
 					currentSessionData = record as SessionData;
 					int endLapIndex = i - 1;
-					if (endLapIndex > startLapIndex)
+					if (endLapIndex >= startLapIndex)
 					{
 						ProcessRecords(currentSessionData, currentLaps, lapPoolLengths, fitFile.Records, startLapIndex, endLapIndex);
 					}
@@ -163,7 +163,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 			}
 
 			// Process remaining records
-			if (startLapIndex < fitFile.Records.Count && currentLaps.Count > 0)
+			if (startLapIndex < fitFile.Records.Count && currentLaps.Count > 0 && currentSessionData != null)
 			{
 				ProcessRecords(currentSessionData, currentLaps, lapPoolLengths, fitFile.Records, startLapIndex, fitFile.Records.Count - 1);
 			}
@@ -302,7 +302,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 									poolLengthInfo.StrokeType = SwimStroke.Type.Mixed;
 									break;
 								default:
-									poolLengthInfo.StrokeType = SwimStroke.Type.Unknown;
+									poolLengthInfo.StrokeType = SwimStroke.Type.Unspecified;
 									break;
 							}
 							poolLengthInfo.TotalDistanceMeters = 0;
@@ -552,7 +552,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 					if (fieldDef == null)
 					{
 						fieldDef = logbook.CustomDataFieldDefinitions.Add(ActivityRecoveryHRFieldId, CustomDataFieldDefinitions.StandardObjectType(typeof(IActivity)), CustomDataFieldDefinitions.StandardDataType(CustomDataFieldDefinitions.StandardDataTypes.NumberDataTypeId), ResourceLookup.Label_Recovery_HeartRate);
-						fieldDef.GroupAggregation = CustomDataFieldGroupAggregation.AggregationType.AverageWeighedByDuration;
+						fieldDef.GroupAggregation = CustomDataFieldGroupAggregation.AggregationType.TimeWeightedAverage;
 						fieldDef.Options = "#$x02|1|1";
 					}
 					activity.SetCustomDataValue(fieldDef, recoveryHR);
@@ -563,7 +563,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 						if (fieldDef == null)
 						{
 							fieldDef = logbook.CustomDataFieldDefinitions.Add(ActivityRecoveryHRDecreaseFieldId, CustomDataFieldDefinitions.StandardObjectType(typeof(IActivity)), CustomDataFieldDefinitions.StandardDataType(CustomDataFieldDefinitions.StandardDataTypes.NumberDataTypeId), ResourceLookup.Label_Recovery_HeartRate_Decrease);
-							fieldDef.GroupAggregation = CustomDataFieldGroupAggregation.AggregationType.AverageWeighedByDuration;
+							fieldDef.GroupAggregation = CustomDataFieldGroupAggregation.AggregationType.TimeWeightedAverage;
 							fieldDef.Options = "#$x02|1|1";
 						}
 						activity.SetCustomDataValue(fieldDef, hrBeforeValue);
@@ -572,7 +572,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 						if (fieldDef == null)
 						{
 							fieldDef = logbook.CustomDataFieldDefinitions.Add(AthleteRecoveryHRDecreaseFieldId, CustomDataFieldDefinitions.StandardObjectType(typeof(IAthleteInfoEntry)), CustomDataFieldDefinitions.StandardDataType(CustomDataFieldDefinitions.StandardDataTypes.NumberDataTypeId), ResourceLookup.Label_Recovery_HeartRate_Decrease);
-							fieldDef.GroupAggregation = CustomDataFieldGroupAggregation.AggregationType.AverageWeighedByDuration;
+							fieldDef.GroupAggregation = CustomDataFieldGroupAggregation.AggregationType.TimeWeightedAverage;
 							fieldDef.Options = "#$x02|1|1";
 						}
 						logbook.Athlete.InfoEntries.EntryForDate(activity.StartTime).SetCustomDataValue(fieldDef, hrBeforeValue);

@@ -17,7 +17,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
         switch (ret)
         {
           case LocationFinder.FindLocationResult.Error:
-            MessageDialog.Show(ResourceLookup.LocationResolver_Message_ServerError_Text);
+            MessageDialog.Show(string.Format(ResourceLookup.LocationResolver_Message_ServerError_Text, finder.ErrorMessage));
             return "";
           case LocationFinder.FindLocationResult.Multiple:
             ResolveMultipleLocationsForm form = new ResolveMultipleLocationsForm();
@@ -30,7 +30,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
             }
             return "";
           case LocationFinder.FindLocationResult.None:
-            MessageDialog.Show(ResourceLookup.LocationResolver_Message_LocationNotFound_Text);
+            MessageDialog.Show(string.Format(ResourceLookup.LocationResolver_Message_LocationNotFound_Text, location));
             return "";
           case LocationFinder.FindLocationResult.One:
             LocationFinder.Location loc = finder.Locations[0];

@@ -8,7 +8,7 @@ using System.IO;
 
 namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
 {
-  class Plugin : IPlugin
+  class Plugin : IPlugin, IExtendWeatherProviders
   {
     public                  Plugin()
     {

@@ -81,7 +81,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
       //Unknown values in case something goes wrong.
       highCelsius = float.NaN;
       lowCelsius = float.NaN;
-      conditions = WeatherConditions.Type.Unknown;
+      conditions = WeatherConditions.Type.Unspecified;
       conditionsText = "";
 
       //Bail if we can't connect to a server
@@ -105,7 +105,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
 
     class WeatherHistoryInfo : IWeatherInfo
     {
-      WeatherConditions.Type conditions = WeatherConditions.Type.Unknown;
+      WeatherConditions.Type conditions = WeatherConditions.Type.Unspecified;
       string conditionsNotes = "";
       string conditionsText = "";
       float curentDirectionDegrees = float.NaN;

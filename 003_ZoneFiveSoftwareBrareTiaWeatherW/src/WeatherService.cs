@@ -199,11 +199,11 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
                         // what the rest of the code will expect
                         if (!float.IsNaN(tempMin[tempMin.Count - 1]))
                         {
-                          tempMin[tempMin.Count - 1] = (float)Temperature.Convert(tempMin[tempMin.Count - 1], Temperature.Units.Celcius, Temperature.Units.Fahrenheit);
+                          tempMin[tempMin.Count - 1] = (float)Temperature.Convert(tempMin[tempMin.Count - 1], Temperature.Units.Celsius, Temperature.Units.Fahrenheit);
                         }
                         if (!float.IsNaN(tempMax[tempMax.Count - 1]))
                         {
-                          tempMax[tempMax.Count - 1] = (float)Temperature.Convert(tempMax[tempMax.Count - 1], Temperature.Units.Celcius, Temperature.Units.Fahrenheit);
+                          tempMax[tempMax.Count - 1] = (float)Temperature.Convert(tempMax[tempMax.Count - 1], Temperature.Units.Celsius, Temperature.Units.Fahrenheit);
                         }
                       }
                     }
@@ -245,16 +245,16 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
         DateTime d = date[i].Date;
 
         float low = float.NaN, high = float.NaN;
-        WeatherConditions.Type cond = WeatherConditions.Type.Unknown;
+        WeatherConditions.Type cond = WeatherConditions.Type.Unspecified;
         String condText = "";
 
         if (i < tempMax.Count && !float.IsNaN(tempMax[i]))
         {
-          high = (float)Temperature.Convert(tempMax[i], Temperature.Units.Fahrenheit, Temperature.Units.Celcius);
+          high = (float)Temperature.Convert(tempMax[i], Temperature.Units.Fahrenheit, Temperature.Units.Celsius);
         }
         if (i < tempMin.Count && !float.IsNaN(tempMin[i]))
         {
-          low = (float)Temperature.Convert(tempMin[i], Temperature.Units.Fahrenheit, Temperature.Units.Celcius);
+          low = (float)Temperature.Convert(tempMin[i], Temperature.Units.Fahrenheit, Temperature.Units.Celsius);
         }
 
         if (i < conditionText.Count)
@@ -263,7 +263,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
           cond = ParseConditionsText(ref condText);
         }
 
-        if (!float.IsNaN(low) || !float.IsNaN(high) || cond != WeatherConditions.Type.Unknown
+        if (!float.IsNaN(low) || !float.IsNaN(high) || cond != WeatherConditions.Type.Unspecified
           || condText.Length > 0)
         {
           ret.Add(d, new DayForecastInfo(low, high, cond, condText));
@@ -289,7 +289,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
     private static WeatherConditions.Type ParseConditionsText(ref string conditionsText)
     {
       string cond = conditionsText.ToLower();
-      WeatherConditions.Type webCond = WeatherConditions.Type.Unknown;
+      WeatherConditions.Type webCond = WeatherConditions.Type.Unspecified;
 
       if (cond.Contains("snow"))
       {
@@ -313,11 +313,11 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
       {
         if (WeatherService.CheckAndStripChanceOfText(ref conditionsText))
         {
-          webCond = WeatherConditions.Type.Thunderstorms;
+          webCond = WeatherConditions.Type.ChanceThunder;
         }
         else
         {
-          webCond = WeatherConditions.Type.Thunderstorm;
+          webCond = WeatherConditions.Type.Thunder;
         }
         conditionsText = conditionsText.Replace("T-storms", "");
         conditionsText = conditionsText.Replace("Thunder", "");
@@ -326,7 +326,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
       {
         if (WeatherService.CheckAndStripChanceOfText(ref conditionsText))
         {
-          webCond = WeatherConditions.Type.ChanceOfRain;
+          webCond = WeatherConditions.Type.ChanceRain;
         }
         else if (cond.Contains("heavy"))
         {
@@ -350,22 +350,22 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
       {
         if (cond.Contains("scatter"))
         {
-          webCond = WeatherConditions.Type.ScatteredClouds;
+          webCond = WeatherConditions.Type.ScatterClouds;
           conditionsText = conditionsText.Replace("Scattered ", "");
         }
         else if (cond.Contains("most"))
         {
-          webCond = WeatherConditions.Type.MostlyCloudy;
+          webCond = WeatherConditions.Type.MostClouds;
           conditionsText = conditionsText.Replace("Mostly ", "");
         }
         else if (cond.Contains("part"))
         {
-          webCond = WeatherConditions.Type.PartlyCloudy;
+          webCond = WeatherConditions.Type.PartClouds;
           conditionsText = conditionsText.Replace("Partly ", "");
         }
         else
         {
-          webCond = WeatherConditions.Type.Cloudy;
+          webCond = WeatherConditions.Type.Clouds;
         }
         conditionsText = conditionsText.Replace("Clouds", "");
         conditionsText = conditionsText.Replace("Cloudy", "");
@@ -377,7 +377,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
       }
       else if (cond.Contains("sun") || cond.Contains("clear"))
       {
-        webCond = WeatherConditions.Type.Sunny;
+        webCond = WeatherConditions.Type.Clear;
         conditionsText = conditionsText.Replace("Sunny", "");
         conditionsText = conditionsText.Replace("Clear", "");
       }

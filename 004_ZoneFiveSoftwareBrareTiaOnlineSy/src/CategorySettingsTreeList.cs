@@ -155,6 +155,15 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             {
                 get { return ActivityCategorySyncInfo.GetSharingText(syncInfo.Share); }
             }
+            public ActivityCategorySyncInfo.Sharing? Share
+            {
+                get { return syncInfo.Share; }
+                set
+                {
+                    syncInfo.Share = value;
+                    syncInfo.Save();
+                }
+            }
 
             public CategorySettingRow Parent { get { return parent; } }
             public IList<CategorySettingRow> Children { get { return children; } }

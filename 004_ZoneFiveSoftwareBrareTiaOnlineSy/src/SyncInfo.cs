@@ -6,7 +6,7 @@ using ZoneFiveSoftware.Common.Data;
 using ZoneFiveSoftware.Common.Data.Fitness;
 using ZoneFiveSoftware.Common.Data.Measurement;
 using ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Service;
-using ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Service.RemoteService;
+using static ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Service.RemoteService;
 
 namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 {
@@ -74,6 +74,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
          public static string local = "local";
          public static string value = "value";
          public static string diaryInfo = "diaryInfo";
+         public static string entry = "entry";
+         public static string date = "date";
       }
 
       public class MetricCacheEntry
@@ -119,14 +121,17 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             displayName = loginInfo.Username;
          defaultPrivacy = loginInfo.DefaultPrivacy;
 
-         // load diary entries from logbook
-         diaryEntries = new Dictionary<string,string>();
-         foreach (DateTime date in logbook.Athlete.InfoEntries.EntryDates)
+         // load diary entries from logbook (unless saved ones were loaded)
+         if (data == null || data.Length == 0)
          {
-            string sdate = date.ToString ("dd-MM-yyy");
-            string text = logbook.Athlete.InfoEntries.EntryForDate(date).DiaryText;
-            if (text != null && text.Length > 0 && !diaryEntries.ContainsKey (sdate))
-               diaryEntries.Add (sdate, text);
+            diaryEntries = new Dictionary<string,string>();
+            foreach (DateTime date in logbook.Athlete.InfoEntries.EntryDates)
+            {
+               string sdate = date.ToString ("dd-MM-yyy");
+               string text = logbook.Athlete.InfoEntries.EntryForDate(date).DiaryText;
+               if (text != null && text.Length > 0 && !diaryEntries.ContainsKey (sdate))
+                  diaryEntries.Add (sdate, text);
+            }
          }
          signedIn = true;
          
@@ -417,6 +422,13 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             nodeDiary.SetAttribute (SyncInfo.xmlTags.syncDate, XmlConvert.ToString (lastDiarySyncDate.Value, XmlDateTimeSerializationMode.Utc));
          if (lastDiaryPushDate.HasValue)
             nodeDiary.SetAttribute (SyncInfo.xmlTags.pushDate, XmlConvert.ToString (lastDiaryPushDate.Value, XmlDateTimeSerializationMode.Local));
+         foreach (KeyValuePair<string, string> entry in diaryEntries)
+         {
+            XmlElement nodeEntry = xmlDoc.CreateElement (SyncInfo.xmlTags.entry);
+            nodeEntry.SetAttribute (SyncInfo.xmlTags.date, entry.Key);
+            nodeEntry.InnerText = entry.Value;
+            nodeDiary.AppendChild (nodeEntry);
+         }
          nodeRoot.AppendChild (nodeDiary);
          if (errorText != null && errorText.Length > 0)
             nodeRoot.SetAttribute (SyncInfo.xmlTags.errorText, errorText);
@@ -552,6 +564,9 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
                   try { lastDiaryPushDate = XmlConvert.ToDateTime (s, XmlDateTimeSerializationMode.Local); }
                   catch {}
                }            
+               diaryEntries.Clear();
+               foreach (XmlElement nodeEntry in nodeDiary.SelectNodes (SyncInfo.xmlTags.entry))
+                  diaryEntries[nodeEntry.GetAttribute (SyncInfo.xmlTags.date)] = nodeEntry.InnerText;
             }
             errorText = nodeRoot.GetAttribute (SyncInfo.xmlTags.errorText);
             s = nodeRoot.GetAttribute (SyncInfo.xmlTags.signedIn);

@@ -71,7 +71,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
          {
             foreach (IActivityCategory category in categories)
             {
-               if (category.Name.StartsWith(prefill, true, null))
+               if (category.Name.StartsWith(prefill, true, null) && !found.Contains(category))
                {
                   found.Add(category);
                }

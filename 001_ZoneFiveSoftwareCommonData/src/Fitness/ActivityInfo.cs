@@ -978,7 +978,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                     if (offset == 0)
                     {
                         before = smoothedElevationTrack.EntryDateTime(smoothedElevationTrack[Math.Max(0, i - 1)]);
-                        after = smoothedElevationTrack.EntryDateTime(smoothedElevationTrack[Math.Min(smoothedElevationTrack.Count - 1, i)]);
+                        after = smoothedElevationTrack.EntryDateTime(smoothedElevationTrack[Math.Min(smoothedElevationTrack.Count - 1, i + 1)]);
                     }
                     else
                     {

@@ -256,8 +256,8 @@ namespace ZoneFiveSoftware.Common.Data.GPS
             float minLat = first.LatitudeDegrees;
             float mvMinLon = first.LongitudeDegrees;
             float mvMaxLon = first.LongitudeDegrees;
-            float pMinLon = first.LongitudeDegrees;
-            float pMaxLon = first.LongitudeDegrees;
+            float pMinLon = first.LongitudeDegrees > 0 ? first.LongitudeDegrees - 360 : first.LongitudeDegrees;
+            float pMaxLon = pMinLon;
 
             float lon;
             foreach (IGPSLocation loc in locations)

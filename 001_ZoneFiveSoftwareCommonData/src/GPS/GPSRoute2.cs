@@ -413,6 +413,7 @@ namespace ZoneFiveSoftware.Common.Data.GPS
         }
         protected override void InsertValueAt(int index, IGPSPoint value)
         {
+            ClearCachedData();
             List<float> lats = new List<float>(latitudeData);
             List<float> longs = new List<float>(longitudeData);
             List<float> elevations = new List<float>(elevationData);

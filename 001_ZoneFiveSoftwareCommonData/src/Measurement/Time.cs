@@ -133,6 +133,8 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
 			{
 				pad_ms = Math.Max(0, format.Length - dot_index - 1);
 				format = format.Substring(0, dot_index);
+				if (pad_ms == 1 || pad_ms == 2)
+					time = TimeSpan.FromMilliseconds(Math.Round(time.TotalMilliseconds / Math.Pow(10, 3 - pad_ms)) * Math.Pow(10, 3 - pad_ms));
 			}
 
 			// Parse initial few values
@@ -212,6 +214,8 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
 
 			if (allowPositiveOnly)
 				text = text.Replace("-", "");
+			else if (text.Trim().StartsWith("-") && text.IndexOf(':') >= 0)
+				return ParseTimeSpan(text.Trim().Substring(1), true).Negate();
 
 			if (text.IndexOf(':') >= 0)
 			{

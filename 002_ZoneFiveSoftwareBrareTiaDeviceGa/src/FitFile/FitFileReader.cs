@@ -76,7 +76,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
             try
             {
                 if (filePath != null)
-                    fileStream = File.Open(filePath, FileMode.Open);
+                    fileStream = File.OpenRead(filePath);
 
                 this.file = new FitFileData();
 
@@ -228,6 +228,8 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
 
         private void ReadCompressedDataMessage(BinaryReader fileReader, DefinitionMessage definition, byte timeOffset)
         {
+            uint messageEnd = readerPosition + definition.FieldsTotalDataSize;
+            long streamEnd = fileReader.BaseStream.Position + definition.FieldsTotalDataSize;
             try
             {
                 if (zeroNextCompressedRollover)
@@ -302,13 +304,16 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
             }
             catch
             {
-                fileReader.ReadBytes((int)definition.FieldsTotalDataSize);
-                readerPosition += definition.FieldsTotalDataSize;
+                // go on after the failed message, however much of it was read
+                fileReader.BaseStream.Position = streamEnd;
+                readerPosition = messageEnd;
             }
         }
 
         private void ReadDataMessage(BinaryReader fileReader, DefinitionMessage definition)
         {
+            uint messageEnd = readerPosition + definition.FieldsTotalDataSize;
+            long streamEnd = fileReader.BaseStream.Position + definition.FieldsTotalDataSize;
             try
             {
                 MessageNums num = (MessageNums)definition.GlobalMessageNumber;
@@ -378,8 +383,9 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
             }
             catch
             {
-                fileReader.ReadBytes((int)definition.FieldsTotalDataSize);
-                readerPosition += definition.FieldsTotalDataSize;
+                // go on after the failed message, however much of it was read
+                fileReader.BaseStream.Position = streamEnd;
+                readerPosition = messageEnd;
 
             }
         }
@@ -1301,7 +1307,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
 
                     case WeightScaleFields.WEIGHT:
                         ushort weight16 = (ushort)fieldData[i];
-						if (weight16 == 0xFFFE)  // some don't record a weight
+						if (weight16 == 0xFFFE || fieldDefinition.IsUnspecified(fieldData[i]))  // some don't record a weight
 							continue;
                         double weightKilograms = weight16 / 100.0;  // metric output units =  kg
 
@@ -1311,6 +1317,8 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                         break;
 
                     case WeightScaleFields.PERCENT_FAT:
+                        if (fieldDefinition.IsUnspecified(fieldData[i]))
+                            continue;
                         double percentFat = ((ushort)fieldData[i]) / 100.0;
                         data.BodyFatPercentage = percentFat;
                         if (debugMessages)
@@ -1423,7 +1431,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                         break;
 
                     case BaseTypes.STRING:
-                        var str = fileReader.ReadChars(fieldDefinition.DataSize);
+                        var str = System.Text.Encoding.UTF8.GetChars(fileReader.ReadBytes(fieldDefinition.DataSize));
                         fieldData.Add(new String(str));
                         break;
 

@@ -7,7 +7,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database
   {
     public float LowCelsius = float.NaN;
     public float HighCelsius = float.NaN;
-    public WeatherConditions.Type Conditions = WeatherConditions.Type.Unknown;
+    public WeatherConditions.Type Conditions = WeatherConditions.Type.Unspecified;
     public string ConditionsText = "";
 
     public DayForecastInfo(float low, float high, WeatherConditions.Type conditions, string conditionsText)

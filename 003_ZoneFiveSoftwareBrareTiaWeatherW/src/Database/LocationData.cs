@@ -69,7 +69,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database
             if (!ret.ContainsKey(parsedDate))
             {
               float lowNum = float.NaN, highNum = float.NaN;
-              WeatherConditions.Type condType = WeatherConditions.Type.Unknown;
+              WeatherConditions.Type condType = WeatherConditions.Type.Unspecified;
               if (low.Length > 0)
               {
                 try { lowNum = XmlConvert.ToSingle(low); }
@@ -169,7 +169,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database
             {
               forecast.SetAttribute(xmlTags.high, XmlConvert.ToString(kvp.Value.HighCelsius));
             }
-            if (kvp.Value.Conditions != WeatherConditions.Type.Unknown)
+            if (kvp.Value.Conditions != WeatherConditions.Type.Unspecified)
             {
               forecast.SetAttribute(xmlTags.conditions, kvp.Value.Conditions.ToString());
             }

@@ -290,8 +290,8 @@ class ActivityService : RemoteService
             // Always upload calories - it overrides Endomondo's automatic calorie calculation.
 
             WriteNameDoubleValue(writer, "calories", ZoneFiveSoftware.Common.Data.Measurement.Energy.Convert(activity.TotalCalories,
-                ZoneFiveSoftware.Common.Data.Measurement.Energy.Units.Kilocalories,
-                ZoneFiveSoftware.Common.Data.Measurement.Energy.Units.KiloJoules));
+                ZoneFiveSoftware.Common.Data.Measurement.Energy.Units.Kilocalorie,
+                ZoneFiveSoftware.Common.Data.Measurement.Energy.Units.Kilojoule));
 
 
             var climbZone = Plugin.Instance.Application.DisplayOptions.SelectedClimbZone;
@@ -361,8 +361,8 @@ class ActivityService : RemoteService
                     WriteNameFloatValue(writer, "distance", lap.LapDistanceMeters);
                     WriteNameDoubleValue(writer, "duration", lap.LapElapsed.TotalSeconds);
                     WriteNameDoubleValue(writer, "calories", ZoneFiveSoftware.Common.Data.Measurement.Energy.Convert(activity.Laps[i].TotalCalories,
-                        ZoneFiveSoftware.Common.Data.Measurement.Energy.Units.Kilocalories,
-                        ZoneFiveSoftware.Common.Data.Measurement.Energy.Units.KiloJoules));
+                        ZoneFiveSoftware.Common.Data.Measurement.Energy.Units.Kilocalorie,
+                        ZoneFiveSoftware.Common.Data.Measurement.Energy.Units.Kilojoule));
                     if (lap.LapElapsed.TotalSeconds > 0)
                     {
                         WriteNameDoubleValue(writer, "avg_speed", lap.LapDistanceMeters / lap.LapElapsed.TotalSeconds);

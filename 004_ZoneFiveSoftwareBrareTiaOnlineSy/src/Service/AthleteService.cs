@@ -140,6 +140,22 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Service {
     }
 
 
+    class LoginData {
+      public string email = "";
+      public string password = "";
+
+      public LoginData(string email, string password) {
+        this.email = email;
+        this.password = password;
+      }
+    }
+
+    public static LoginInfo Login(string email, string password) {
+      string url = baseUrl + "login";
+      HttpWebRequest req = CreateJSONRequest(url, "POST", null, new LoginData(email, password));
+      return new LoginInfo(ReadToEnd(req), password);
+    }
+
     public static SignupInfo Signup(CultureInfo culture, string email, string fullname, string password, string licenseId) {
       string url = baseUrl + "athlete";
       HttpWebRequest req = CreateJSONRequest(url, "POST", null, new AthleteSignupData(culture, email, fullname, password, licenseId));

@@ -292,7 +292,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
             activity.MaximumCadencePerMinuteEntered = !float.IsNaN(activityData.maxCadence) ? activityData.maxCadence : 0;
             activity.AveragePowerWattsEntered = !float.IsNaN(activityData.avgPower) ? activityData.avgPower : 0;
             activity.MaximumPowerWattsEntered = !float.IsNaN(activityData.maxPower) ? activityData.maxPower : 0;
-            activity.TotalCalories = (float)Energy.Convert(activityData.kilojoules, Energy.Units.Kilojoules, Energy.Units.Calories);
+            activity.TotalCalories = (float)Energy.Convert(activityData.kilojoules, Energy.Units.Kilojoule, Energy.Units.Kilocalorie);
             activity.Notes = activityData.notes;
             activity.Name = activityData.name;
 
@@ -318,7 +318,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
 
                 if (!float.IsNaN(lapData.kilojoules))
                 {
-                    lap.TotalCalories = (float)Energy.Convert(lapData.kilojoules, Energy.Units.Kilojoules, Energy.Units.Calories);
+                    lap.TotalCalories = (float)Energy.Convert(lapData.kilojoules, Energy.Units.Kilojoule, Energy.Units.Kilocalorie);
                 }
                 
                 if (!float.IsNaN(lapData.avgHeartRate))

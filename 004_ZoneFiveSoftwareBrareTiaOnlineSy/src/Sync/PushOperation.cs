@@ -569,6 +569,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                     Logger.GetLogger(this.GetType()).Error(e);
                 }
             }
+            else
+                Synchronizer.Instance.LastDiaryPushDate = DateTime.Now;
         }
         IList<UserMetricService.MetricValue> GetChangedMetrics(IAthlete athlete, IList<SyncInfo.MetricCacheEntry> cache, string metricName)
         {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ZoneFiveSoftware.Common.Data.Fitness;
-using ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Service.RemoteService;
+using static ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Service.RemoteService;
 
 namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
 {

@@ -1,0 +1,9 @@
+namespace ZoneFiveSoftware.Common.Data.Fitness
+{
+    public enum AthleteSex
+    {
+        Undefined,
+        Female,
+        Male
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace ZoneFiveSoftware.Common.Data.Fitness.CustomData
+{
+    public interface ICustomDataFieldDefinition
+    {
+        Guid Id { get; }
+        string Name { get; }
+        CustomDataFieldObjectType ObjectType { get; }
+        CustomDataFieldDataType DataType { get; }
+        CustomDataFieldGroupAggregation.AggregationType GroupAggregation { get; set; }
+        string Options { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZoneFiveSoftware.Common.Data.Fitness
+{
+    public interface IGPSRouteItem
+    {
+        string ReferenceId { get; }
+    }
+}

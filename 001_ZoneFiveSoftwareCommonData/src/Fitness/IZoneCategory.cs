@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ZoneFiveSoftware.Common.Data.Fitness
+{
+    public interface IZoneCategory
+    {
+        IEnumerable<INamedLowHighZone> Zones { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace ZoneFiveSoftware.Common.Data
+{
+    public interface INumericTimeDataSeries : ITimeDataSeries<float>
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
+{
+	public class FileIdData
+	{
+		public ushort Manufacturer;
+	}
+}

@@ -1,0 +1,6 @@
+namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
+{
+	public interface IDataRecord
+	{
+	}
+}

@@ -1,0 +1,39 @@
+using System;
+
+namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
+{
+    /// <summary>
+    /// The plug-in's user visible texts, from Properties/Resources in the current UI culture.
+    /// </summary>
+    class ResourceLookup
+    {
+        public static string GetString(string key)
+        {
+            return Properties.Resources.ResourceManager.GetString(key, Properties.Resources.Culture);
+        }
+
+        public static string UI_Text_LastSyncNever { get { return GetString("UI_Text_LastSyncNever"); } }
+        public static string UI_Text_CheckingForNewActivities { get { return GetString("UI_Text_CheckingForNewActivities"); } }
+        /// <summary>{0} activity, {1} number, {2} total</summary>
+        public static string UI_Text_ReadingActivityProgress { get { return GetString("UI_Text_ReadingActivityProgress"); } }
+        public static string UI_Text_CheckingForHeathInfo { get { return GetString("UI_Text_CheckingForHeathInfo"); } }
+        public static string UI_Text_CheckingForNewEquipment { get { return GetString("UI_Text_CheckingForNewEquipment"); } }
+        public static string UI_Text_CheckingForNewDailyDiaryEntries { get { return GetString("UI_Text_CheckingForNewDailyDiaryEntries"); } }
+        /// <summary>{0} start time, {1} number, {2} total</summary>
+        public static string UI_Text_AddingNewActivityProgress { get { return GetString("UI_Text_AddingNewActivityProgress"); } }
+        public static string UI_Text_ProblemAddingActivity { get { return GetString("UI_Text_ProblemAddingActivity"); } }
+        /// <summary>{0} start time, {1} number, {2} total</summary>
+        public static string UI_Text_UpdatingExistingActivityProgress { get { return GetString("UI_Text_UpdatingExistingActivityProgress"); } }
+        /// <summary>{0} number, {1} total</summary>
+        public static string UI_Text_DeleteExistingActivityProgress { get { return GetString("UI_Text_DeleteExistingActivityProgress"); } }
+        /// <summary>{0} name, {1} number, {2} total</summary>
+        public static string UI_Text_AddingNewEquipmentProgress { get { return GetString("UI_Text_AddingNewEquipmentProgress"); } }
+        public static string UI_Text_ProblemAddingEquipment { get { return GetString("UI_Text_ProblemAddingEquipment"); } }
+        /// <summary>{0} name, {1} number, {2} total</summary>
+        public static string UI_Text_UpdatingExistingEquipmentProgress { get { return GetString("UI_Text_UpdatingExistingEquipmentProgress"); } }
+        /// <summary>{0} number, {1} total</summary>
+        public static string UI_Text_DeleteExistingEquipmentProgress { get { return GetString("UI_Text_DeleteExistingEquipmentProgress"); } }
+        public static string UI_Text_UpdatingHealthInfo { get { return GetString("UI_Text_UpdatingHealthInfo"); } }
+        public static string UI_Text_UpdatingDailyDiary { get { return GetString("UI_Text_UpdatingDailyDiary"); } }
+    }
+}
