@@ -11,7 +11,7 @@ namespace Tests
     /// </summary>
     class FitFileBuilder
     {
-        public const byte En = 0x00, U8 = 0x02, U16 = 0x84, S32 = 0x85, U32 = 0x86, Str = 0x07, Bytes = 0x0D;
+        public const byte En = 0x00, U8 = 0x02, U16 = 0x84, S32 = 0x85, U32 = 0x86, Str = 0x07;
         public static readonly DateTime Zero = new DateTime(1989, 12, 31, 0, 0, 0, DateTimeKind.Utc);
 
         private readonly MemoryStream body = new MemoryStream();

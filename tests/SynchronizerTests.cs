@@ -245,9 +245,7 @@ public class SynchronizerTests : IDisposable
         // a changed weight and an emptied note come across too
         entry.WeightKilograms = 70;
         entry.DiaryText = "";
-        System.IO.File.AppendAllText("/tmp/dbg.txt", "A before: " + System.Text.Encoding.UTF8.GetString(a.Logbook.GetExtensionData(Plugin.Instance.Id)) + "\n");
         a.Sync();
-        System.IO.File.AppendAllText("/tmp/dbg.txt", "A after: " + System.Text.Encoding.UTF8.GetString(a.Logbook.GetExtensionData(Plugin.Instance.Id)) + "\n");
         b.Sync();
         Assert.Equal(70, got.WeightKilograms, 3);
         Assert.Equal("", got.DiaryText);
@@ -267,7 +265,7 @@ public class SynchronizerTests : IDisposable
         Assert.Equal("Test Athlete", loaded.DisplayName);
         Assert.True(loaded.SignedIn);
         Assert.Null(loaded.LoginCookie);
-        Assert.Equal(lastSync.Value, loaded.LastSyncDate.Value, TimeSpan.FromSeconds(1));
+        Assert.Equal(lastSync.Value.ToUniversalTime(), loaded.LastSyncDate.Value.ToUniversalTime(), TimeSpan.FromSeconds(1));
         Assert.NotEqual(0, new ActivitySyncInfo(a.Logbook.Activities.Single()).RemoteId);
 
         // after a restart the sync signs in again with the saved account

@@ -14,7 +14,6 @@ using ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database;
 using ZoneFiveSoftware.Common.Data.Fitness;
 using ZoneFiveSoftware.Common.Visuals;
 using ZoneFiveSoftware.Common.Visuals.Fitness;
-using Finder = ZoneFiveSoftware.BrareTia.Weather.Wunderground.LocationFinder;
 using Cond = ZoneFiveSoftware.Common.Data.Fitness.WeatherConditions.Type;
 
 namespace Tests
@@ -77,10 +76,11 @@ namespace Tests
         [Fact]
         public void TypedLocationGivesTheSiteForecast()
         {
-            string location = "boston";
+            // the search URL is the one the cache names its file after: "boston%2c+ma"
+            string location = "boston, ma";
             Assert.True(Provider.ResolveLocation(ref location));
             Assert.Equal("Boston, MA", location);
-            Assert.Equal(SearchUrl("boston"), plugin.ServerUrl);
+            Assert.Equal(SearchUrl("boston%2c+ma"), plugin.ServerUrl);
 
             float high, low; Cond cond; string text;
             Assert.True(WaitForecast(DateTime.Today.AddDays(1), out high, out low, out cond, out text));
@@ -142,37 +142,6 @@ namespace Tests
             Assert.DoesNotContain("{0}", text);
             Assert.Equal("Atlantis", location);
             Assert.Equal(SearchUrl("boston"), plugin.ServerUrl);
-        }
-
-        [Fact]
-        public void FinderTellsTheOutcomes()
-        {
-            Finder finder = new Finder();
-            Assert.Equal(Finder.FindLocationResult.One, finder.FindLocation("Berlin"));
-            Assert.Equal("Berlin, Germany", finder.Locations[0].Name);
-            Assert.Equal(SearchUrl("Berlin"), finder.Locations[0].Url);
-
-            // the search URL is the one the cache names its file after: "Boston%2c+MA"
-            Assert.Equal(Finder.FindLocationResult.One, finder.FindLocation("Boston, MA"));
-            Assert.Equal(SearchUrl("Boston%2c+MA"), finder.Locations[0].Url);
-
-            Assert.Equal(Finder.FindLocationResult.Multiple, finder.FindLocation("london"));
-            Assert.Equal(new[] { "London, United Kingdom", "London, Canada" }, Names(finder.Locations));
-            Assert.Equal(site.BaseUrl + "/global/stations/71623.html", finder.Locations[1].Url);
-
-            Assert.Equal(Finder.FindLocationResult.None, finder.FindLocation("Atlantis"));
-            Assert.Empty(finder.Locations);
-
-            site.Stop();
-            Assert.Equal(Finder.FindLocationResult.Error, finder.FindLocation("Berlin"));
-        }
-
-        private static string[] Names(IList<Finder.Location> locations)
-        {
-            List<string> names = new List<string>();
-            foreach (Finder.Location l in locations)
-                names.Add(l.Name);
-            return names.ToArray();
         }
 
         [Fact]

@@ -225,7 +225,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 			for (int i = 0; i < laps.Count; i++)
 			{
 				LapData lap = laps[i];
-				if (i == 0 && lapPoolLengths.ContainsKey(lap) && lapPoolLengths[lap].Count > 0)
+				if (psTime == DateTime.MinValue && lapPoolLengths.ContainsKey(lap) && lapPoolLengths[lap].Count > 0)
 				{
 					psTime = lapPoolLengths[lap][0].StartTime;
 				}

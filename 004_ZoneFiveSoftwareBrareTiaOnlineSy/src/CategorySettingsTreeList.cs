@@ -247,7 +247,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 			foreach (IActivity activity in logbook.Activities)
 				if (ActivityCategorySyncInfo.IsDecendant(category, activity.Category))
 				{
-                    activity.Metadata.Modified = DateTime.Now;
+                    activity.Metadata.Modified = DateTime.Now.ToUniversalTime();
 					count++;
 				}
         }

@@ -154,10 +154,9 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
                 // the changes from elsewhere, so it never overwrites a local change still to be sent
                 // (the diary has no other guard against that)
                 WorkerContext context = new WorkerContext(logbook, syncInfo);
-                new PullOperation(context).Do();
-                InvokeMainWindow(delegate { });
                 if (!syncInfo.ReadOnlyAccess)
                     new PushOperation(context).Do();
+                new PullOperation(context).Do();
             }
             catch (Exception e)
             {

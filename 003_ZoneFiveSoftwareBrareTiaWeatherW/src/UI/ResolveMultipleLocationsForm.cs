@@ -67,24 +67,19 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.UI
 
       labelExplanation.Location = new Point(12, 9);
       labelExplanation.Size = new Size(360, 60);
-      labelExplanation.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
 
       listLocations.Location = new Point(12, 72);
       listLocations.Size = new Size(360, 140);
-      listLocations.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
       listLocations.DisplayMember = "Name";
-      listLocations.IntegralHeight = false;
 
       buttonOK.Text = "OK";
       buttonOK.Location = new Point(216, 222);
       buttonOK.Size = new Size(75, 23);
-      buttonOK.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
       buttonOK.DialogResult = DialogResult.OK;
 
       buttonCancel.Text = "Cancel";
       buttonCancel.Location = new Point(297, 222);
       buttonCancel.Size = new Size(75, 23);
-      buttonCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
       buttonCancel.DialogResult = DialogResult.Cancel;
 
       AcceptButton = buttonOK;
@@ -94,7 +89,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.UI
       Controls.Add(listLocations);
       Controls.Add(buttonOK);
       Controls.Add(buttonCancel);
-      FormBorderStyle = FormBorderStyle.SizableToolWindow;
+      FormBorderStyle = FormBorderStyle.FixedDialog;
       MinimizeBox = false;
       MaximizeBox = false;
       ShowInTaskbar = false;

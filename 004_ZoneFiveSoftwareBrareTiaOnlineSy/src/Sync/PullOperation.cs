@@ -268,6 +268,9 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
 
                     // remove local activity
                     Logbook.Activities.Remove(activity);
+
+                    // it is gone from the server already: not to be deleted there
+                    RemoveDeletedActivity(new ActivitySyncInfo(activity).RemoteId);
                 };
                 mainForm.BeginInvoke(performCreate);
             }
@@ -789,6 +792,9 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
 
                     // remove local gear
                     Logbook.Equipment.Remove(item);
+
+                    // it is gone from the server already: not to be deleted there
+                    RemoveDeletedEquipment(new EquipmentSyncInfo(item).RemoteId);
                 };
                 mainForm.BeginInvoke(performCreate);
             }
