@@ -181,6 +181,22 @@ public class SynchronizerTests : IDisposable
     }
 
     [Fact]
+    public void CanceledSyncStopsAndKeepsTheLastSyncDate()
+    {
+        a.SignIn(email);
+        for (int day = 0; day < 3; day++)
+            a.AddRun(start.AddDays(day));
+        Synchronizer.Instance.StartSync();
+        Synchronizer.Instance.CancelSync();
+        SyncHost.WaitForSync();
+        Assert.True(ServerActivities() <= 1);
+        Assert.Null(Synchronizer.Instance.LastSyncDate);
+
+        a.Sync();
+        Assert.Equal(3, ServerActivities());
+    }
+
+    [Fact]
     public void DeletesGoBothWays()
     {
         a.SignIn(email);

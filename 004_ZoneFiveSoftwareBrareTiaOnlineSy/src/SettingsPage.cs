@@ -21,11 +21,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 
         public Control CreatePageControl()
         {
-            if (control == null || control.IsDisposed)
-            {
-                control = new SettingsPageControl();
-                control.ThemeChanged(theme);
-            }
+            control = new SettingsPageControl();
+            control.ThemeChanged(theme);
             return control;
         }
 

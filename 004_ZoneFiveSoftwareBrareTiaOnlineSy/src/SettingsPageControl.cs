@@ -46,7 +46,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 
         public SettingsPageControl()
         {
-            Size = new Size(520, 440);
+            Size = new Size(620, 390);
 
             #region Signed out
             signedOutPanel.Dock = DockStyle.Fill;
@@ -84,27 +84,27 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 
             AddButton(signedInPanel, syncButton, "Sync now", 10, 60, OnSync);
             AddButton(signedInPanel, cancelButton, "Cancel", 100, 60, OnCancel);
-            progressBar.SetBounds(190, 62, 230, 20);
+            progressBar.SetBounds(190, 62, 140, 20);
             progressBar.Maximum = 100;
             signedInPanel.Controls.Add(progressBar);
-            taskLabel.SetBounds(10, 90, 500, 20);
+            taskLabel.SetBounds(10, 88, 500, 18);
             signedInPanel.Controls.Add(taskLabel);
-            errorLabel.SetBounds(10, 110, 500, 20);
+            errorLabel.SetBounds(10, 106, 500, 18);
             errorLabel.ForeColor = Color.Red;
             signedInPanel.Controls.Add(errorLabel);
 
             renewButton.Text = "This account is read-only: renew the subscription";
-            renewButton.SetBounds(340, 30, 170, 52);
+            renewButton.SetBounds(340, 34, 170, 48);
             renewButton.Click += OnRenew;
             signedInPanel.Controls.Add(renewButton);
 
-            AddLabel(signedInPanel, "Sport and sharing of the categories (click a sport to change it)", 10, 140, false);
-            categoryTree.SetBounds(10, 162, 500, 220);
+            AddLabel(signedInPanel, "Sport and sharing of the categories (click a sport to change it)", 10, 128, false);
+            categoryTree.SetBounds(10, 148, 600, 200);
             categoryTree.Columns.Add(new TreeList.Column("Privacy", "Sharing", 120, StringAlignment.Near));
             categoryTree.SelectedChanged += OnCategorySelected;
             signedInPanel.Controls.Add(categoryTree);
-            AddLabel(signedInPanel, "Sharing of the selected category", 10, 393, false);
-            AddButton(signedInPanel, sharingButton, "", 240, 390, OnSharing);
+            AddLabel(signedInPanel, "Sharing of the selected category", 10, 359, false);
+            AddButton(signedInPanel, sharingButton, "", 240, 355, OnSharing);
             sharingButton.Width = 160;
             sharingButton.Enabled = false;
             #endregion
@@ -133,7 +133,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
         {
             Label label = new Label();
             label.Text = text;
-            label.SetBounds(x, y, 400, 20);
+            label.AutoSize = true;
+            label.Location = new Point(x, y);
             if (bold) label.Font = new Font(label.Font, FontStyle.Bold);
             panel.Controls.Add(label);
         }

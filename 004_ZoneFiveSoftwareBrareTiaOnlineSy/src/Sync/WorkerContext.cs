@@ -19,7 +19,6 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
         private IDictionary<long, IActivity> activities = new Dictionary<long, IActivity>();
         private IDictionary<DateTime, bool> activityStartTimes = new Dictionary<DateTime, bool>();
         private IDictionary<long, IEquipmentItem> equipment = new Dictionary<long, IEquipmentItem>();
-        private bool canceled = false;
 
         public WorkerContext(ILogbook logbook, SyncInfo syncInfo)
         {
@@ -158,8 +157,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
 
         public bool Canceled
         {
-            get { return canceled; }
-            set { canceled = value; }
+            get { return Synchronizer.Instance.Canceled; }
         }
     }
 }
