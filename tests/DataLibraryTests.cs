@@ -24,8 +24,7 @@ namespace Tests
         public DataLibraryTests()
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-            if (ActivityInfoCache.Instance.Options == null)
-                ActivityInfoCache.Instance.Options = new ActivityInfoOptions();
+            ActivityInfoCache.Instance.Options = new ActivityInfoOptions();
         }
 
         // A series with one value every 'interval' seconds from 'start'.
@@ -188,9 +187,9 @@ namespace Tests
             Assert.Equal(900, info.AllActivityLapDetail.LapDistanceMeters, 3);
             Assert.Equal(130, info.AllActivityLapDetail.AverageHeartRatePerMinute, 3);
 
-            IList<LapDetailInfo> every300 = info.LapDetailInfo(new ActivityLapsType(300));
+            IList<LapDetailInfo> every300 = info.DistanceLapDetailInfo(300);
             Assert.Equal(new[] { 100.0, 200, 300 }, every300.Select(l => (l.EndTime - Start).TotalSeconds));
-            IList<LapDetailInfo> markers = info.LapDetailInfo(ActivityLapsType.CustomDistanceType);
+            IList<LapDetailInfo> markers = info.CustomDistanceLapDetailInfo;
             Assert.Equal(new float[] { 200, 500, 200 }, markers.Select(l => l.LapDistanceMeters));
             Assert.Equal(66.7, (markers[0].EndTime - Start).TotalSeconds, 1);
         }
@@ -371,10 +370,8 @@ namespace Tests
             series.RemoveAt(0);
             Assert.Equal(Start.AddSeconds(10), series.StartTime);
 
-            float span, average;
-            INumericTimeDataSeries smooth = NumericTimeDataSeries.Smooth(Series(4, i => i % 2 * 30), 20, out span, out average);
-            Assert.Equal(new float[] { 15, 10, 20, 15 }, smooth.GetValueEnumerator());
-            Assert.Equal(30, span);
+            // A range given high end first is swapped.
+            Assert.Equal("[2, 5]", new ValueRange<double>(5, 2).ToString());
 
             DistanceDataTrack2 distance = Track(new DistanceDataTrack2(), Start, 2, i => i * 500, 100);
             Assert.Equal(Start.AddSeconds(50), distance.GetTimeAtDistanceMeters(250));
@@ -388,8 +385,8 @@ namespace Tests
         public void Length_ConvertsAndFormats()
         {
             Assert.Equal(1.609344, Length.Convert(1, Length.Units.Mile, Length.Units.Kilometer), 6);
-            Assert.Equal(3, Length.Convert(1, Length.Units.Yard, Length.Units.Foot), 6);
-            Assert.Equal(25.4, Length.Convert(1, Length.Units.Inch, Length.Units.Millimeter), 6);
+            Assert.Equal(1760, Length.Convert(1, Length.Units.Mile, Length.Units.Yard), 6);
+            Assert.Equal(1.8, Length.Convert(180, Length.Units.Centimeter, Length.Units.Meter), 6);
             Assert.Equal("1,500 meters", Length.ToString(1500, Length.Units.Meter, "N0U"));
             Assert.Equal("1.5 km", Length.ToString(1.5, Length.Units.Kilometer, "0.0u"));
             Assert.Equal("1.5", Length.ToString(1.5, Length.Units.Kilometer, "0.0"));

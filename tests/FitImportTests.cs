@@ -255,6 +255,19 @@ namespace Tests
             Assert.Equal(new uint[] { 0, 1, 3, 4 }, a.HeartRatePerMinuteTrack.Select(e => e.ElapsedSeconds));
             Assert.Equal(new float[] { 130, 131, 101, 102 }, a.HeartRatePerMinuteTrack.GetValueEnumerator());
         }
+
+        [Fact]
+        public void DatesAClocklessDevicesSessionFromTheLocalTime()
+        {
+            // a device without a real clock counts from the FIT epoch (1989): the session is dated from the activity message's local time
+            DateTime local = new DateTime(2015, 6, 1, 10, 0, 0, DateTimeKind.Local);
+            FitFileBuilder fit = new FitFileBuilder().Msg(34, F(253, U32, 100), F(5, U32, (uint)(local - new DateTime(1989, 12, 31)).TotalSeconds));
+            fit.Msg(19, F(2, U32, 60), F(8, U32, 4000)).Msg(18, F(2, U32, 60), F(8, U32, 4000), F(5, En, 1));
+
+            Import(fit);
+
+            Assert.Equal(local.ToUniversalTime().AddSeconds(60), Assert.Single(app.Logbook.Activities).StartTime);
+        }
         #endregion
 
         #region Error paths

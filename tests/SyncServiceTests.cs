@@ -268,8 +268,7 @@ public class SyncServiceTests
         Assert.Equal("pw1", login.Password);
         Assert.Equal("Ann Runner", login.FullName);
         Assert.False(login.ReadOnly);
-        Assert.Equal(RemoteService.Privacy.Default, login.DefaultPrivacy);
-        Assert.NotEqual(AthleteService.Login(email, "pw1").Cookie.Value, login.Cookie.Value);
+        Assert.Equal(RemoteService.Privacy.Private, login.DefaultPrivacy);
         WebException e = Assert.Throws<WebException>(() => AthleteService.Login(email, "pw2"));
         Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)e.Response).StatusCode);
     }

@@ -106,6 +106,7 @@ sealed class SyncHost : IDisposable
         IActivity activity = Logbook.Activities.Add(start);
         activity.Category = Category("Running");
         activity.Name = "Lunch run";
+        activity.TotalCalories = 250;
         GPSRoute2 route = new GPSRoute2();
         NumericTimeDataSeries2 heartRate = new NumericTimeDataSeries2();
         for (int t = 0; t <= 600; t += 10)
@@ -164,6 +165,7 @@ public class SynchronizerTests : IDisposable
         IActivity got = b.Logbook.Activities.Single();
         Assert.Equal(start, got.StartTime);
         Assert.Equal("Lunch run", got.Name);
+        Assert.Equal(250, got.TotalCalories, 1);
         Assert.Same(b.Category("Running"), got.Category);
         Assert.Equal(2, got.Laps.Count);
         Assert.Equal(1000, got.Laps[1].TotalDistanceMeters, 1);
@@ -239,6 +241,7 @@ public class SynchronizerTests : IDisposable
         b.Sync();
         a.Sync();
         Assert.Empty(a.Logbook.Equipment);
+        a.Sync();
     }
 
     [Fact]

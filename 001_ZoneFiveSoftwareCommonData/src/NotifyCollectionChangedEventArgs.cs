@@ -1,31 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 
 namespace ZoneFiveSoftware.Common.Data
 {
     public delegate void NotifyCollectionChangedEventHandler<T>(object sender, NotifyCollectionChangedEventArgs<T> e);
 
     /// <summary>
-    /// Tells what changed in a collection: the items added (NewItems) and the items removed (OldItems).
+    /// Tells what changed in a collection: the items removed (OldItems), empty when items were only added.
     /// </summary>
     public class NotifyCollectionChangedEventArgs<T> : EventArgs
     {
-        public NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction action, IList<T> newItems, IList<T> oldItems)
+        public NotifyCollectionChangedEventArgs(IList<T> oldItems)
         {
-            this.action = action;
-            this.newItems = newItems ?? new List<T>();
-            this.oldItems = oldItems ?? new List<T>();
-        }
-
-        public NotifyCollectionChangedAction Action
-        {
-            get { return action; }
-        }
-
-        public IList<T> NewItems
-        {
-            get { return newItems; }
+            this.oldItems = oldItems;
         }
 
         public IList<T> OldItems
@@ -34,8 +21,6 @@ namespace ZoneFiveSoftware.Common.Data
         }
 
         #region Fields
-        private NotifyCollectionChangedAction action;
-        private IList<T> newItems;
         private IList<T> oldItems;
         #endregion
     }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 
 namespace ZoneFiveSoftware.Common.Data
 {
@@ -15,28 +14,28 @@ namespace ZoneFiveSoftware.Common.Data
         protected override void InsertItem(int index, T item)
         {
             base.InsertItem(index, item);
-            OnCollectionChanged(new NotifyCollectionChangedEventArgs<T>(NotifyCollectionChangedAction.Add, new T[] { item }, null));
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs<T>(new T[0]));
         }
 
         protected override void RemoveItem(int index)
         {
             T item = this[index];
             base.RemoveItem(index);
-            OnCollectionChanged(new NotifyCollectionChangedEventArgs<T>(NotifyCollectionChangedAction.Remove, null, new T[] { item }));
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs<T>(new T[] { item }));
         }
 
         protected override void SetItem(int index, T item)
         {
             T oldItem = this[index];
             base.SetItem(index, item);
-            OnCollectionChanged(new NotifyCollectionChangedEventArgs<T>(NotifyCollectionChangedAction.Replace, new T[] { item }, new T[] { oldItem }));
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs<T>(new T[] { oldItem }));
         }
 
         protected override void ClearItems()
         {
             List<T> oldItems = new List<T>(this);
             base.ClearItems();
-            OnCollectionChanged(new NotifyCollectionChangedEventArgs<T>(NotifyCollectionChangedAction.Remove, null, oldItems));
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs<T>(oldItems));
         }
 
         protected virtual void OnCollectionChanged(NotifyCollectionChangedEventArgs<T> e)

@@ -150,9 +150,9 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
                 if (syncInfo.LoginCookie == null)
                     SignIn(syncInfo.Email, syncInfo.Password);
 
-                // push first: the pull then brings back what this logbook has sent along with
-                // the changes from elsewhere, so it never overwrites a local change still to be sent
-                // (the diary has no other guard against that)
+                // push first: the next pull starts from this pull's start time, so whatever is
+                // sent after the pull would come back at the next sync and overwrite the local
+                // changes made in between (activities and diary notes alike)
                 WorkerContext context = new WorkerContext(logbook, syncInfo);
                 if (!syncInfo.ReadOnlyAccess)
                     new PushOperation(context).Do();

@@ -36,11 +36,6 @@ namespace BrareTia
             get { return displayOptions; }
         }
 
-        public ActivityInfoOptions ActivityInfoOptions
-        {
-            get { return activityInfoOptions; }
-        }
-
         private Logbook logbook = new Logbook();
         private VisualTheme visualTheme = new VisualTheme();
         private SystemPreferences systemPreferences = new SystemPreferences();

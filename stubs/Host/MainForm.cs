@@ -355,6 +355,10 @@ namespace BrareTia
             {
                 importer.Import(fileName, new JobMonitor(), results);
             }
+            catch (Exception e)
+            {
+                MessageDialog.Show(e.Message);
+            }
             finally
             {
                 Cursor = Cursors.Default;

@@ -46,7 +46,7 @@ namespace SyncService
             public string LicenseId;
             public string Language;
             public DateTime TrialEnds;
-            public string DefaultPrivacy = "default";
+            public string DefaultPrivacy = "private";
             public JObject Properties = new JObject();
             public Dictionary<long, Item> Activities = new Dictionary<long, Item>();
             public Dictionary<long, DateTime> DeletedActivities = new Dictionary<long, DateTime>();

@@ -28,7 +28,6 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
         /// </summary>
         public IActivityInfoOptions Options
         {
-            get { return options; }
             set
             {
                 lock (this)

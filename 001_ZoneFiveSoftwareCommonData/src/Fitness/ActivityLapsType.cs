@@ -16,18 +16,9 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
         }
 
         private static readonly ActivityLapsType recordedLapsType = new ActivityLapsType(LapKind.RecordedLaps, 0);
-        private static readonly ActivityLapsType customDistanceType = new ActivityLapsType(LapKind.CustomDistance, 0);
 
         private LapKind kind;
         private double distanceMeters;
-
-        /// <summary>
-        /// Laps every lapDistanceMeters meters.
-        /// </summary>
-        public ActivityLapsType(double lapDistanceMeters)
-            : this(LapKind.Distance, lapDistanceMeters)
-        {
-        }
 
         private ActivityLapsType(LapKind kind, double distanceMeters)
         {
@@ -41,14 +32,6 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
         public static ActivityLapsType RecordedLapsType
         {
             get { return recordedLapsType; }
-        }
-
-        /// <summary>
-        /// Laps ending at the activity's custom distance markers.
-        /// </summary>
-        public static ActivityLapsType CustomDistanceType
-        {
-            get { return customDistanceType; }
         }
 
         public LapKind Kind

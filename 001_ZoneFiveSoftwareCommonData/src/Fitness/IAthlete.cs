@@ -5,9 +5,9 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
     public interface IAthlete
     {
         string Name { get; set; }
-        float HeightCentimeters { get; set; }
-        AthleteSex Sex { get; set; }
-        DateTime? DateOfBirth { get; set; }
+        float HeightCentimeters { get; }
+        AthleteSex Sex { get; }
+        DateTime? DateOfBirth { get; }
         IAthleteInfoEntries InfoEntries { get; }
     }
 }

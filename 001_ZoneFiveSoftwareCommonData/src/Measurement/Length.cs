@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace ZoneFiveSoftware.Common.Data.Measurement
 {
@@ -10,12 +9,9 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
     {
         public enum Units
         {
-            Millimeter,
             Centimeter,
             Meter,
             Kilometer,
-            Inch,
-            Foot,
             Yard,
             Mile
         }
@@ -103,16 +99,10 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
         {
             switch (units)
             {
-                case Units.Millimeter:
-                    return 0.001;
                 case Units.Centimeter:
                     return 0.01;
                 case Units.Kilometer:
                     return 1000;
-                case Units.Inch:
-                    return 0.0254;
-                case Units.Foot:
-                    return 0.3048;
                 case Units.Yard:
                     return 0.9144;
                 case Units.Mile:

@@ -23,6 +23,6 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
 		public float AvgCadenceRpm = float.NaN;
 		public float MaxCadenceRpm = float.NaN;
 		public FitFileData.LapIntensity Intensity = FitFileData.LapIntensity.ACTIVE;
-		public FitFileData.SportType SportType = FitFileData.SportType.GENERIC;
+		public FitFileData.SportType SportType;
 	}
 }

@@ -24,7 +24,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
 		public float MaxHeartRateBpm = float.NaN;
 		public float AvgCadenceRpm = float.NaN;
 		public float MaxCadenceRpm = float.NaN;
-		public FitFileData.SportType SportType = FitFileData.SportType.GENERIC;
+		public FitFileData.SportType SportType;
 		public float TrainingEffect = float.NaN;
 		// Pool length in 1/100 of the pool length units
 		public ushort PoolLength;

@@ -39,7 +39,7 @@ namespace BrareTia.Data
         public int Intensity { get; set; }
 
         public bool UseEnteredData { get; set; }
-        public bool CalcSpeedFromDistanceTrack { get; set; }
+        public bool CalcSpeedFromDistanceTrack { get; private set; }
         public TimeSpan TotalTimeEntered { get; set; }
         public float TotalDistanceMetersEntered { get; set; }
         public float TotalAscendMetersEntered { get; set; }

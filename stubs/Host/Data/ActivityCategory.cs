@@ -14,7 +14,7 @@ namespace BrareTia.Data
             StoppedMetersPerSecond = 0.5f;
         }
 
-        public string Name { get; set; }
+        public string Name { get; private set; }
         public IActivityCategory Parent { get; private set; }
 
         public IList<IActivityCategory> SubCategories
@@ -22,7 +22,7 @@ namespace BrareTia.Data
             get { return subCategories; }
         }
 
-        public float StoppedMetersPerSecond { get; set; }
+        public float StoppedMetersPerSecond { get; private set; }
 
         private List<IActivityCategory> subCategories = new List<IActivityCategory>();
     }

@@ -14,9 +14,9 @@ namespace BrareTia.Data
         }
 
         public string Name { get; set; }
-        public float HeightCentimeters { get; set; }
-        public AthleteSex Sex { get; set; }
-        public DateTime? DateOfBirth { get; set; }
+        public float HeightCentimeters { get; private set; }
+        public AthleteSex Sex { get; private set; }
+        public DateTime? DateOfBirth { get; private set; }
 
         public IAthleteInfoEntries InfoEntries
         {

@@ -6,19 +6,13 @@ namespace BrareTia.Data
 {
     public class CustomDataFieldDefinition : ICustomDataFieldDefinition
     {
-        public CustomDataFieldDefinition(Guid id, CustomDataFieldObjectType objectType, CustomDataFieldDataType dataType, string name)
+        public CustomDataFieldDefinition(Guid id)
         {
             Id = id;
-            ObjectType = objectType;
-            DataType = dataType;
-            Name = name;
             Options = string.Empty;
         }
 
         public Guid Id { get; private set; }
-        public string Name { get; set; }
-        public CustomDataFieldObjectType ObjectType { get; private set; }
-        public CustomDataFieldDataType DataType { get; private set; }
         public CustomDataFieldGroupAggregation.AggregationType GroupAggregation { get; set; }
         public string Options { get; set; }
     }

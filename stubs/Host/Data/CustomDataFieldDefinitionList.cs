@@ -10,7 +10,7 @@ namespace BrareTia.Data
     {
         public ICustomDataFieldDefinition Add(Guid id, CustomDataFieldObjectType objectType, CustomDataFieldDataType dataType, string name)
         {
-            CustomDataFieldDefinition definition = new CustomDataFieldDefinition(id, objectType, dataType, name);
+            CustomDataFieldDefinition definition = new CustomDataFieldDefinition(id);
             definitions.Add(definition);
             return definition;
         }

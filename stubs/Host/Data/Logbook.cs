@@ -25,7 +25,7 @@ namespace BrareTia.Data
             activities.CollectionChanged += new NotifyCollectionChangedEventHandler<IActivity>(OnActivitiesChanged);
         }
 
-        public bool ReadOnly { get; set; }
+        public bool ReadOnly { get; private set; }
 
         public ILogbookActivities Activities
         {

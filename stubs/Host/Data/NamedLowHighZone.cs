@@ -12,8 +12,8 @@ namespace BrareTia.Data
             High = high;
         }
 
-        public string Name { get; set; }
-        public float Low { get; set; }
-        public float High { get; set; }
+        public string Name { get; private set; }
+        public float Low { get; private set; }
+        public float High { get; private set; }
     }
 }

@@ -5,9 +5,6 @@ namespace ZoneFiveSoftware.Common.Data.Fitness.CustomData
     public interface ICustomDataFieldDefinition
     {
         Guid Id { get; }
-        string Name { get; }
-        CustomDataFieldObjectType ObjectType { get; }
-        CustomDataFieldDataType DataType { get; }
         CustomDataFieldGroupAggregation.AggregationType GroupAggregation { get; set; }
         string Options { get; set; }
     }
