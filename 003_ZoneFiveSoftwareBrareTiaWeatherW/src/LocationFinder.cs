@@ -80,7 +80,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
       }
 
       // The one match: its forecast page, named in its heading
-      if (html.Contains(htmlTags.Start_5Day))
+      if (html.Contains(WeatherService.htmlTags.Start_5Day))
       {
         Match name = Regex.Match(html, htmlTags.Name);
         locations.Add(new Location(name.Success ? HttpUtility.HtmlDecode(name.Groups[1].Value) : location, url));
@@ -102,20 +102,15 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
     }
 
     /// <summary>
-    /// The search address under the site's base address (BRARETIA_WEATHER_URL if set).
+    /// The search address under the site's base address.
     /// </summary>
     private static string SearchUrl
     {
-      get
-      {
-        string baseUrl = Environment.GetEnvironmentVariable("BRARETIA_WEATHER_URL") ?? "http://english.wunderground.com";
-        return baseUrl.TrimEnd('/') + "/cgi-bin/findweather/getForecast?query=";
-      }
+      get { return WeatherService.ServiceUrl.TrimEnd('/') + "/cgi-bin/findweather/getForecast?query="; }
     }
 
     class htmlTags
     {
-      public static string Start_5Day = "id=\"fct_days\"";
       public static string Name = "<h1>(.*?)</h1>";
       public static string Start_Results = "<ul id=\"results\">";
       public static string Result = "<li><a href=\"(.*?)\">(.*?)</a></li>";

@@ -16,7 +16,13 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
 {
   class WeatherService
   {
-    private static string ServiceUrl = "http://english.wunderground.com";
+    /// <summary>
+    /// The site's base address (BRARETIA_WEATHER_URL if set).
+    /// </summary>
+    internal static string ServiceUrl
+    {
+      get { return Environment.GetEnvironmentVariable("BRARETIA_WEATHER_URL") ?? "http://english.wunderground.com"; }
+    }
 
     public static IDictionary<DateTime, DayForecastInfo> FetchForecast(String url)
     {
@@ -65,7 +71,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
       }
     }
 
-    class htmlTags
+    internal class htmlTags
     {
       public static string Start_5Day = "id=\"fct_days\"";
       public static string End_5Day = "id=\"fct_details\"";

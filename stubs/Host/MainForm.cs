@@ -221,7 +221,6 @@ namespace BrareTia
             IEquipmentItem item = logbook.Equipment.Add();
             item.Name = equipmentName.Text.Trim();
             equipmentName.Text = "";
-            RefreshEquipment();
         }
 
         private void OnDeleteEquipment(object sender, EventArgs e)
@@ -363,7 +362,6 @@ namespace BrareTia
             {
                 Cursor = Cursors.Default;
             }
-            RefreshActivities();
             if (results.Added.Count > 0)
                 activityList.Selected = new object[] { results.Added[0] };
         }

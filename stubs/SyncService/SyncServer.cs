@@ -361,11 +361,8 @@ namespace SyncService
         {
             DateTime after = ModifiedAfter(request);
             List<Item> changed = items.Values.Where(i => i.Changed > after).OrderBy(i => i.Changed).ToList();
-            int pageSize = int.Parse(request.QueryString["pageSize"], CultureInfo.InvariantCulture);
-            int page = int.Parse(request.QueryString["page"], CultureInfo.InvariantCulture);
-
             JArray list = new JArray();
-            foreach (Item item in changed.Skip(page * pageSize).Take(pageSize))
+            foreach (Item item in Page(request, changed))
             {
                 JObject info = new JObject();
                 if (resource == "gear")
@@ -458,10 +455,8 @@ namespace SyncService
         {
             DateTime after = ModifiedAfter(request);
             List<KeyValuePair<DateTime, Note>> changed = account.Notes.Where(n => n.Value.Changed > after).OrderBy(n => n.Value.Changed).ToList();
-            int pageSize = int.Parse(request.QueryString["pageSize"], CultureInfo.InvariantCulture);
-            int page = int.Parse(request.QueryString["page"], CultureInfo.InvariantCulture);
             JArray list = new JArray();
-            foreach (KeyValuePair<DateTime, Note> note in changed.Skip(page * pageSize).Take(pageSize))
+            foreach (KeyValuePair<DateTime, Note> note in Page(request, changed))
             {
                 list.Add(new JObject(
                     new JProperty("date", note.Key.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
@@ -511,6 +506,14 @@ namespace SyncService
         static DateTime ParseDate(string text)
         {
             return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+        }
+
+        // The page the request asks for (page and pageSize), of items sorted by change.
+        static IEnumerable<T> Page<T>(HttpListenerRequest request, List<T> changed)
+        {
+            int pageSize = int.Parse(request.QueryString["pageSize"], CultureInfo.InvariantCulture);
+            int page = int.Parse(request.QueryString["page"], CultureInfo.InvariantCulture);
+            return changed.Skip(page * pageSize).Take(pageSize);
         }
 
         static DateTime ModifiedAfter(HttpListenerRequest request)

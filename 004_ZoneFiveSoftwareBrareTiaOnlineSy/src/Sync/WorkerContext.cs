@@ -17,7 +17,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
         private DateTime? lastGearSyncDate;
         private DateTime? lastDiarySyncDate;
         private IDictionary<long, IActivity> activities = new Dictionary<long, IActivity>();
-        private IDictionary<DateTime, bool> activityStartTimes = new Dictionary<DateTime, bool>();
+        private HashSet<DateTime> activityStartTimes = new HashSet<DateTime>();
         private IDictionary<long, IEquipmentItem> equipment = new Dictionary<long, IEquipmentItem>();
 
         public WorkerContext(ILogbook logbook, SyncInfo syncInfo)
@@ -33,7 +33,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                 ActivitySyncInfo info = new ActivitySyncInfo(activity);
                 if (info.RemoteId > 0 && !activities.ContainsKey(info.RemoteId))
                     activities.Add(info.RemoteId, activity);
-                activityStartTimes[activity.StartTime] = true;
+                activityStartTimes.Add(activity.StartTime);
             }
             foreach (IEquipmentItem item in logbook.Equipment)
             {
@@ -85,7 +85,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
 
         public bool HasActivitySameStartTime(DateTime utcStart)
         {
-            return activityStartTimes.ContainsKey(utcStart);
+            return activityStartTimes.Contains(utcStart);
         }
 
         /// <summary>
