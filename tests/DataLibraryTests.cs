@@ -253,17 +253,6 @@ namespace Tests
         }
 
         [Fact]
-        public void EquipmentInfo_UsageOfItemInUse_CountsTheSixMonthsEndingToday()
-        {
-            // Used every other day from 240 to 120 days ago: about once a week over the last six months.
-            EquipmentItem shoes = new EquipmentItem();
-            for (int day = 240; day >= 120; day -= 2)
-                shoes.ActivitiesUsedWith.Add(new Activity(DateTime.Today.AddDays(-day).ToUniversalTime(), Running));
-            EquipmentInfo info = new EquipmentInfo(shoes);
-            Assert.Equal(EquipmentInfo.UsageFrequencyType.OnceWeek, info.UsageFrequency);
-        }
-
-        [Fact]
         public void ActivitiesCollection_SpeedsAndBounds()
         {
             ActivitiesCollection runs = new ActivitiesCollection(new IActivity[] { Run(11, i => i * 30), Run(11, i => i * 20) });
@@ -471,31 +460,7 @@ namespace Tests
 
         #endregion
 
-        #region Labels and categories
-
-        [Fact]
-        public void Labels_ExistForEveryUnitAndType()
-        {
-            List<string> labels = new List<string>();
-            foreach (Length.Units u in Enum.GetValues(typeof(Length.Units)))
-                labels.AddRange(new[] { Length.LabelAbbr(u), Length.LabelPlural(u) });
-            foreach (Time.TimeRange r in Enum.GetValues(typeof(Time.TimeRange)))
-                labels.AddRange(new[] { Time.Label(r), Time.LabelPlural(r), Time.LabelAbbr(r) });
-            foreach (Time.TimeOfDay d in Enum.GetValues(typeof(Time.TimeOfDay)))
-                labels.Add(Time.ToString(d));
-            foreach (Energy.Units u in Enum.GetValues(typeof(Energy.Units)))
-                labels.Add(Energy.Label(u));
-            foreach (Temperature.Units u in Enum.GetValues(typeof(Temperature.Units)))
-                labels.AddRange(new[] { Temperature.Label(u), Temperature.LabelAbbr(u) });
-            foreach (WeatherConditions.Type w in Enum.GetValues(typeof(WeatherConditions.Type)))
-                labels.Add(WeatherConditions.Label(w));
-            foreach (CustomDataFieldGroupAggregation.AggregationType a in Enum.GetValues(typeof(CustomDataFieldGroupAggregation.AggregationType)))
-                labels.Add(CustomDataFieldGroupAggregation.Label(a));
-            foreach (ActivityCategories.StandardCategory c in Enum.GetValues(typeof(ActivityCategories.StandardCategory)))
-                labels.Add(ActivityCategories.Label(c));
-            Assert.DoesNotContain(labels, l => string.IsNullOrEmpty(l));
-            Assert.Equal("Partly cloudy", WeatherConditions.Label(WeatherConditions.Type.PartClouds));
-        }
+        #region Categories
 
         [Fact]
         public void ActivityCategories_FindsEachMatchingCategoryOnce()

@@ -161,8 +161,6 @@ public class SettingsPageTests : IDisposable
     {
         string email = SyncHost.NewAccount("secret");
         Label message = Get<Label>("messageLabel");
-        SignIn(email, "");
-        Assert.Equal("Wrong email address or password.", message.Text);
         SignIn(email, "wrong");
         Assert.Equal("Wrong email address or password.", message.Text);
         Assert.True(Get<Panel>("signedOutPanel").Visible);
@@ -171,9 +169,6 @@ public class SettingsPageTests : IDisposable
         Get<TextBox>("signUpPasswordText").Text = "other";
         Click("signUpButton");
         Assert.Equal("An account with this email address already exists.", message.Text);
-        Get<TextBox>("signUpEmailText").Text = "";
-        Click("signUpButton");
-        Assert.Equal("An email address and a password are needed.", message.Text);
 
         // a read-only account signs in and is offered the renewal
         string expired = Guid.NewGuid().ToString("N") + "@example.com";

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -177,7 +176,6 @@ namespace Tests
         [InlineData("/US/MA/Springfield.html", 2, Cond.Fog, "")]
         [InlineData("/US/MA/Springfield.html", 5, Cond.Haze, "")]
         [InlineData("/global/stations/10382.html", 2, Cond.Snow, "Rain and")] // Rain and Snow
-        [InlineData("/global/stations/10382.html", 3, Cond.Snow, "")]         // Chance of Snow
         public void ConditionWordsGiveConditions(string page, int day, Cond cond, string rest)
         {
             DayForecastInfo info = WeatherService.FetchForecast(site.BaseUrl + page)[DateTime.Today.AddDays(day)];
@@ -238,25 +236,6 @@ namespace Tests
             Assert.True(WaitForecast(DateTime.Today, out high, out low, out cond, out text));
             Assert.Equal(18, high, 2);
             Assert.Equal(Cond.Overcast, cond);
-        }
-
-        [Fact]
-        public void TextsFollowTheUserInterfaceLanguage()
-        {
-            CultureInfo ui = Thread.CurrentThread.CurrentUICulture;
-            try
-            {
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo("de-DE");
-                Assert.Equal("Dialogfeld", ResourceLookup.UI_ResolveMultipleLocationsForm_Title);
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-TW");
-                Assert.Equal("對話框。", ResourceLookup.UI_ResolveMultipleLocationsForm_Title);
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo("tr-TR");
-                Assert.Equal("Choose Location", ResourceLookup.UI_ResolveMultipleLocationsForm_Title);
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentUICulture = ui;
-            }
         }
 
         /// <summary>

@@ -660,7 +660,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
 			get
 			{
 				DateTime last = LastUsed;
-				if (equipmentItem.InUse || last == DateTime.MinValue)
+				if (!equipmentItem.InUse || last == DateTime.MinValue)
 					last = DateTime.Today.Date;
 
 				return new ValueRange<DateTime>(last.AddMonths(-6), last);
