@@ -22,11 +22,12 @@ namespace Tests
     {
         private static readonly DateTime t0 = new DateTime(2015, 6, 1, 8, 0, 0, DateTimeKind.Utc);
         private readonly HostApplication app = new HostApplication();
+        private readonly PluginHost plugins;
         private readonly IFileImporter importer;
 
         public FitImportTests()
         {
-            PluginHost plugins = new PluginHost(app);
+            plugins = new PluginHost(app);
             plugins.Load(typeof(ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile.FitFileReader).Assembly);
             importer = plugins.FileImporterFor("ride.fit");
         }
@@ -214,6 +215,25 @@ namespace Tests
             Assert.True(float.IsNaN(entries.EntryForDate(t0.AddDays(1)).BodyFatPercentage));
             Assert.True(float.IsNaN(entries.EntryForDate(t0.AddDays(2)).WeightKilograms));
             Assert.Equal(19f, entries.EntryForDate(t0.AddDays(2)).BodyFatPercentage);
+        }
+
+        [Fact]
+        public void TheWindowShowsWhatAnImportBroughtOnceItHasEnded()
+        {
+            FitFileBuilder ride = new FitFileBuilder().Msg(19, Lap(0, 900, 500000, 2)).Msg(18, Session(0, 900, 500000, 2));
+            FitFileBuilder scale = new FitFileBuilder().Msg(0, F(0, En, 9), F(1, U16, 1));
+            scale.Msg(30, F(253, U32, FitFileBuilder.Time(DateTime.Today.AddHours(12).ToUniversalTime())), F(0, U16, 7180));
+            using (MainForm window = new MainForm(app, plugins, new Preferences(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml"))))
+            {
+                foreach (FitFileBuilder fit in new[] { ride, scale })
+                {
+                    string path = fit.Save(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fit"));
+                    window.Import(path);
+                    File.Delete(path);
+                }
+                Assert.EndsWith("Average speed: 20.0 km/h", HostWindow.Shown(window, "statusLabel"));
+                Assert.Equal("71.8", HostWindow.Shown(window, "athleteWeight"));
+            }
         }
 
         [Fact]

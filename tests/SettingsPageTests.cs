@@ -19,22 +19,24 @@ public class SettingsPageTests : IDisposable
 {
     readonly SyncHost host = new SyncHost();
     readonly Control page;
+    readonly Form settingsWindow = new Form();
     static readonly DateTime start = new DateTime(2024, 6, 1, 7, 30, 0, DateTimeKind.Utc);
 
     public SettingsPageTests()
     {
         host.Use();
         page = new ExtendSettingsPages().SettingsPages[0].CreatePageControl();
-        host.Window.StartPosition = FormStartPosition.Manual;
-        host.Window.Location = new Point(0, 0);
-        host.Window.ClientSize = page.Size;
-        host.Window.Controls.Add(page);
-        host.Window.Show();
+        settingsWindow.StartPosition = FormStartPosition.Manual;
+        settingsWindow.Location = new Point(0, 0);
+        settingsWindow.ClientSize = page.Size;
+        settingsWindow.Controls.Add(page);
+        settingsWindow.Show();
         Pump(50);
     }
 
     public void Dispose()
     {
+        settingsWindow.Dispose();
         host.Dispose();
     }
 

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using BrareTia;
@@ -12,6 +14,18 @@ using ZoneFiveSoftware.Common.Data.Fitness;
 using ZoneFiveSoftware.Common.Data.GPS;
 
 /// <summary>
+/// What the host's main window shows in one of its controls (status line, athlete fields).
+/// </summary>
+static class HostWindow
+{
+    public static string Shown(MainForm window, string control)
+    {
+        object shown = typeof(MainForm).GetField(control, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+        return shown is ToolStripItem ? ((ToolStripItem)shown).Text : ((Control)shown).Text;
+    }
+}
+
+/// <summary>
 /// One host logbook with its main window, synced through the plug-in's Synchronizer with the
 /// in-process sync service stand-in. The window lives on the test's thread, which pumps its
 /// messages while a sync runs.
@@ -19,7 +33,7 @@ using ZoneFiveSoftware.Common.Data.GPS;
 sealed class SyncHost : IDisposable
 {
     public readonly HostApplication App = new HostApplication();
-    public readonly Form Window = new Form();
+    public readonly MainForm Window;
 
     static SyncHost()
     {
@@ -30,6 +44,7 @@ sealed class SyncHost : IDisposable
 
     public SyncHost()
     {
+        Window = new MainForm(App, new PluginHost(App), new Preferences(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml")));
         App.MainWindow = Window;
         Window.CreateControl();
         IntPtr handle = Window.Handle;
@@ -173,6 +188,7 @@ public class SynchronizerTests : IDisposable
         Assert.Equal(sent.GPSRoute[30].Value.LatitudeDegrees, got.GPSRoute[30].Value.LatitudeDegrees, 4);
         Assert.Equal(sent.HeartRatePerMinuteTrack.Count, got.HeartRatePerMinuteTrack.Count);
         Assert.Equal(135, got.HeartRatePerMinuteTrack[30].Value);
+        Assert.EndsWith("Average speed: 12.0 km/h", HostWindow.Shown(b.Window, "statusLabel"));
 
         // nothing echoes back: a second sync of either side changes nothing
         a.Sync();
@@ -225,29 +241,30 @@ public class SynchronizerTests : IDisposable
     {
         a.SignIn(email);
         IEquipmentItem shoes = a.Logbook.Equipment.Add();
-        shoes.Name = "Trail shoes";
         shoes.Brand = "Acme";
         shoes.Model = "Rock 2";
         shoes.ExpectedLifeKilometers = 800;
+        Control name = (Control)typeof(MainForm).GetField("equipmentName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(a.Window);
+        name.Text = "Road bike";
+        typeof(MainForm).GetMethod("OnAddEquipment", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(a.Window, new object[] { null, EventArgs.Empty });
         a.Sync();
 
         b.SignIn(email).Sync();
-        IEquipmentItem got = b.Logbook.Equipment.Single();
-        Assert.Equal("Acme", got.Brand);
-        Assert.Equal("Rock 2", got.Model);
+        Assert.Equal(new[] { "Acme Rock 2", "Road bike" }, b.Logbook.Equipment.Select(item => item.Name).OrderBy(n => n));
+        IEquipmentItem got = b.Logbook.Equipment.First(item => item.Brand == "Acme");
         Assert.Equal(800, got.ExpectedLifeKilometers);
 
         b.Use().Logbook.Equipment.Remove(got);
         b.Sync();
         a.Sync();
-        Assert.Empty(a.Logbook.Equipment);
+        Assert.Equal("Road bike", a.Logbook.Equipment.Single().Name);
         a.Sync();
     }
 
     [Fact]
     public void MetricsAndDiaryArePushedAndPulled()
     {
-        DateTime day = new DateTime(2024, 5, 4);
+        DateTime day = DateTime.Today;
         a.SignIn(email);
         IAthleteInfoEntry entry = a.Logbook.Athlete.InfoEntries.EntryForDate(day);
         entry.WeightKilograms = 71.5f;
@@ -260,6 +277,8 @@ public class SynchronizerTests : IDisposable
         Assert.Equal(71.5f, got.WeightKilograms, 3);
         Assert.Equal(14, got.BodyFatPercentage, 3);
         Assert.Equal("Easy day", got.DiaryText);
+        Assert.Equal("71.5", HostWindow.Shown(b.Window, "athleteWeight"));
+        Assert.Equal("Easy day", HostWindow.Shown(b.Window, "athleteDiary"));
 
         // a changed weight and an emptied note come across too
         entry.WeightKilograms = 70;

@@ -50,6 +50,13 @@ namespace BrareTia
 
             logbook.Activities.CollectionChanged += delegate { RefreshLater(RefreshActivities); };
             logbook.Equipment.CollectionChanged += delegate { RefreshLater(RefreshEquipment); };
+            ((BrareTia.Data.Logbook)logbook).ExtensionDataChanged += delegate { RefreshLater(RefreshViews); };
+            RefreshViews();
+        }
+
+        // Items are added before their data are in: the views are shown again once an import or a sync has ended.
+        private void RefreshViews()
+        {
             RefreshActivities();
             RefreshEquipment();
             ShowAthleteEntry();
@@ -219,7 +226,7 @@ namespace BrareTia
             if (equipmentName.Text.Trim().Length == 0)
                 return;
             IEquipmentItem item = logbook.Equipment.Add();
-            item.Name = equipmentName.Text.Trim();
+            item.Brand = equipmentName.Text.Trim();
             equipmentName.Text = "";
         }
 
@@ -362,6 +369,7 @@ namespace BrareTia
             {
                 Cursor = Cursors.Default;
             }
+            RefreshViews();
             if (results.Added.Count > 0)
                 activityList.Selected = new object[] { results.Added[0] };
         }

@@ -8,7 +8,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
     {
         string ReferenceId { get; }
         IMetadata Metadata { get; }
-        string Name { get; set; }
+        string Name { get; }
         string Type { get; set; }
         string Brand { get; set; }
         string Model { get; set; }

@@ -11,7 +11,6 @@ namespace BrareTia.Data
         public EquipmentItem()
             : base(Guid.NewGuid().ToString())
         {
-            Name = string.Empty;
             Type = string.Empty;
             Brand = string.Empty;
             Model = string.Empty;
@@ -31,7 +30,14 @@ namespace BrareTia.Data
             get { return metadata; }
         }
 
-        public string Name { get; set; }
+        /// <summary>
+        /// Made from the brand and the model.
+        /// </summary>
+        public string Name
+        {
+            get { return (Brand + " " + Model).Trim(); }
+        }
+
         public string Type { get; set; }
         public string Brand { get; set; }
         public string Model { get; set; }

@@ -61,7 +61,14 @@ namespace BrareTia.Data
         public void SetExtensionData(Guid id, byte[] data)
         {
             extensionData[id] = data;
+            if (ExtensionDataChanged != null)
+                ExtensionDataChanged(this, EventArgs.Empty);
         }
+
+        /// <summary>
+        /// A plug-in stored its data in the logbook, as the sync does when it ends.
+        /// </summary>
+        public event EventHandler ExtensionDataChanged;
 
         // A deleted activity is no longer used with any equipment.
         private void OnActivitiesChanged(object sender, NotifyCollectionChangedEventArgs<IActivity> e)
