@@ -171,12 +171,26 @@ public class SettingsPageTests : IDisposable
         Get<TextBox>("signUpPasswordText").Text = "other";
         Click("signUpButton");
         Assert.Equal("An account with this email address already exists.", message.Text);
+    }
 
-        // a read-only account signs in and is offered the renewal
-        string expired = Guid.NewGuid().ToString("N") + "@example.com";
-        SyncServiceStandIn.Server.AddAccount(expired, "Expired", "secret", DateTime.UtcNow.AddDays(-1));
-        SignIn(expired, "secret");
-        Assert.Equal("", message.Text);
+    [Fact]
+    public void AccountFoundReadOnlyAtASyncIsOfferedTheRenewal()
+    {
+        string shortTrial = Guid.NewGuid().ToString("N") + "@example.com";
+        DateTime trialEnds = DateTime.UtcNow.AddSeconds(2);
+        SyncServiceStandIn.Server.AddAccount(shortTrial, "Short Trial", "secret", trialEnds);
+        SignIn(shortTrial, "secret");
+        Assert.False(Get<RenewButton>("renewButton").Visible);
+        Thread.Sleep(Math.Max(0, (int)(trialEnds - DateTime.UtcNow).TotalMilliseconds) + 100);
+
+        // the first sync of a run of the program signs in again
+        using (SyncHost other = new SyncHost())
+            other.Use();
+        host.Use();
+        Click("syncButton");
+        SyncHost.WaitForSync();
+        Pump(400);
         Assert.True(Get<RenewButton>("renewButton").Visible);
+        Assert.Equal(ResourceLookup.UI_Text_ReadOnlyNothingSent, Get<Label>("errorLabel").Text);
     }
 }

@@ -287,6 +287,12 @@ public class SynchronizerTests : IDisposable
         b.Sync();
         Assert.Equal(70, got.WeightKilograms, 3);
         Assert.Equal("", got.DiaryText);
+
+        // the delete is sent once: the next syncs leave the service's note as it is
+        DateTime changed = UserNoteService.GetUserNotes(SyncHost.Cookie, 0, null).NoteItems.Single().changed;
+        a.Sync();
+        b.Sync();
+        Assert.Equal(changed, UserNoteService.GetUserNotes(SyncHost.Cookie, 0, null).NoteItems.Single().changed);
     }
 
     [Fact]
@@ -317,21 +323,25 @@ public class SynchronizerTests : IDisposable
     }
 
     [Fact]
-    public void ReadOnlyAccountPullsButPushesNothing()
+    public void ReadOnlyAccountFoundAtASyncPullsOnlyAndSaysSoOnceADay()
     {
         string shortTrial = Guid.NewGuid().ToString("N") + "@example.com";
         DateTime trialEnds = DateTime.UtcNow.AddSeconds(4);
         SyncServiceStandIn.Server.AddAccount(shortTrial, "Short Trial", "secret", trialEnds);
+        b.SignIn(shortTrial);
         a.SignIn(shortTrial);
         a.AddRun(start);
         a.Sync();
         Thread.Sleep(Math.Max(0, (int)(trialEnds - DateTime.UtcNow).TotalMilliseconds) + 100);
 
-        b.SignIn(shortTrial);
+        // the first sync of a run of the program signs in again
+        b.Use().AddRun(start.AddDays(1));
+        Synchronizer.Instance.StartSync();
+        SyncHost.WaitForSync();
         Assert.True(Synchronizer.Instance.SyncInfo.ReadOnlyAccess);
-        b.AddRun(start.AddDays(1));
-        b.Sync();
+        Assert.Equal(ResourceLookup.UI_Text_ReadOnlyNothingSent, Synchronizer.Instance.ErrorText);
         Assert.Equal(2, b.Logbook.Activities.Count);
         Assert.Equal(1, ServerActivities());
+        b.Sync();
     }
 }

@@ -35,5 +35,30 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
         public static string UI_Text_DeleteExistingEquipmentProgress { get { return GetString("UI_Text_DeleteExistingEquipmentProgress"); } }
         public static string UI_Text_UpdatingHealthInfo { get { return GetString("UI_Text_UpdatingHealthInfo"); } }
         public static string UI_Text_UpdatingDailyDiary { get { return GetString("UI_Text_UpdatingDailyDiary"); } }
+        public static string UI_Text_SettingsPageTitle { get { return GetString("UI_Text_SettingsPageTitle"); } }
+        public static string UI_Text_SignInTitle { get { return GetString("UI_Text_SignInTitle"); } }
+        public static string UI_Text_Email { get { return GetString("UI_Text_Email"); } }
+        public static string UI_Text_Password { get { return GetString("UI_Text_Password"); } }
+        public static string UI_Text_SignIn { get { return GetString("UI_Text_SignIn"); } }
+        public static string UI_Text_SignUpTitle { get { return GetString("UI_Text_SignUpTitle"); } }
+        public static string UI_Text_Name { get { return GetString("UI_Text_Name"); } }
+        public static string UI_Text_SignUp { get { return GetString("UI_Text_SignUp"); } }
+        /// <summary>{0} name</summary>
+        public static string UI_Text_SignedInAs { get { return GetString("UI_Text_SignedInAs"); } }
+        public static string UI_Text_SignOut { get { return GetString("UI_Text_SignOut"); } }
+        /// <summary>{0} date, or never</summary>
+        public static string UI_Text_LastSync { get { return GetString("UI_Text_LastSync"); } }
+        public static string UI_Text_SyncNow { get { return GetString("UI_Text_SyncNow"); } }
+        public static string UI_Text_Cancel { get { return GetString("UI_Text_Cancel"); } }
+        public static string UI_Text_Renew { get { return GetString("UI_Text_Renew"); } }
+        public static string UI_Text_ReadOnlyNothingSent { get { return GetString("UI_Text_ReadOnlyNothingSent"); } }
+        public static string UI_Text_CategoriesTitle { get { return GetString("UI_Text_CategoriesTitle"); } }
+        public static string UI_Text_Sharing { get { return GetString("UI_Text_Sharing"); } }
+        public static string UI_Text_SharingOfSelectedCategory { get { return GetString("UI_Text_SharingOfSelectedCategory"); } }
+        public static string UI_Text_SelectSport { get { return GetString("UI_Text_SelectSport"); } }
+        public static string UI_Text_Sport { get { return GetString("UI_Text_Sport"); } }
+        /// <summary>{0} category name</summary>
+        public static string UI_Text_SportOfCategory { get { return GetString("UI_Text_SportOfCategory"); } }
+        public static string UI_Text_OK { get { return GetString("UI_Text_OK"); } }
     }
 }

@@ -26,7 +26,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 
         public SelectSportDialog()
         {
-            Text = "Select Sport";
+            Text = ResourceLookup.UI_Text_SelectSport;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MinimizeBox = false;
             MaximizeBox = false;
@@ -40,16 +40,16 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             sportList.NumHeaderRows = TreeList.HeaderRows.None;
             sportList.DefaultRowHeight = 28;
             sportList.RowHotlightMouse = true;
-            sportList.Columns.Add(new TreeList.Column("Sport", "Sport", 260, StringAlignment.Near));
+            sportList.Columns.Add(new TreeList.Column("Sport", ResourceLookup.UI_Text_Sport, 260, StringAlignment.Near));
             sportList.LabelProvider = new SportLabelProvider();
             sportList.RowData = AllSports;
             sportList.SelectedChanged += OnSportSelected;
             sportList.DoubleClick += delegate(object sender, EventArgs e) { DialogResult = DialogResult.OK; };
 
-            okButton.Text = "OK";
+            okButton.Text = ResourceLookup.UI_Text_OK;
             okButton.SetBounds(134, 295, 75, 25);
             okButton.DialogResult = DialogResult.OK;
-            cancelButton.Text = "Cancel";
+            cancelButton.Text = ResourceLookup.UI_Text_Cancel;
             cancelButton.SetBounds(215, 295, 75, 25);
             cancelButton.DialogResult = DialogResult.Cancel;
             AcceptButton = okButton;
@@ -78,7 +78,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 
         public string CategoryName
         {
-            set { categoryLabel.Text = "Sport of the category '" + value + "':"; }
+            set { categoryLabel.Text = string.Format(ResourceLookup.UI_Text_SportOfCategory, value); }
         }
 
         private void OnSportSelected(object sender, EventArgs e)

@@ -16,7 +16,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 
         public string Title
         {
-            get { return "Online Sync"; }
+            get { return ResourceLookup.UI_Text_SettingsPageTitle; }
         }
 
         public Control CreatePageControl()

@@ -50,23 +50,23 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 
             #region Signed out
             signedOutPanel.Dock = DockStyle.Fill;
-            AddLabel(signedOutPanel, "Sign in to your braretia.mobi account", 10, 10, true);
-            AddLabel(signedOutPanel, "Email", 10, 40, false);
+            AddLabel(signedOutPanel, ResourceLookup.UI_Text_SignInTitle, 10, 10, true);
+            AddLabel(signedOutPanel, ResourceLookup.UI_Text_Email, 10, 40, false);
             AddTextBox(signedOutPanel, emailText, 110, 37);
-            AddLabel(signedOutPanel, "Password", 10, 68, false);
+            AddLabel(signedOutPanel, ResourceLookup.UI_Text_Password, 10, 68, false);
             AddTextBox(signedOutPanel, passwordText, 110, 65);
             passwordText.UseSystemPasswordChar = true;
-            AddButton(signedOutPanel, signInButton, "Sign in", 340, 64, OnSignIn);
+            AddButton(signedOutPanel, signInButton, ResourceLookup.UI_Text_SignIn, 340, 64, OnSignIn);
 
-            AddLabel(signedOutPanel, "New here? Create an account", 10, 110, true);
-            AddLabel(signedOutPanel, "Name", 10, 140, false);
+            AddLabel(signedOutPanel, ResourceLookup.UI_Text_SignUpTitle, 10, 110, true);
+            AddLabel(signedOutPanel, ResourceLookup.UI_Text_Name, 10, 140, false);
             AddTextBox(signedOutPanel, signUpNameText, 110, 137);
-            AddLabel(signedOutPanel, "Email", 10, 168, false);
+            AddLabel(signedOutPanel, ResourceLookup.UI_Text_Email, 10, 168, false);
             AddTextBox(signedOutPanel, signUpEmailText, 110, 165);
-            AddLabel(signedOutPanel, "Password", 10, 196, false);
+            AddLabel(signedOutPanel, ResourceLookup.UI_Text_Password, 10, 196, false);
             AddTextBox(signedOutPanel, signUpPasswordText, 110, 193);
             signUpPasswordText.UseSystemPasswordChar = true;
-            AddButton(signedOutPanel, signUpButton, "Sign up", 340, 192, OnSignUp);
+            AddButton(signedOutPanel, signUpButton, ResourceLookup.UI_Text_SignUp, 340, 192, OnSignUp);
 
             messageLabel.SetBounds(10, 235, 500, 40);
             messageLabel.ForeColor = Color.Red;
@@ -78,12 +78,12 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             nameLabel.SetBounds(10, 10, 320, 20);
             nameLabel.Font = new Font(Font, FontStyle.Bold);
             signedInPanel.Controls.Add(nameLabel);
-            AddButton(signedInPanel, signOutButton, "Sign out", 340, 7, OnSignOut);
+            AddButton(signedInPanel, signOutButton, ResourceLookup.UI_Text_SignOut, 340, 7, OnSignOut);
             lastSyncLabel.SetBounds(10, 35, 320, 20);
             signedInPanel.Controls.Add(lastSyncLabel);
 
-            AddButton(signedInPanel, syncButton, "Sync now", 10, 60, OnSync);
-            AddButton(signedInPanel, cancelButton, "Cancel", 100, 60, OnCancel);
+            AddButton(signedInPanel, syncButton, ResourceLookup.UI_Text_SyncNow, 10, 60, OnSync);
+            AddButton(signedInPanel, cancelButton, ResourceLookup.UI_Text_Cancel, 100, 60, OnCancel);
             progressBar.SetBounds(190, 62, 140, 20);
             progressBar.Maximum = 100;
             signedInPanel.Controls.Add(progressBar);
@@ -93,17 +93,17 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             errorLabel.ForeColor = Color.Red;
             signedInPanel.Controls.Add(errorLabel);
 
-            renewButton.Text = "This account is read-only: renew the subscription";
+            renewButton.Text = ResourceLookup.UI_Text_Renew;
             renewButton.SetBounds(340, 34, 170, 48);
             renewButton.Click += OnRenew;
             signedInPanel.Controls.Add(renewButton);
 
-            AddLabel(signedInPanel, "Sport and sharing of the categories (click a sport to change it)", 10, 128, false);
+            AddLabel(signedInPanel, ResourceLookup.UI_Text_CategoriesTitle, 10, 128, false);
             categoryTree.SetBounds(10, 148, 600, 200);
-            categoryTree.Columns.Add(new TreeList.Column("Privacy", "Sharing", 120, StringAlignment.Near));
+            categoryTree.Columns.Add(new TreeList.Column("Privacy", ResourceLookup.UI_Text_Sharing, 120, StringAlignment.Near));
             categoryTree.SelectedChanged += OnCategorySelected;
             signedInPanel.Controls.Add(categoryTree);
-            AddLabel(signedInPanel, "Sharing of the selected category", 10, 359, false);
+            AddLabel(signedInPanel, ResourceLookup.UI_Text_SharingOfSelectedCategory, 10, 359, false);
             AddButton(signedInPanel, sharingButton, "", 240, 355, OnSharing);
             sharingButton.Width = 160;
             sharingButton.Enabled = false;
@@ -164,10 +164,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             signedOutPanel.Visible = !signedIn;
             signedInPanel.Visible = signedIn;
             if (signedIn)
-            {
-                nameLabel.Text = "Signed in as " + info.DisplayName;
-                renewButton.Visible = info.ReadOnlyAccess;
-            }
+                nameLabel.Text = string.Format(ResourceLookup.UI_Text_SignedInAs, info.DisplayName);
             categoryTree.Invalidate();
             UpdateSyncStatus();
         }
@@ -195,7 +192,10 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 
             SyncInfo info = synchronizer.SyncInfo;
             if (info != null)
-                lastSyncLabel.Text = "Last sync: " + info.LastSyncDateText;
+            {
+                lastSyncLabel.Text = string.Format(ResourceLookup.UI_Text_LastSync, info.LastSyncDateText);
+                renewButton.Visible = info.ReadOnlyAccess;
+            }
             if (!running)
                 syncTimer.Stop();
         }

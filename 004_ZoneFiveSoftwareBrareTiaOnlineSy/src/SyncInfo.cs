@@ -381,7 +381,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
          string key = date.ToString ("dd-MM-yyy");
          if (diaryEntries.ContainsKey (key))
             diaryEntries.Remove (key);
-         diaryEntries[key] = text;
+         if (text != null && text.Length > 0)   // a deleted note leaves the cache: it is sent once
+            diaryEntries[key] = text;
       }
 
 

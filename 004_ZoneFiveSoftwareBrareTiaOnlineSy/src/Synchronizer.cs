@@ -156,6 +156,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
                 WorkerContext context = new WorkerContext(logbook, syncInfo);
                 if (!syncInfo.ReadOnlyAccess)
                     new PushOperation(context).Do();
+                else
+                    WarnReadOnly();
                 new PullOperation(context).Do();
             }
             catch (Exception e)
@@ -167,6 +169,18 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             TaskText = "";
             SyncProgress = float.NaN;
             Save();
+        }
+
+        /// <summary>
+        /// Says once a day that the account is read-only and nothing was sent.
+        /// </summary>
+        private void WarnReadOnly()
+        {
+            DateTime? warned = syncInfo.LastSubscriptionExpiredWarningDate;
+            if (warned.HasValue && warned.Value.Date == DateTime.Today)
+                return;
+            syncInfo.LastSubscriptionExpiredWarningDate = DateTime.Now;
+            ErrorText = ResourceLookup.UI_Text_ReadOnlyNothingSent;
         }
 
         /// <summary>
