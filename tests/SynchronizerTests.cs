@@ -14,13 +14,18 @@ using ZoneFiveSoftware.Common.Data.Fitness;
 using ZoneFiveSoftware.Common.Data.GPS;
 
 /// <summary>
-/// What the host's main window shows in one of its controls (status line, athlete fields).
+/// The host's main window's own controls, and what it shows in them (status line, athlete fields).
 /// </summary>
 static class HostWindow
 {
+    public static object Field(MainForm window, string control)
+    {
+        return typeof(MainForm).GetField(control, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+    }
+
     public static string Shown(MainForm window, string control)
     {
-        object shown = typeof(MainForm).GetField(control, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+        object shown = Field(window, control);
         return shown is ToolStripItem ? ((ToolStripItem)shown).Text : ((Control)shown).Text;
     }
 }
@@ -244,8 +249,7 @@ public class SynchronizerTests : IDisposable
         shoes.Brand = "Acme";
         shoes.Model = "Rock 2";
         shoes.ExpectedLifeKilometers = 800;
-        Control name = (Control)typeof(MainForm).GetField("equipmentName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(a.Window);
-        name.Text = "Road bike";
+        ((Control)HostWindow.Field(a.Window, "equipmentName")).Text = "Road bike";
         typeof(MainForm).GetMethod("OnAddEquipment", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(a.Window, new object[] { null, EventArgs.Empty });
         a.Sync();
 
