@@ -192,6 +192,12 @@ namespace Tests
             IList<LapDetailInfo> markers = info.CustomDistanceLapDetailInfo;
             Assert.Equal(new float[] { 200, 500, 200 }, markers.Select(l => l.LapDistanceMeters));
             Assert.Equal(66.7, (markers[0].EndTime - Start).TotalSeconds, 1);
+
+            // Two markers between the same two samples, the speed changing at each sample.
+            Activity faster = Run(4, i => i * (i + 1) * 50);
+            faster.DistanceMarkersMeters.Add(150);
+            faster.DistanceMarkersMeters.Add(250);
+            Assert.Equal(new[] { 12.5, 17.5, 30 }, Info(faster).CustomDistanceLapDetailInfo.Select(l => (l.EndTime - Start).TotalSeconds));
         }
 
         [Fact]
@@ -331,6 +337,11 @@ namespace Tests
             Assert.Equal(3, route.Count);
             Assert.Equal(new GPSRoute2(route).TotalDistanceMeters, route.TotalDistanceMeters);
             Assert.Equal(route.TotalDistanceMeters, route.GetDistanceMetersTrack()[2].Value, 1);
+
+            // Out of time order at the index, or before the start: refused.
+            Assert.False(route.InsertAtPosition(2, Start.AddSeconds(5), new GPSPoint(0, 0, 0)));
+            Assert.False(route.InsertAtPosition(1, Start.AddSeconds(-5), new GPSPoint(0, 0, 0)));
+            Assert.Equal(3, route.Count);
         }
 
         #endregion
@@ -389,6 +400,7 @@ namespace Tests
             Assert.Equal("8:03", Speed.ToPaceString(1000, TimeSpan.FromMinutes(5), new Length(1, Length.Units.Mile), "0:00"));
             Assert.Equal("12.0", Speed.ToString(1000, TimeSpan.FromMinutes(5), Speed.Units.Speed, km, ""));
             Assert.Equal("-", Speed.ToPaceString(0, TimeSpan.FromMinutes(5), km, "0:00"));
+            Assert.Equal("5:00", Speed.ToPaceString(1000, TimeSpan.FromMinutes(5), km, null));
             Assert.Equal("km/h", Speed.Label(Speed.Units.Speed, km));
             Assert.Equal("mph", Speed.Label(Speed.Units.Speed, new Length(1, Length.Units.Mile)));
             Assert.Equal("min/km", Speed.Label(Speed.Units.Pace, km));

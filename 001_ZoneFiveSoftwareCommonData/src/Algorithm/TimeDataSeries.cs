@@ -35,7 +35,7 @@ namespace ZoneFiveSoftware.Common.Data.Algorithm
             return -1;
          }
 
-         DateTime end = date.AddSeconds(data.TotalElapsedSeconds);
+         DateTime end = data.StartTime.AddSeconds(data.TotalElapsedSeconds);
          if (date >= end)
          {
             return data.Count - 1;

@@ -1952,6 +1952,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                         customDistanceLapDetailInfo.Add(lapDetail);
                         priorLapInfo = lapDetail;
                         currentMarker++;
+                        currentIndex--; // the next marker may lie on the same segment
                     }
                 }
 

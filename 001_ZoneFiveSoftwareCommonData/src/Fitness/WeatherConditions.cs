@@ -33,7 +33,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
         {
             try
             {
-                return ZoneFiveSoftware.Common.Properties.Resources.ResourceManager.GetString("WeatherConditions_Type_" + type.ToString());
+                return ZoneFiveSoftware.Common.Properties.Resources.ResourceManager.GetString("WeatherConditions_Type_" + type.ToString()) ?? "";
             }
             catch
             {

@@ -164,8 +164,8 @@ namespace ZoneFiveSoftware.Common.Data.GPS
       public bool Contains(IGPSBounds location)
       {
          return Contains(location.NorthWest) && Contains(location.SouthEast) &&
-            Contains(new GPSLocation(NorthLatitudeDegrees, EastLongitudeDegrees)) &&
-            Contains(new GPSLocation(SouthLatitudeDegrees, WestLongitudeDegrees));
+            Contains(new GPSLocation(location.NorthLatitudeDegrees, location.EastLongitudeDegrees)) &&
+            Contains(new GPSLocation(location.SouthLatitudeDegrees, location.WestLongitudeDegrees));
       }
 
       /// <summary>

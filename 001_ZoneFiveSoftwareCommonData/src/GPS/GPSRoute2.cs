@@ -278,6 +278,8 @@ namespace ZoneFiveSoftware.Common.Data.GPS
             if (index < 0)
                 return false;
 
+            time = time.ToUniversalTime();
+
             if (index >= Count)
             {
                 if (Count == 0)
@@ -302,7 +304,7 @@ namespace ZoneFiveSoftware.Common.Data.GPS
                 long elapseDif = (long)timeDif.TotalSeconds;
 
                 // check if this new time would be out of order at this index
-                if (elapseDif > this[index].ElapsedSeconds)
+                if (elapseDif > this[index].ElapsedSeconds || (index > 0 && elapseDif < this[index - 1].ElapsedSeconds))
                     return false;
                 // check if inserted first in the list
                 else if (index == 0 && elapseDif < this[index].ElapsedSeconds)

@@ -63,7 +63,7 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
             }
 
             int decimals = 0;
-            int decimalStart = format.IndexOf('.');
+            int decimalStart = (format == null) ? -1 : format.IndexOf('.');
             if (decimalStart >= 0 && decimalStart < format.Length)
             {
                 decimals = format.Length - decimalStart - 1;

@@ -162,7 +162,7 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
 			string fraction = "";
 			if (pad_ms > 0)
 			{
-				fraction += System.Globalization.NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator;
+				fraction += System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
 				switch (pad_ms)
 				{
 					case 1:
@@ -243,7 +243,7 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
 						{
                             double d = double.Parse(strList[1]);
                             sec_val = (int)d;
-                            ms_val = (int)((d - sec_val) * 1000);
+                            ms_val = (int)Math.Round((d - sec_val) * 1000);
                         }
                         return new TimeSpan(0, 0, mins_val, sec_val, ms_val);
 					}
@@ -262,7 +262,7 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
 						{
                             double d = double.Parse(strList[2]);
                             sec_val = (int)d;
-                            ms_val = (int)((d - sec_val) * 1000);
+                            ms_val = (int)Math.Round((d - sec_val) * 1000);
                         }
 						return new TimeSpan(0, hrs_val, mins_val, sec_val, ms_val);
 					}
