@@ -125,8 +125,8 @@ namespace Tests
                 F(21, U16, 3), F(22, U16, 1), F(23, En, 0) }).ToArray());
             fit.Msg(19, Lap(20, 4, 3000, 1).Concat(new[] { F(23, En, 1) }).ToArray());
             Event(fit, 30, 21, 3, 100);
-            // the session in big-endian order
-            object[][] session = Session(0, 10, 8000, 1, F(7, U32, 30000), F(11, U16, 20), F(16, U8, 124), F(17, U8, 131),
+            // the session in big-endian order, with an array field of two 16-bit values
+            object[][] session = Session(0, 10, 8000, 1, F(200, U16, new byte[4]), F(7, U32, 30000), F(11, U16, 20), F(16, U8, 124), F(17, U8, 131),
                 F(18, U8, 80), F(19, U8, 85), F(20, U16, 200), F(21, U16, 300), F(22, U16, 3), F(23, U16, 1), F(24, U8, 31));
             fit.Define(2, 18, true, session).Data(2, session);
             fit.Msg(34, Time(31), F(1, U16, 1));

@@ -175,6 +175,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 		{
 			// Create activity
 			IActivity activity = this.importResults.AddActivity(session.StartTime);
+			this.firstTimerStart = DateTime.MinValue;
 			activity.HasStartTime = true;
 
 			double recoveryHR = double.NaN;

@@ -1390,7 +1390,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                             fieldData.Add(fileReader.ReadInt16());
                         else
                         {
-                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(fieldDefinition.DataSize));
+                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(actualDataReadSize));
                             fieldData.Add(BitConverter.ToInt16(bytes, 0));
                         }
                         break;
@@ -1402,7 +1402,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                             fieldData.Add(fileReader.ReadUInt16());
                         else
                         {
-                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(fieldDefinition.DataSize));
+                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(actualDataReadSize));
                             fieldData.Add(BitConverter.ToUInt16(bytes, 0));
                         }
                         break;
@@ -1413,7 +1413,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                             fieldData.Add(fileReader.ReadInt32());
                         else
                         {
-                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(fieldDefinition.DataSize));
+                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(actualDataReadSize));
                             fieldData.Add(BitConverter.ToInt32(bytes, 0));
                         }
                         break;
@@ -1425,7 +1425,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                             fieldData.Add(fileReader.ReadUInt32());
                         else
                         {
-                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(fieldDefinition.DataSize));
+                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(actualDataReadSize));
                             fieldData.Add(BitConverter.ToUInt32(bytes, 0));
                         }
                         break;
@@ -1441,7 +1441,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                             fieldData.Add(fileReader.ReadSingle());
                         else
                         {
-                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(fieldDefinition.DataSize));
+                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(actualDataReadSize));
                             fieldData.Add(BitConverter.ToSingle(bytes, 0));
                         }
                         break;
@@ -1452,7 +1452,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                             fieldData.Add(fileReader.ReadDouble());
                         else
                         {
-                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(fieldDefinition.DataSize));
+                            byte[] bytes = ReverseBytes(fileReader.ReadBytes(actualDataReadSize));
                             fieldData.Add(BitConverter.ToDouble(bytes, 0));
                         }
                         break;
