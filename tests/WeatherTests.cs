@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -159,6 +162,18 @@ namespace Tests
 
             // a page without the forecast block gives nothing
             Assert.Empty(WeatherService.FetchForecast(SearchUrl("Atlantis")));
+
+            // a day not named by its weekday, or without conditions, leaves the days after it
+            Func<string, string, string> day = (label, conditions) => "<div id=\"fct_day_\"><div class=\"fctDayDate\">" + label
+                + ", May 1</div><div class=\"fctHiLow\"><span>68</span> | 52&deg;F</div>" + conditions + "</div>";
+            Func<int, string> weekday = n => DateTime.Today.AddDays(n).ToString("dddd", CultureInfo.InvariantCulture);
+            string page = "<div id=\"fct_days\">" + day("Tonight", "<div class=\"fctDayConditions\">Clear</div>")
+                + day(weekday(1), "<div class=\"fctDayConditions\">Rain</div>") + day(weekday(2), "")
+                + day(weekday(3), "<div class=\"fctDayConditions\">Fog</div>") + "</div><div id=\"fct_details\">";
+            days = (IDictionary<DateTime, DayForecastInfo>)typeof(WeatherService).GetMethod("ProcessHtml", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { page });
+            Assert.Equal(new[] { 1, 2, 3 }, days.Keys.Select(d => (d - DateTime.Today).Days).OrderBy(n => n));
+            Assert.Equal(Cond.Fog, days[DateTime.Today.AddDays(3)].Conditions);
         }
 
         [Theory]

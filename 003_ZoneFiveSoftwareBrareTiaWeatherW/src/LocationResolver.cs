@@ -38,9 +38,9 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
             return loc.Url;
         }
       }
-      catch
+      catch (System.Exception e)
       {
-        MessageDialog.Show(ResourceLookup.LocationResolver_Message_LocationNotFound_Text);
+        MessageDialog.Show(string.Format(ResourceLookup.LocationResolver_Message_ServerError_Text, e.Message));
         return "";
       }
 

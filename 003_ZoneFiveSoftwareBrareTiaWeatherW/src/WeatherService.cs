@@ -242,7 +242,8 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
 
         if (currentPos == dayStart)
         {
-          nextDay = false;
+          // a day that could not be read: go on with the next one, counted as a read day is
+          nextDay = FindForecastDay(parse5Day, ref currentPos) && ++dayNum <= 5;
         }
       }
 
