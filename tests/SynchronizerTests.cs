@@ -209,14 +209,30 @@ public class SynchronizerTests : IDisposable
         a.SignIn(email);
         for (int day = 0; day < 3; day++)
             a.AddRun(start.AddDays(day));
+        Synchronizer.Instance.LoadedVersion = 2;    // as loaded from an older logbook: older activities are pushed again
         Synchronizer.Instance.StartSync();
         Synchronizer.Instance.CancelSync();
         SyncHost.WaitForSync();
         Assert.True(ServerActivities() <= 1);
         Assert.Null(Synchronizer.Instance.LastSyncDate);
+        Assert.Equal(2, Synchronizer.Instance.LoadedVersion);
 
         a.Sync();
         Assert.Equal(3, ServerActivities());
+        Assert.Equal(SyncInfo.CURRENT_VERSION, Synchronizer.Instance.LoadedVersion);
+    }
+
+    [Fact]
+    public void ASyncKeepsItsLogbookWhenTheHostSwitchesToAnother()
+    {
+        b.SignIn(SyncHost.NewAccount("secret"));
+        a.SignIn(email);
+        a.AddRun(start);
+        Synchronizer.Instance.StartSync();
+        b.Use();
+        SyncHost.WaitForSync();
+        Assert.NotNull(SyncInfo.Load(a.Logbook).LastSyncDate);
+        Assert.Null(SyncInfo.Load(b.Logbook).LastSyncDate);
     }
 
     [Fact]
@@ -252,6 +268,13 @@ public class SynchronizerTests : IDisposable
         ((Control)HostWindow.Field(a.Window, "equipmentName")).Text = "Road bike";
         typeof(MainForm).GetMethod("OnAddEquipment", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(a.Window, new object[] { null, EventArgs.Empty });
         a.Sync();
+
+        // a photo address with a query is kept whole
+        string photo = Path.GetTempFileName(), photoUrl = new Uri(photo) + "?size=large&v=2";
+        shoes.Photo = new ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync.PullOperation.WebImage(photoUrl);
+        a.Sync();
+        File.Delete(photo);
+        Assert.Equal(photoUrl, new EquipmentSyncInfo(shoes).PhotoUrl);
 
         b.SignIn(email).Sync();
         Assert.Equal(new[] { "Acme Rock 2", "Road bike" }, b.Logbook.Equipment.Select(item => item.Name).OrderBy(n => n));

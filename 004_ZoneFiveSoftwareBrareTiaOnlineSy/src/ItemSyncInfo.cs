@@ -29,7 +29,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 				{
 					foreach (String valueGroup in valueText.Split('|'))
 					{
-						String[] splitValue = valueGroup.Split('=');
+						String[] splitValue = valueGroup.Split(new char[] { '=' }, 2);
 						if ((splitValue.Length >= 2) && !values.ContainsKey(splitValue[0]))
 						{
 							values.Add(splitValue[0], splitValue[1]);

@@ -46,7 +46,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
         public void Refresh()
         {
             ILogbook current = Plugin.Instance.Application != null ? Plugin.Instance.Application.Logbook : null;
-            if (current == logbook)
+            if (current == logbook || Running)  // a running sync keeps its logbook to its end
                 return;
 
             if (logbook != null)

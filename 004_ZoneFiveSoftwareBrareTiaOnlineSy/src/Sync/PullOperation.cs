@@ -358,7 +358,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                     }
                     else
                     {
-                        double dYard = Math.Round(Length.Convert(poolLength.TotalDistanceMeters, Length.Units.Meter, Length.Units.Yard));
+                        double dYard = Length.Convert(poolLength.TotalDistanceMeters, Length.Units.Meter, Length.Units.Yard);
                         double errYards = Math.Abs(poolLength.TotalDistanceMeters - Math.Round(poolLength.TotalDistanceMeters));
                         double errYardsConverted = Math.Abs(dYard - Math.Round(dYard));
 

@@ -23,11 +23,16 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                 return;
 
             SyncActivities(logbook);
+            if (Canceled) return;
             SyncEquipment(logbook);
+            if (Canceled) return;
             SyncAthleteHistory(logbook);
+            if (Canceled) return;
             SyncAthleteDiary(logbook);
 
-            LoadedVersion = SyncInfo.CURRENT_VERSION;
+            // the one-time push of older activities is done once a push has gone through whole
+            if (!Canceled && Synchronizer.Instance.ErrorText.Length == 0)
+                LoadedVersion = SyncInfo.CURRENT_VERSION;
         }
 
         /// Uploads all new activities and earlier activities that haven't been uploaded yet.
