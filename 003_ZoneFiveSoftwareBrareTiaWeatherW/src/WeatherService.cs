@@ -242,7 +242,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
 
         if (currentPos == dayStart)
         {
-          // a day that could not be read: go on with the next one, counted as a read day is
+          // a day that could not be read is passed over, and counts towards the days read
           nextDay = FindForecastDay(parse5Day, ref currentPos) && ++dayNum <= 5;
         }
       }
