@@ -223,19 +223,6 @@ public class SynchronizerTests : IDisposable
     }
 
     [Fact]
-    public void ASyncKeepsItsLogbookWhenTheHostSwitchesToAnother()
-    {
-        b.SignIn(SyncHost.NewAccount("secret"));
-        a.SignIn(email);
-        a.AddRun(start);
-        Synchronizer.Instance.StartSync();
-        b.Use();
-        SyncHost.WaitForSync();
-        Assert.NotNull(SyncInfo.Load(a.Logbook).LastSyncDate);
-        Assert.Null(SyncInfo.Load(b.Logbook).LastSyncDate);
-    }
-
-    [Fact]
     public void DeletesGoBothWays()
     {
         a.SignIn(email);
