@@ -85,19 +85,19 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
 							TimeSpan age = DateTime.Now - FirstUsed;
 							usage = age.TotalDays;
 						}
-						lifetime = (double)(30.4 * equipmentItem.ExpectedLifeMonths);
+						lifetime = 30.4 * equipmentItem.ExpectedLifeMonths;
 						break;
 					case ExpectedLifeType.Hours:
 						if (equipmentItem.ExpectedLifeHours == 0)
 							return LifeRemainingStatusType.OK;	//Leave so we don't blow divide by 0
 						usage = CurrentUseTime.TotalHours;
-						lifetime = (double)equipmentItem.ExpectedLifeHours;
+						lifetime = equipmentItem.ExpectedLifeHours;
 						break;
 					case ExpectedLifeType.Distance:
 						if (equipmentItem.ExpectedLifeKilometers == 0)
 							return LifeRemainingStatusType.OK;	//Leave so we don't blow divide by 0
 						usage = CurrentUseKilometers;
-						lifetime = (double)equipmentItem.ExpectedLifeKilometers;
+						lifetime = equipmentItem.ExpectedLifeKilometers;
 						break;
 					case ExpectedLifeType.None:
 						return LifeRemainingStatusType.OK;
@@ -200,7 +200,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
 				foreach (IActivity activity in equipmentItem.ActivitiesUsedWith)
 				{
 					ActivityInfo match = ActivityInfoCache.Instance.GetInfo(activity);
-					dist += (double)match.DistanceMeters / 1000;
+					dist += match.DistanceMeters / 1000;
 				}
 				return dist;
 			}
@@ -235,7 +235,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
 				foreach (IActivity activity in equipmentItem.ActivitiesUsedWith)
 				{
 					ActivityInfo match = ActivityInfoCache.Instance.GetInfo(activity);
-					time += (TimeSpan)match.Time;
+					time += match.Time;
 				}
 				return time;
 			}
@@ -388,7 +388,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
 					{
 						days = (DateTime.Now - first).TotalDays;
 					}
-					double lifeInDays = (double)(30.4 * equipmentItem.ExpectedLifeMonths);
+					double lifeInDays = 30.4 * equipmentItem.ExpectedLifeMonths;
 					return Math.Max(0, Math.Round(lifeInDays - days));
 				}
 				else
@@ -699,7 +699,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
 
 			TimeSpan days = dates.Upper.Date - first;
 			double weeks = Math.Max(days.TotalDays/7.0, 1);			// Minimum of 1 week (to avoid divide by 0 or small fractions)
-			return (double)total / weeks;
+			return total / weeks;
 		}
 
 		/// <summary>
@@ -742,7 +742,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
 				if (activity.StartTime >= dates.Lower && activity.StartTime <= dates.Upper)
 				{
 					ActivityInfo match = ActivityInfoCache.Instance.GetInfo(activity);
-					totalKms += (double)match.DistanceMeters / 1000;
+					totalKms += match.DistanceMeters / 1000;
 					if (activity.StartTime.Date < first)
 						first = activity.StartTime.Date;
 				}
@@ -750,7 +750,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
 
 			TimeSpan days = dates.Upper.Date - first;
 			double weeks = Math.Max(days.TotalDays/7.0, 1);			// Minimum of 1 week (to avoid divide by 0 or small fractions)
-			return (double)totalKms / weeks;
+			return totalKms / weeks;
 		}
 
 		/// <summary>
@@ -775,7 +775,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
 
 			TimeSpan days = dates.Upper.Date - first;
 			double weeks = Math.Max(days.TotalDays/7.0, 1);			// Minimum of 1 week (to avoid divide by 0 or small fractions)
-			return (double)hours / weeks;
+			return hours / weeks;
 		}
 	}
 }

@@ -179,7 +179,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
             // Finish mathematical average calculation, if appropriate.
             if (tempTotalWeight > 0.0)
             {
-                averageHeartRate = (double)(tempTotalWeightedHeartRate / tempTotalWeight);
+                averageHeartRate = tempTotalWeightedHeartRate / tempTotalWeight;
             }
 
             // Useful for the final row (which has the aggregate settings) and also to split the workout into parts so the

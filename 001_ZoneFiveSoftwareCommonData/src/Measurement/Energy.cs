@@ -109,7 +109,7 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
             text = text.Trim();
             if (text.Length == 0)
             {
-               return (double)0;
+               return 0;
             }
 
             //Extract a units string, if provided.
@@ -144,7 +144,7 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
          catch
          {
          }
-         return (double)0;
+         return 0;
       }
 
       public static string Label(Units units)
