@@ -932,10 +932,10 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                 float averageDistance;
                 smoothedElevationTrack = NumericTimeDataSeries.Smooth(smoothedElevationTrack, options.ElevationSmoothingSeconds, out timeDifference, out averageDistance);
             }
-            float minimum, maximum;
+            float startValue, endValue;
             if (smoothedElevationTrack.Count > 0)
             {
-                NumericTimeDataSeries.MinMaxAvgRange(smoothedElevationTrack, smoothedElevationTrack.StartTime, smoothedElevationTrack.StartTime.AddSeconds(smoothedElevationTrack[smoothedElevationTrack.Count - 1].ElapsedSeconds), NonMovingTimes, float.NaN, out minimum, out maximum, out lowestElevation, out highestElevation, out averageElevation);
+                NumericTimeDataSeries.MinMaxAvgRange(smoothedElevationTrack, smoothedElevationTrack.StartTime, smoothedElevationTrack.StartTime.AddSeconds(smoothedElevationTrack[smoothedElevationTrack.Count - 1].ElapsedSeconds), NonMovingTimes, float.NaN, out startValue, out endValue, out lowestElevation, out highestElevation, out averageElevation);
                 startingElevation = smoothedElevationTrack[0].Value;
                 endingElevation = smoothedElevationTrack[smoothedElevationTrack.Count - 1].Value;
             }
@@ -1157,9 +1157,9 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                 }
                 if (smoothedHeartRateTrack.Count > 0)
                 {
-                    float minimum;
-                    float maximum;
-                    NumericTimeDataSeries.MinMaxAvgRange(smoothedHeartRateTrack, smoothedHeartRateTrack.StartTime, smoothedHeartRateTrack.StartTime.AddSeconds(smoothedHeartRateTrack[smoothedHeartRateTrack.Count - 1].ElapsedSeconds), NonMovingTimes, float.NaN, out minimum, out maximum, out minimumHeartRate, out maximumHeartRate, out averageHeartRate);
+                    float startValue;
+                    float endValue;
+                    NumericTimeDataSeries.MinMaxAvgRange(smoothedHeartRateTrack, smoothedHeartRateTrack.StartTime, smoothedHeartRateTrack.StartTime.AddSeconds(smoothedHeartRateTrack[smoothedHeartRateTrack.Count - 1].ElapsedSeconds), NonMovingTimes, float.NaN, out startValue, out endValue, out minimumHeartRate, out maximumHeartRate, out averageHeartRate);
                 }
             }
         }
@@ -1198,8 +1198,8 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                 if (options.CadenceSmoothingSeconds > 0)
                 {
                     float timeDifference;
-                    float distanceDifference;
-                    smoothedCadenceTrack = NumericTimeDataSeries.Smooth(activity.CadencePerMinuteTrack, options.CadenceSmoothingSeconds, out timeDifference, out distanceDifference);
+                    float averageDistance;
+                    smoothedCadenceTrack = NumericTimeDataSeries.Smooth(activity.CadencePerMinuteTrack, options.CadenceSmoothingSeconds, out timeDifference, out averageDistance);
                 }
                 else
                 {
@@ -1215,8 +1215,8 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                     {
                         cutoff = options.CadenceCutoff;
                     }
-                    float minimum, maximum;
-                    NumericTimeDataSeries.MinMaxAvgRange(smoothedCadenceTrack, smoothedCadenceTrack.StartTime, smoothedCadenceTrack.StartTime.AddSeconds(smoothedCadenceTrack[smoothedCadenceTrack.Count - 1].ElapsedSeconds), NonMovingTimes, cutoff, out minimum, out maximum, out minimumCadence, out maximumCadence, out averageCadence);
+                    float startValue, endValue;
+                    NumericTimeDataSeries.MinMaxAvgRange(smoothedCadenceTrack, smoothedCadenceTrack.StartTime, smoothedCadenceTrack.StartTime.AddSeconds(smoothedCadenceTrack[smoothedCadenceTrack.Count - 1].ElapsedSeconds), NonMovingTimes, cutoff, out startValue, out endValue, out minimumCadence, out maximumCadence, out averageCadence);
                 }
             }
         }
@@ -1255,8 +1255,8 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                 if (options.PowerSmoothingSeconds > 0)
                 {
                     float timeDifference;
-                    float distanceDifference;
-                    smoothedPowerTrack = NumericTimeDataSeries.Smooth(activity.PowerWattsTrack, options.PowerSmoothingSeconds, out timeDifference, out distanceDifference);
+                    float averageDistance;
+                    smoothedPowerTrack = NumericTimeDataSeries.Smooth(activity.PowerWattsTrack, options.PowerSmoothingSeconds, out timeDifference, out averageDistance);
                 }
                 else
                 {
@@ -1272,8 +1272,8 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                     {
                         cutoff = options.PowerCutoff;
                     }
-                    float minimum, maximum;
-                    NumericTimeDataSeries.MinMaxAvgRange(smoothedPowerTrack, smoothedPowerTrack.StartTime, smoothedPowerTrack.StartTime.AddSeconds(smoothedPowerTrack[smoothedPowerTrack.Count - 1].ElapsedSeconds), NonMovingTimes, cutoff, out minimum, out maximum, out minimumPower, out maximumPower, out averagePower);
+                    float startValue, endValue;
+                    NumericTimeDataSeries.MinMaxAvgRange(smoothedPowerTrack, smoothedPowerTrack.StartTime, smoothedPowerTrack.StartTime.AddSeconds(smoothedPowerTrack[smoothedPowerTrack.Count - 1].ElapsedSeconds), NonMovingTimes, cutoff, out startValue, out endValue, out minimumPower, out maximumPower, out averagePower);
                 }
             }
         }
@@ -1801,15 +1801,15 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                 }
                 if (smoothedElevationTrack != null && smoothedElevationTrack.Count > 0)
                 {
-                    float minimum = float.NaN;
-                    float maximum = float.NaN;
-                    float average = float.NaN;
+                    float startElevation = float.NaN;
+                    float endElevation = float.NaN;
                     float lowest = float.NaN;
                     float highest = float.NaN;
-                    NumericTimeDataSeries.MinMaxAvgRange(smoothedElevationTrack, lapDetail.StartTime, lapDetail.EndTime, pauses, float.NaN, out minimum, out maximum, out average, out lowest, out highest);
-                    if (!float.IsNaN(minimum) && !float.IsNaN(maximum))
+                    float average = float.NaN;
+                    NumericTimeDataSeries.MinMaxAvgRange(smoothedElevationTrack, lapDetail.StartTime, lapDetail.EndTime, pauses, float.NaN, out startElevation, out endElevation, out lowest, out highest, out average);
+                    if (!float.IsNaN(startElevation) && !float.IsNaN(endElevation))
                     {
-                        lapDetail.ElevationChangeMeters = maximum - minimum;
+                        lapDetail.ElevationChangeMeters = endElevation - startElevation;
                     }
                 }
                 if (smoothedHeartRateTrack != null && smoothedHeartRateTrack.Count > 0)

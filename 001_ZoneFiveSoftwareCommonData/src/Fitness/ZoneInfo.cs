@@ -160,8 +160,8 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
 
                     if (smoothedHeartRateTrack != null && smoothedHeartRateTrack.Count > 0)
                     {
-                        float min, max, avg, maxOfEntire, weightedAvg;
-                        NumericTimeDataSeries.MinMaxAvgRange(smoothedHeartRateTrack, timeRange.Lower, timeRange.Upper, pauses, float.NaN, out min, out max, out avg, out maxOfEntire, out weightedAvg);
+                        float startRate, endRate, minRate, maxOfEntire, weightedAvg;
+                        NumericTimeDataSeries.MinMaxAvgRange(smoothedHeartRateTrack, timeRange.Lower, timeRange.Upper, pauses, float.NaN, out startRate, out endRate, out minRate, out maxOfEntire, out weightedAvg);
                         if (!float.IsNaN(maxOfEntire))
                         {
                             maximumHeartRate = System.Math.Max(maximumHeartRate, maxOfEntire);
