@@ -115,8 +115,8 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
             if (float.IsNaN(maximumAverageMetersPerSecond))
                 maximumAverageMetersPerSecond = float.NegativeInfinity;
 
-            double dDistance = 0;
-            TimeSpan tTime = TimeSpan.Zero;
+            double totalDistance = 0;
+            TimeSpan totalTime = TimeSpan.Zero;
             foreach (IActivity activity in activities)
             {
                 ActivityInfo info = ActivityInfoCache.Instance.GetInfo(activity);
@@ -124,14 +124,14 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                     continue;
                 if (info.Time.TotalSeconds <= 0)
                     continue;
-                dDistance += info.DistanceMeters;
-                tTime += info.Time;
+                totalDistance += info.DistanceMeters;
+                totalTime += info.Time;
                 minimumAverageMetersPerSecond = (float)Math.Min(minimumAverageMetersPerSecond, info.DistanceMeters / info.Time.TotalSeconds);
                 maximumAverageMetersPerSecond = (float)Math.Max(maximumAverageMetersPerSecond, info.DistanceMeters / info.Time.TotalSeconds);
             }
 
-            if (tTime.TotalSeconds > 0)
-                averageMetersPerSecond = (float)(dDistance / tTime.TotalSeconds);
+            if (totalTime.TotalSeconds > 0)
+                averageMetersPerSecond = (float)(totalDistance / totalTime.TotalSeconds);
             else
                 averageMetersPerSecond = float.NaN;
 

@@ -161,11 +161,11 @@ namespace ZoneFiveSoftware.Common.Data.GPS
       /// <summary>
       /// Determines whether the provided bounds falls completely within the bounds of this object.
       /// </summary>
-      public bool Contains(IGPSBounds location)
+      public bool Contains(IGPSBounds bounds)
       {
-         return Contains(location.NorthWest) && Contains(location.SouthEast) &&
-            Contains(new GPSLocation(location.NorthLatitudeDegrees, location.EastLongitudeDegrees)) &&
-            Contains(new GPSLocation(location.SouthLatitudeDegrees, location.WestLongitudeDegrees));
+         return Contains(bounds.NorthWest) && Contains(bounds.SouthEast) &&
+            Contains(new GPSLocation(bounds.NorthLatitudeDegrees, bounds.EastLongitudeDegrees)) &&
+            Contains(new GPSLocation(bounds.SouthLatitudeDegrees, bounds.WestLongitudeDegrees));
       }
 
       /// <summary>
@@ -244,10 +244,10 @@ namespace ZoneFiveSoftware.Common.Data.GPS
       private static GPSBounds FromGPSLocationList(IEnumerable locations)
       {
          IGPSLocation first = null;
-         IEnumerator ienum = locations != null ? locations.GetEnumerator() : null;
-         if (ienum != null && ienum.MoveNext())
+         IEnumerator enumerator = locations != null ? locations.GetEnumerator() : null;
+         if (enumerator != null && enumerator.MoveNext())
          {
-            first = (IGPSLocation)ienum.Current;
+            first = (IGPSLocation)enumerator.Current;
          }
 
          if (locations != null && first != null)

@@ -350,14 +350,14 @@ namespace ZoneFiveSoftware.Common.Data.GPS
             DistanceDataTrack2 distances = new DistanceDataTrack2();
             distances.AllowMultipleAtSameTime = true;
             IGPSPoint lastPoint = null;
-            float dDistance = 0;
+            float totalDistance = 0;
             foreach (ITimeValueEntry<IGPSPoint> entry in this)
             {
                 DateTime when = EntryDateTime(entry);
                 if (lastPoint != null)
                 {
-                    dDistance += lastPoint.DistanceMetersToPoint(entry.Value);
-                    distances.Add(when, dDistance);
+                    totalDistance += lastPoint.DistanceMetersToPoint(entry.Value);
+                    distances.Add(when, totalDistance);
                 }
                 else
                 {

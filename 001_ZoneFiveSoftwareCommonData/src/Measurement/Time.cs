@@ -241,9 +241,9 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
 							mins_val = int.Parse(strList[0]);
 						if (strList[1].Length > 0)
 						{
-                            double d = double.Parse(strList[1]);
-                            sec_val = (int)d;
-                            ms_val = (int)Math.Round((d - sec_val) * 1000);
+                            double seconds = double.Parse(strList[1]);
+                            sec_val = (int)seconds;
+                            ms_val = (int)Math.Round((seconds - sec_val) * 1000);
                         }
                         return new TimeSpan(0, 0, mins_val, sec_val, ms_val);
 					}
@@ -260,9 +260,9 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
 							mins_val = int.Parse(strList[1]);
 						if (strList[2].Length > 0)
 						{
-                            double d = double.Parse(strList[2]);
-                            sec_val = (int)d;
-                            ms_val = (int)Math.Round((d - sec_val) * 1000);
+                            double seconds = double.Parse(strList[2]);
+                            sec_val = (int)seconds;
+                            ms_val = (int)Math.Round((seconds - sec_val) * 1000);
                         }
 						return new TimeSpan(0, hrs_val, mins_val, sec_val, ms_val);
 					}
