@@ -84,7 +84,7 @@ namespace ZoneFiveSoftware.Common.Data
                       // insert beginning must shift all values to create room for a new time before
                       // the start time (which implies the start of this series needs moved back).
                       uint deltaLength = previousTotal + (uint)-newElapsed;
-                      if (deltaLength > 65535u)
+                      if (deltaLength > ushort.MaxValue)
                       {
                           ConvertElapsedData(); // now at 32-bit values.
                       }
