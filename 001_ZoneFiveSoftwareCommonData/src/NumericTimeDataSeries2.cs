@@ -373,8 +373,7 @@ namespace ZoneFiveSoftware.Common.Data
           {
               return false;
           }
-          byte newValueByte = (byte)value;
-          return newValueByte == value;
+          return (byte)value == value;
       }
 
       /// <summary>

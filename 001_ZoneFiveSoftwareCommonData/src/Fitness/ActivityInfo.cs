@@ -1027,8 +1027,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                                     maximumGrade = (float)grade;
                                 }
 
-                                TimeSpan span = after - before;
-                                double spanSeconds = span.TotalSeconds;
+                                double spanSeconds = (after - before).TotalSeconds;
                                 averageGradeWeightedTotal += spanSeconds;
                                 averageGradeTotal += (grade * spanSeconds);
                             }
@@ -1508,8 +1507,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                     DateTime lapEnd = DateTime.MinValue;
                     if (movingDistanceTrack[currentIndex].Value == currentDistance)
                     {
-                        DateTime trackStart = movingDistanceTrack.StartTime;
-                        lapEnd = trackStart.AddSeconds(movingDistanceTrack[currentIndex].ElapsedSeconds);
+                        lapEnd = movingDistanceTrack.StartTime.AddSeconds(movingDistanceTrack[currentIndex].ElapsedSeconds);
                         currentIndex++;
                     }
                     else
@@ -1523,8 +1521,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                                 double prevElapsed = movingDistanceTrack[currentIndex - 1].ElapsedSeconds;
                                 double elapsed = movingDistanceTrack[currentIndex].ElapsedSeconds;
                                 double snappedElapsed = prevElapsed + (multiple * (elapsed - prevElapsed));
-                                DateTime trackStart = movingDistanceTrack.StartTime;
-                                lapEnd = trackStart.AddSeconds(snappedElapsed);
+                                lapEnd = movingDistanceTrack.StartTime.AddSeconds(snappedElapsed);
                             }
                             else
                             {
@@ -1914,8 +1911,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                     DateTime lapEnd = DateTime.MinValue;
                     if (movingDistanceTrack[currentIndex].Value == activity.DistanceMarkersMeters[currentMarker])
                     {
-                        DateTime trackStart = movingDistanceTrack.StartTime;
-                        lapEnd = trackStart.AddSeconds(movingDistanceTrack[currentIndex].ElapsedSeconds);
+                        lapEnd = movingDistanceTrack.StartTime.AddSeconds(movingDistanceTrack[currentIndex].ElapsedSeconds);
                     }
                     else
                     {
@@ -1928,8 +1924,7 @@ namespace ZoneFiveSoftware.Common.Data.Fitness
                                 double prevElapsed = movingDistanceTrack[currentIndex - 1].ElapsedSeconds;
                                 double elapsed = movingDistanceTrack[currentIndex].ElapsedSeconds;
                                 double snappedElapsed = prevElapsed + (multiple * (elapsed - prevElapsed));
-                                DateTime trackStart = movingDistanceTrack.StartTime;
-                                lapEnd = trackStart.AddSeconds(snappedElapsed);
+                                lapEnd = movingDistanceTrack.StartTime.AddSeconds(snappedElapsed);
                             }
                         }
                     }

@@ -312,8 +312,7 @@ namespace ZoneFiveSoftware.Common.Data.GPS
                 // insert in the middle of the list
                 else
                 {
-                    uint elapsed = (uint)elapseDif;
-                    DoInsert(index, elapsed, point);
+                    DoInsert(index, (uint)elapseDif, point);
                 }
             }
             return true;
