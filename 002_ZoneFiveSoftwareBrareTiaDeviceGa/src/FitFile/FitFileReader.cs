@@ -92,9 +92,9 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
 
                         while (readerPosition < file.FileHeader.DataSize)
                         {
-                            Byte b = fileReader.ReadByte();
-                            var type = DecodeRecordHeaderType(b);
-                            byte tmp = DecodeRecordHeaderLocalMessageType(b);
+                            Byte recordHeader = fileReader.ReadByte();
+                            var type = DecodeRecordHeaderType(recordHeader);
+                            byte localMessageType = DecodeRecordHeaderLocalMessageType(recordHeader);
                             readerPosition++;
 
                             if (readerPosition >= file.FileHeader.DataSize || fileReader.BaseStream.Position == fileReader.BaseStream.Length)
@@ -104,34 +104,34 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                             {
                                 case RecordHeaderType.Definition:
                                     DefinitionMessage definition = ReadDefinitionMessage(fileReader);
-                                    if (definitions.ContainsKey(tmp))
-                                        definitions.Remove(tmp);
-                                    definitions.Add(tmp, definition);
+                                    if (definitions.ContainsKey(localMessageType))
+                                        definitions.Remove(localMessageType);
+                                    definitions.Add(localMessageType, definition);
 
                                     if (debugMessages)
                                     {
                                         Trace.WriteLine("Definition: " + (MessageNums)definition.GlobalMessageNumber);
-                                        Trace.WriteLine("   local msg=" + tmp);
+                                        Trace.WriteLine("   local msg=" + localMessageType);
                                     }
                                     break;
 
                                 case RecordHeaderType.Data:
-                                    if (definitions.ContainsKey(tmp))
-                                        ReadDataMessage(fileReader, definitions[tmp]);
+                                    if (definitions.ContainsKey(localMessageType))
+                                        ReadDataMessage(fileReader, definitions[localMessageType]);
                                     else
-                                        Trace.WriteLine("Data field missing definition. Local message type: " + tmp);
+                                        Trace.WriteLine("Data field missing definition. Local message type: " + localMessageType);
                                     break;
 
                                     case RecordHeaderType.CompressedTimestampData:
                                     if (compressedTimeReference == DateTime.MinValue)
                                         throw new Exception("Missing compressed header start time.");
-                                    if (definitions.ContainsKey(tmp))
+                                    if (definitions.ContainsKey(localMessageType))
                                     {
-                                        var compressedTimeOffset = DecodeCompressedRecordHeaderTimeOffset(b);
-                                        ReadCompressedDataMessage(fileReader, definitions[tmp], compressedTimeOffset);
+                                        var compressedTimeOffset = DecodeCompressedRecordHeaderTimeOffset(recordHeader);
+                                        ReadCompressedDataMessage(fileReader, definitions[localMessageType], compressedTimeOffset);
                                     }
                                     else
-                                        throw new Exception("Data field missing definition. Local message type: " + tmp);
+                                        throw new Exception("Data field missing definition. Local message type: " + localMessageType);
                                     break;
                             }
                         }
@@ -204,26 +204,26 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
             return definition;
         }
 
-        private RecordHeaderType DecodeRecordHeaderType(byte b)
+        private RecordHeaderType DecodeRecordHeaderType(byte recordHeader)
         {
-            if ((b & 0x80) != 0)
+            if ((recordHeader & 0x80) != 0)
                 return RecordHeaderType.CompressedTimestampData;
-            if ((b & 0x40) != 0)
+            if ((recordHeader & 0x40) != 0)
                 return RecordHeaderType.Definition;
             return RecordHeaderType.Data;
         }
 
-        private byte DecodeRecordHeaderLocalMessageType(byte b)
+        private byte DecodeRecordHeaderLocalMessageType(byte recordHeader)
         {
-          if ((b & 0x80) != 0)
-              return (byte)((b & 0x60)>>5);
+          if ((recordHeader & 0x80) != 0)
+              return (byte)((recordHeader & 0x60)>>5);
           else
-            return (byte)(b & 0x0F);
+            return (byte)(recordHeader & 0x0F);
         }
 
-        private byte DecodeCompressedRecordHeaderTimeOffset(byte b)
+        private byte DecodeCompressedRecordHeaderTimeOffset(byte recordHeader)
         {
-            return (byte)(b & 0x1f); 
+            return (byte)(recordHeader & 0x1f); 
         }
 
         private void ReadCompressedDataMessage(BinaryReader fileReader, DefinitionMessage definition, byte timeOffset)
@@ -247,18 +247,18 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                 long headerOffset = compressedOffsetRollover + timeOffset;
 
                 DateTime headerTime = compressedTimeReference.AddSeconds(headerOffset);
-                MessageNums num = (MessageNums)definition.GlobalMessageNumber;
+                MessageNums messageNum = (MessageNums)definition.GlobalMessageNumber;
 
                 if (debugMessages)
                     Trace.WriteLine("-------------------------------------------------------------------------------------------");
 
                 if (debugMessages)
-                    Trace.WriteLine("Message: " + num);
+                    Trace.WriteLine("Message: " + messageNum);
 
                 if (debugMessages)
                     Trace.WriteLine("Compressed offest = " + headerOffset + ", time = " + headerTime.ToLongDateString() + " " + headerTime.ToLongTimeString());
 
-                switch (num)
+                switch (messageNum)
                 {
                     case MessageNums.FILE_ID:
                         ReadFileIdFieldData(fileReader, definition);
@@ -316,15 +316,15 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
             long streamEnd = fileReader.BaseStream.Position + definition.FieldsTotalDataSize;
             try
             {
-                MessageNums num = (MessageNums)definition.GlobalMessageNumber;
+                MessageNums messageNum = (MessageNums)definition.GlobalMessageNumber;
 
                 if (debugMessages)
                     Trace.WriteLine("-------------------------------------------------------------------------------------------");
 
                 if (debugMessages)
-                    Trace.WriteLine("Message: " + num);
+                    Trace.WriteLine("Message: " + messageNum);
 
-                switch (num)
+                switch (messageNum)
                 {
                     case MessageNums.FILE_ID:
                         ReadFileIdFieldData(fileReader, definition);
@@ -1120,10 +1120,10 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                             speedMetersPerSecond = rawSpeed / 100.0;  // metric output units =  m/s
 
                             // distance: high 12 bits, 1/16 m, rolls over at 4096
-                            var rawDeltaDistance = (uint)((speedAndDistance[1] >> 4) | (speedAndDistance[2] << 4));
+                            var rawDistance16 = (uint)((speedAndDistance[1] >> 4) | (speedAndDistance[2] << 4));
 
-                            accumulated_distance16 += (rawDeltaDistance - last_distance16) & 0xFFF;
-                            last_distance16 = (uint)rawDeltaDistance;
+                            accumulated_distance16 += (rawDistance16 - last_distance16) & 0xFFF;
+                            last_distance16 = (uint)rawDistance16;
                             distanceMeters = (uint)accumulated_distance16 / 16.0;  // metric output units =  m
                         }
                         if (!double.IsNaN(distanceMeters))
@@ -1376,12 +1376,12 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                         break;
 
                     case BaseTypes.SINT8:
-                        Byte tmp8 = fileReader.ReadByte();
+                        Byte rawByte = fileReader.ReadByte();
                         actualDataReadSize = 1;
-                        if (tmp8 <= 127)
-                            fieldData.Add((SByte)tmp8);
+                        if (rawByte <= 127)
+                            fieldData.Add((SByte)rawByte);
                         else
-                            fieldData.Add((SByte)(tmp8 - 256));
+                            fieldData.Add((SByte)(rawByte - 256));
                         break;
 
                     case BaseTypes.SINT16:
@@ -1431,8 +1431,8 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                         break;
 
                     case BaseTypes.STRING:
-                        var str = System.Text.Encoding.UTF8.GetChars(fileReader.ReadBytes(fieldDefinition.DataSize));
-                        fieldData.Add(new String(str));
+                        var chars = System.Text.Encoding.UTF8.GetChars(fileReader.ReadBytes(fieldDefinition.DataSize));
+                        fieldData.Add(new String(chars));
                         break;
 
                     case BaseTypes.FLOAT32:
@@ -1482,10 +1482,10 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
 
         private byte[] ReverseBytes(byte[] bytes)
         {
-            byte[] b = new byte[bytes.Length];
+            byte[] reversed = new byte[bytes.Length];
             for (int i = 0; i < bytes.Length; i++)
-                b[i] = bytes[bytes.Length - 1 - i];
-            return b;
+                reversed[i] = bytes[bytes.Length - 1 - i];
+            return reversed;
         }
 
         private class DefinitionMessage
@@ -1627,7 +1627,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
 
         private float GetVerticalOscillationMillimeters(FieldDefinition fieldDefinition, object fieldValue)
         {
-            var foo = fieldValue.GetType();
+            var valueType = fieldValue.GetType();
 
             if (fieldDefinition.IsUnspecified(fieldValue))
                 return float.NaN;
@@ -1636,7 +1636,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
 
         private float GetGroundContactTimeMilliseconds(FieldDefinition fieldDefinition, object fieldValue)
         {
-            var foo = fieldValue.GetType();
+            var valueType = fieldValue.GetType();
 
             if (fieldDefinition.IsUnspecified(fieldValue))
                 return float.NaN;
@@ -1645,34 +1645,34 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
 
         private float GetLeftPowerPercent(FieldDefinition fieldDefinition, object fieldValue)
         {
-            float res = 228f - (byte)fieldValue;
-            if (res <= 0 || res >= 100)
-                res = float.NaN;
-            return res;
+            float leftPercent = 228f - (byte)fieldValue;
+            if (leftPercent <= 0 || leftPercent >= 100)
+                leftPercent = float.NaN;
+            return leftPercent;
         }
 
         private float GetTotalHemoglobinConcentration(FieldDefinition fieldDefinition, object fieldValue)
         {
-            var foo = fieldValue.GetType();
+            var valueType = fieldValue.GetType();
 
             if (fieldDefinition.IsUnspecified(fieldValue))
                 return float.NaN;
-            float res = (ushort)fieldValue / 100f;
-            if (res == 0)
+            float concentration = (ushort)fieldValue / 100f;
+            if (concentration == 0)
                 return float.NaN;
-            return res;
+            return concentration;
         }
 
         private float GetSaturatedHemoglobinPercent(FieldDefinition fieldDefinition, object fieldValue)
         {
-            var foo = fieldValue.GetType();
+            var valueType = fieldValue.GetType();
 
             if (fieldDefinition.IsUnspecified(fieldValue))
                 return float.NaN;
-            float res = (ushort)fieldValue / 10f;
-            if (res == 0)
+            float percent = (ushort)fieldValue / 10f;
+            if (percent == 0)
                 return float.NaN;
-            return res;
+            return percent;
         }
 
         private float GetGrade(FieldDefinition fieldDefinition, object fieldValue)  // Percent
@@ -1686,9 +1686,9 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
         {
             if (fieldDefinition.IsUnspecified(fieldValue))
                 return Double.NaN;
-            float res = (ushort)fieldValue;
-            res = res / 5f - 500;
-            return res;
+            float altitudeMeters = (ushort)fieldValue;
+            altitudeMeters = altitudeMeters / 5f - 500;
+            return altitudeMeters;
         }
 
         private ushort GetActivityNumSessions(FieldDefinition fieldDefinition, object fieldValue)
