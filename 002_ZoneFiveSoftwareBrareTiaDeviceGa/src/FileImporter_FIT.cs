@@ -221,14 +221,14 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 
 			float curDistanceMeters = 0;
 			float lastDistanceMark = -1;
-			DateTime psTime = DateTime.MinValue;
+			DateTime lengthStartTime = DateTime.MinValue;
 			double poolDistance = 0;
 			for (int i = 0; i < laps.Count; i++)
 			{
 				LapData lap = laps[i];
-				if (psTime == DateTime.MinValue && lapPoolLengths.ContainsKey(lap) && lapPoolLengths[lap].Count > 0)
+				if (lengthStartTime == DateTime.MinValue && lapPoolLengths.ContainsKey(lap) && lapPoolLengths[lap].Count > 0)
 				{
-					psTime = lapPoolLengths[lap][0].StartTime;
+					lengthStartTime = lapPoolLengths[lap][0].StartTime;
 				}
 
 				// Laps start time can be zero which results in invalid date-time so skip
@@ -273,12 +273,12 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 							useEnteredData = false;
 							poolRelativeTimerTime += poolLength.TotalTimerTime.TotalSeconds;
 							double timeAdjustment = Math.Round(poolRelativeTimerTime * poolLengthMultiplier, 0);
-							DateTime tmpStartTime = poolRelativeStartTime.AddSeconds(timeAdjustment);
+							DateTime lengthEndTime = poolRelativeStartTime.AddSeconds(timeAdjustment);
 							if (poolLength.TotalElapsedTime.TotalSeconds > 0)
 							{
 								float spm = (float)(poolLength.NumStrokes / poolLength.TotalElapsedTime.TotalSeconds * 60);
-								activity.CadencePerMinuteTrack.Add(psTime, spm);
-								activity.CadencePerMinuteTrack.Add(tmpStartTime, spm);
+								activity.CadencePerMinuteTrack.Add(lengthStartTime, spm);
+								activity.CadencePerMinuteTrack.Add(lengthEndTime, spm);
 							}
 							IPoolLengthInfo poolLengthInfo = lapInfo.PoolLengths.Add(poolLength.StartTime, poolLength.TotalTimerTime);
 							poolLengthInfo.StrokeCount = poolLength.NumStrokes;
@@ -313,10 +313,10 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 								poolLengthInfo.TotalDistanceMeters = (float)session.PoolLength / 100;
 							poolLengthInfo.DistanceUnits = session.PoolLengthUnits;
 							// Also enter into distance track
-							activity.DistanceMetersTrack.Add(psTime, (float)poolDistance);
-							activity.DistanceMetersTrack.Add(tmpStartTime, (float)(poolDistance + poolLengthInfo.TotalDistanceMeters));
+							activity.DistanceMetersTrack.Add(lengthStartTime, (float)poolDistance);
+							activity.DistanceMetersTrack.Add(lengthEndTime, (float)(poolDistance + poolLengthInfo.TotalDistanceMeters));
 							poolDistance += poolLengthInfo.TotalDistanceMeters;
-							psTime = tmpStartTime.AddSeconds(1);
+							lengthStartTime = lengthEndTime.AddSeconds(1);
 						}
 					}
 				}
@@ -483,19 +483,19 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 			bool hasPools = false;
 			// Override activity total duration if we have pool data.
 			// Garmin doesn't have any other way of detecting work-out length if no gps/distance is recorded. 
-			TimeSpan poolTotalTimeInSeconds = TimeSpan.Zero;
+			TimeSpan poolTotalTime = TimeSpan.Zero;
 			foreach (ILapInfo lapInfo in activity.Laps)
 			{
 				foreach (IPoolLengthInfo poolInfo in lapInfo.PoolLengths)
 				{
 					hasPools = true;
 					if (poolInfo.StrokeCount > 0)
-						poolTotalTimeInSeconds += poolInfo.TotalTime;
+						poolTotalTime += poolInfo.TotalTime;
 				}
 			}
 			if (hasPools)
 			{
-				activity.TotalTimeEntered = poolTotalTimeInSeconds;
+				activity.TotalTimeEntered = poolTotalTime;
 			}
 			if (activity.DistanceMetersTrack.Count == 0)
 				activity.DistanceMetersTrack = null;
@@ -542,11 +542,11 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 
 				if (!double.IsNaN(recoveryHR))
 				{
-					double hrBeforeValue = double.NaN;
+					double recoveryHRDecrease = double.NaN;
 					if (activity.HeartRatePerMinuteTrack != null && activity.HeartRatePerMinuteTrack.Count > 0)
 					{
 						float hrBefore = activity.HeartRatePerMinuteTrack[activity.HeartRatePerMinuteTrack.Count - 1].Value;
-						hrBeforeValue = hrBefore - recoveryHR;
+						recoveryHRDecrease = hrBefore - recoveryHR;
 					}
 
 					ICustomDataFieldDefinition fieldDef = this.FindFieldDefinition(logbook, ActivityRecoveryHRFieldId);
@@ -558,7 +558,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 					}
 					activity.SetCustomDataValue(fieldDef, recoveryHR);
 
-					if (!double.IsNaN(hrBeforeValue))
+					if (!double.IsNaN(recoveryHRDecrease))
 					{
 						fieldDef = this.FindFieldDefinition(logbook, ActivityRecoveryHRDecreaseFieldId);
 						if (fieldDef == null)
@@ -567,7 +567,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 							fieldDef.GroupAggregation = CustomDataFieldGroupAggregation.AggregationType.TimeWeightedAverage;
 							fieldDef.Options = "#$x02|1|1";
 						}
-						activity.SetCustomDataValue(fieldDef, hrBeforeValue);
+						activity.SetCustomDataValue(fieldDef, recoveryHRDecrease);
 
 						fieldDef = this.FindFieldDefinition(logbook, AthleteRecoveryHRDecreaseFieldId);
 						if (fieldDef == null)
@@ -576,7 +576,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 							fieldDef.GroupAggregation = CustomDataFieldGroupAggregation.AggregationType.TimeWeightedAverage;
 							fieldDef.Options = "#$x02|1|1";
 						}
-						logbook.Athlete.InfoEntries.EntryForDate(activity.StartTime).SetCustomDataValue(fieldDef, hrBeforeValue);
+						logbook.Athlete.InfoEntries.EntryForDate(activity.StartTime).SetCustomDataValue(fieldDef, recoveryHRDecrease);
 					}
 				}
 			}
