@@ -1123,8 +1123,8 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                             var rawDistance16 = (uint)((speedAndDistance[1] >> 4) | (speedAndDistance[2] << 4));
 
                             accumulated_distance16 += (rawDistance16 - last_distance16) & 0xFFF;
-                            last_distance16 = (uint)rawDistance16;
-                            distanceMeters = (uint)accumulated_distance16 / 16.0;  // metric output units =  m
+                            last_distance16 = rawDistance16;
+                            distanceMeters = accumulated_distance16 / 16.0;  // metric output units =  m
                         }
                         if (!double.IsNaN(distanceMeters))
                             data.DistanceMeters = distanceMeters;
@@ -1475,7 +1475,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                 //    just 2 bytes for serial number and skips a block (per the SDK example code).
                 if (actualDataReadSize < fieldDefinition.DataSize)
                     fileReader.ReadBytes(fieldDefinition.DataSize - actualDataReadSize);
-                readerPosition += (uint)fieldDefinition.DataSize;
+                readerPosition += fieldDefinition.DataSize;
             }
             return fieldData;
         }
