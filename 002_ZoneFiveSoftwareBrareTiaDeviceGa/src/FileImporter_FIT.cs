@@ -46,8 +46,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI
 
 		public bool Import(string configuration, IJobMonitor monitor, IImportResults importResults)
 		{
-			string filename = configuration;
-			FitFileReader reader = new FitFileReader(filename);
+			FitFileReader reader = new FitFileReader(configuration);
 			return Import(reader, monitor, importResults);
 		}
 

@@ -420,7 +420,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
 
         private void ReadDeviceInfoFieldData(BinaryReader fileReader, DefinitionMessage definition)
         {
-            IList<object> fieldData = ReadDataFields(fileReader, definition);
+            ReadDataFields(fileReader, definition);
             var data = new DeviceData();
             file.Records.Add(data);
         }
@@ -1276,8 +1276,7 @@ namespace ZoneFiveSoftware.BrareTia.Device.GarminAPI.FitFile
                 switch (fieldDefinition.FieldDefinitionNumber)
                 {
                     case 253:
-                        var timestamp = GetDateTime(fieldDefinition, fieldData[i]);
-                        compressedTimeReference = timestamp;
+                        compressedTimeReference = GetDateTime(fieldDefinition, fieldData[i]);
                         zeroNextCompressedRollover = true;
                         break;
                 }
