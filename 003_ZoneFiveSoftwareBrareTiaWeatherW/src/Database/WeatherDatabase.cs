@@ -119,7 +119,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database
 
         // remove stuff
         simple = simple.Replace("%2c", "");
-        char[] removeChars = new char[] { (char)'+', (char)'\\', (char)'/', (char)':', (char)'*', (char)'?', (char)'\"', (char)'<', (char)'>', (char)'|', (char)'&', (char)'.' };
+        char[] removeChars = new char[] { '+', '\\', '/', ':', '*', '?', '\"', '<', '>', '|', '&', '.' };
         foreach (char c in removeChars)
         {
           simple = simple.Replace(c, '-');
