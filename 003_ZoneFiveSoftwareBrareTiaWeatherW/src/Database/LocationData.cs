@@ -50,7 +50,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database
         XmlElement root = doc.DocumentElement;
         // Create a namespace manager so we can read the rootnode
         XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
-        nsmgr.AddNamespace("ns", "urn:uuid:D0EB2ED5-49B6-44e3-B13C-CF15BE7DD7DD");
+        nsmgr.AddNamespace("ns", Plugin.Namespace);
         XmlNodeList forecastList = root.SelectNodes("ns:Forecast/ns:Day", nsmgr);
 
         foreach (XmlElement forecast in forecastList)
@@ -149,7 +149,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database
         doc.InsertBefore(xmldecl, doc.DocumentElement);
         // Create the root element
         XmlElement root = doc.CreateElement(xmlTags.rootElement);
-        root.SetAttribute("xmlns", "urn:uuid:D0EB2ED5-49B6-44e3-B13C-CF15BE7DD7DD");
+        root.SetAttribute("xmlns", Plugin.Namespace);
         XmlElement weather = doc.CreateElement(xmlTags.Forecast);
         root.AppendChild(weather);
 

@@ -201,7 +201,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database
         XmlElement root = doc.DocumentElement;
         // Create a namespace manager so we can read the rootnode
         XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
-        nsmgr.AddNamespace("ns", "urn:uuid:D0EB2ED5-49B6-44e3-B13C-CF15BE7DD7DD");
+        nsmgr.AddNamespace("ns", Plugin.Namespace);
 
         XmlNodeList locations = root.SelectNodes("ns:Locations/ns:Location", nsmgr);
 
@@ -235,7 +235,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database
 
       // Create the root element
       XmlElement root = doc.CreateElement(xmlTags.rootElement);
-      root.SetAttribute("xmlns", "urn:uuid:D0EB2ED5-49B6-44e3-B13C-CF15BE7DD7DD");
+      root.SetAttribute("xmlns", Plugin.Namespace);
       XmlElement locations = doc.CreateElement(xmlTags.Locations);
       root.AppendChild(locations);
 
