@@ -46,13 +46,13 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
 
         // Position the stream to the beginning
         MemoryStream buff = new MemoryStream();
-        byte[] adRes = new byte[256];
+        byte[] chunk = new byte[256];
         int read;
-        read = stream.Read(adRes, 0, adRes.Length);
+        read = stream.Read(chunk, 0, chunk.Length);
         while (read > 0)
         {
-          buff.Write(adRes, 0, read);
-          read = stream.Read(adRes, 0, adRes.Length);
+          buff.Write(chunk, 0, read);
+          read = stream.Read(chunk, 0, chunk.Length);
         }
         buff.Position = 0;
 
@@ -187,14 +187,14 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
                       Trace.Write("G#" + groupIdx + "= " + match.Groups[groupIdx].Value);
                     }
 
-                    double tmpDouble;
-                    if (match.Groups.Count > 1 && double.TryParse(match.Groups[1].Value, out tmpDouble))
+                    double degrees;
+                    if (match.Groups.Count > 1 && double.TryParse(match.Groups[1].Value, out degrees))
                     {
-                      tempMax[tempMax.Count - 1] = (float)tmpDouble;
+                      tempMax[tempMax.Count - 1] = (float)degrees;
                     }
-                    if (match.Groups.Count > 3 && double.TryParse(match.Groups[3].Value, out tmpDouble))
+                    if (match.Groups.Count > 3 && double.TryParse(match.Groups[3].Value, out degrees))
                     {
-                      tempMin[tempMin.Count - 1] = (float)tmpDouble;
+                      tempMin[tempMin.Count - 1] = (float)degrees;
                     }
                     if (match.Groups.Count > 6)
                     {
@@ -249,7 +249,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
 
       for (int i = 0; i < date.Count; i++)
       {
-        DateTime d = date[i].Date;
+        DateTime forecastDay = date[i].Date;
 
         float low = float.NaN, high = float.NaN;
         WeatherConditions.Type cond = WeatherConditions.Type.Unspecified;
@@ -273,7 +273,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
         if (!float.IsNaN(low) || !float.IsNaN(high) || cond != WeatherConditions.Type.Unspecified
           || condText.Length > 0)
         {
-          ret.Add(d, new DayForecastInfo(low, high, cond, condText));
+          ret.Add(forecastDay, new DayForecastInfo(low, high, cond, condText));
         }
       }
 
