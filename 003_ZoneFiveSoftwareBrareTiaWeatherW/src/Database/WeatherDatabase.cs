@@ -127,7 +127,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database
 
         // check for duplicate
         int counter = 1;
-        string tmp = simple;
+        string baseName = simple;
         simple = simple + ".xml";
 
         // if this filename is already in the registry, create
@@ -145,7 +145,7 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground.Database
         while (duplicate)
         {
           // try new file name
-          simple = tmp + counter + ".xml";
+          simple = baseName + counter + ".xml";
           duplicate = false;
           foreach (string f in locationRegistry.Values)
           {
