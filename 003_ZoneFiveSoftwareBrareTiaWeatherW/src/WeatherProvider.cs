@@ -91,7 +91,6 @@ namespace ZoneFiveSoftware.BrareTia.Weather.Wunderground
       Database.DayForecastInfo info = Plugin.Instance.Database.ForecastForDay(day);
       if (info != null)
       {
-        WeatherHistoryInfo historyInfo = new WeatherHistoryInfo();
         conditions = info.Conditions;
         conditionsText = info.ConditionsText;
         highCelsius = info.HighCelsius;
