@@ -51,7 +51,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
 
             IActivityCategory myCategory = null;
             if (logbook != null)
-                foreach (IActivityCategory cat in (IEnumerable<IActivityCategory>)logbook.ActivityCategories)
+                foreach (IActivityCategory cat in logbook.ActivityCategories)
                 if (cat.ReferenceId == CategoryPrefiller.MyCategories_ID)
                     myCategory = cat;
 
@@ -99,7 +99,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             public override IList GetChildren(object parentElement)
             {
                 IList children = new ArrayList();
-                foreach (CategorySettingRow child in (IList<CategorySettingRow>)(parentElement as CategorySettingRow).Children)
+                foreach (CategorySettingRow child in (parentElement as CategorySettingRow).Children)
                     children.Add(child);
                 return children;
             }

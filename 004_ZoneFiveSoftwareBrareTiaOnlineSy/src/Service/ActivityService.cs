@@ -552,9 +552,9 @@ class ActivityService : RemoteService
 
             // Required fields.
             this.startTime = (DateTime)jdata["start_time"];
-            this.timezone = (float)(float)jdata["timezone"];
-            this.totalDistance = (float)(float)jdata["total_distance"];
-            this.duration = (float)(float)jdata["duration"];
+            this.timezone = (float)jdata["timezone"];
+            this.totalDistance = (float)jdata["total_distance"];
+            this.duration = (float)jdata["duration"];
             this.sportType = jdata["type"].ToString();
 
             // Optional fields.
@@ -572,47 +572,47 @@ class ActivityService : RemoteService
             }
             if (jdata.TryGetValue("calories", out token))
             {
-                this.kilojoules = (float)(float)token;
+                this.kilojoules = (float)token;
             }
             if (jdata.TryGetValue("elevation_gain", out token))
             {
-                this.elevationGain = (float)(float)token;
+                this.elevationGain = (float)token;
             }
             if (jdata.TryGetValue("elevation_loss", out token))
             {
-                this.elevationLoss = (float)(float)token;
+                this.elevationLoss = (float)token;
             }
             if (jdata.TryGetValue("avg_speed", out token))
             {
-                this.avgSpeed = (float)(float)token;
+                this.avgSpeed = (float)token;
             }
             if (jdata.TryGetValue("max_speed", out token))
             {
-                this.maxSpeed = (float)(float)token;
+                this.maxSpeed = (float)token;
             }
             if (jdata.TryGetValue("avg_heartrate", out token))
             {
-                this.avgHeartRate = (float)(float)token;
+                this.avgHeartRate = (float)token;
             }
             if (jdata.TryGetValue("max_heartrate", out token))
             {
-                this.maxHeartRate = (float)(float)token;
+                this.maxHeartRate = (float)token;
             }
             if (jdata.TryGetValue("avg_cadence", out token))
             {
-                this.avgCadence = (float)(float)token;
+                this.avgCadence = (float)token;
             }
             if (jdata.TryGetValue("max_cadence", out token))
             {
-                this.maxCadence = (float)(float)token;
+                this.maxCadence = (float)token;
             }
             if (jdata.TryGetValue("avg_power", out token))
             {
-                this.avgPower = (float)(float)token;
+                this.avgPower = (float)token;
             }
             if (jdata.TryGetValue("max_power", out token))
             {
-                this.maxPower = (float)(float)token;
+                this.maxPower = (float)token;
             }
             if (jdata.TryGetValue("intensity", out token))
             {
@@ -652,8 +652,8 @@ class ActivityService : RemoteService
                                 int count = jelevation.Count;
                                 for (int i = 0; i < count; i += 2)
                                 {
-                                    long t = (long)(float)(float)jelevation[i];
-                                    float e = (float)(float)jelevation[i + 1];
+                                    long t = (long)(float)jelevation[i];
+                                    float e = (float)jelevation[i + 1];
                                     if (!altitudeMapping.ContainsKey(t))
                                     {
                                         altitudeMapping.Add(t, e);
@@ -665,7 +665,7 @@ class ActivityService : RemoteService
                         this.gpsRoute = new ZoneFiveSoftware.Common.Data.GPS.GPSRoute2();
                         for (int i = 0; i < counter; i += 2)
                         {
-                            long t = (long)(float)(float)jlocation[i];
+                            long t = (long)(float)jlocation[i];
                             var o = (Newtonsoft.Json.Linq.JArray)jlocation[i + 1];
 
                             float e = Single.NaN;
@@ -676,7 +676,7 @@ class ActivityService : RemoteService
 
                             gpsRoute.Add(
                                 startTime.AddSeconds(t),
-                                new ZoneFiveSoftware.Common.Data.GPS.GPSPoint((float)(float)o[0], (float)(float)o[1], e));
+                                new ZoneFiveSoftware.Common.Data.GPS.GPSPoint((float)o[0], (float)o[1], e));
                         }
                     }
                 }
@@ -720,8 +720,8 @@ class ActivityService : RemoteService
                             }
                             for (int i = 0; i < counter; i += 2)
                             {
-                                long t = (long)(float)(float)jarray[i];
-                                float v = (float)(float)jarray[i + 1];
+                                long t = (long)(float)jarray[i];
+                                float v = (float)jarray[i + 1];
                                 dataTrack.Add(startTime.AddSeconds(t), v);
                             }
 
@@ -763,7 +763,7 @@ class ActivityService : RemoteService
         public FitnessActivityPoolLength(float start, float seconds, float distance, int strokes, string type, string unit, bool rest)
         {
             this.StartSeconds = start;
-            this.Duration = TimeSpan.FromSeconds((double)seconds);
+            this.Duration = TimeSpan.FromSeconds(seconds);
             this.DistanceMeters = distance;
             this.DistanceUnits = unit;
             this.Strokes = strokes;
@@ -801,12 +801,12 @@ class ActivityService : RemoteService
         {
             if (!o.TryGetValue("start_time", out Newtonsoft.Json.Linq.JToken startTimeToken) ||
                 !o.TryGetValue("duration", out Newtonsoft.Json.Linq.JToken durationToken) ||
-                (float)(float)durationToken == 0)
+                (float)durationToken == 0)
             {
                 return null;
             }
 
-            var lap = new FitnessActivityLapData((DateTime)startTimeToken, (float)(float)durationToken);
+            var lap = new FitnessActivityLapData((DateTime)startTimeToken, (float)durationToken);
 
             if (o.TryGetValue("type", out Newtonsoft.Json.Linq.JToken token))
             {
@@ -818,51 +818,51 @@ class ActivityService : RemoteService
             }
             if (o.TryGetValue("distance", out token))
             {
-                lap.distance = (float)(float)token;
+                lap.distance = (float)token;
             }
             if (o.TryGetValue("calories", out token))
             {
-                lap.kilojoules = (float)(float)token;
+                lap.kilojoules = (float)token;
             }
             if (o.TryGetValue("elevation_gain", out token))
             {
-                lap.elevationGain = (float)(float)token;
+                lap.elevationGain = (float)token;
             }
             if (o.TryGetValue("elevation_loss", out token))
             {
-                lap.elevationLoss = (float)(float)token;
+                lap.elevationLoss = (float)token;
             }
             if (o.TryGetValue("avg_speed", out token))
             {
-                lap.avgSpeed = (float)(float)token;
+                lap.avgSpeed = (float)token;
             }
             if (o.TryGetValue("max_speed", out token))
             {
-                lap.maxSpeed = (float)(float)token;
+                lap.maxSpeed = (float)token;
             }
             if (o.TryGetValue("avg_heartrate", out token))
             {
-                lap.avgHeartRate = (float)(float)token;
+                lap.avgHeartRate = (float)token;
             }
             if (o.TryGetValue("max_heartrate", out token))
             {
-                lap.maxHeartRate = (float)(float)token;
+                lap.maxHeartRate = (float)token;
             }
             if (o.TryGetValue("avg_cadence", out token))
             {
-                lap.avgCadence = (float)(float)token;
+                lap.avgCadence = (float)token;
             }
             if (o.TryGetValue("max_cadence", out token))
             {
-                lap.maxCadence = (float)(float)token;
+                lap.maxCadence = (float)token;
             }
             if (o.TryGetValue("avg_power", out token))
             {
-                lap.avgPower = (float)(float)token;
+                lap.avgPower = (float)token;
             }
             if (o.TryGetValue("max_power", out token))
             {
-                lap.maxPower = (float)(float)token;
+                lap.maxPower = (float)token;
             }
 
             if (o.TryGetValue("pool_lengths", out token))
@@ -883,19 +883,19 @@ class ActivityService : RemoteService
 
                         if (o2.TryGetValue("start", out token))
                         {
-                            start = (float)(float)token;
+                            start = (float)token;
                         }
                         if (o2.TryGetValue("time", out token))
                         {
-                            time = (float)(float)token;
+                            time = (float)token;
                         }
                         if (o2.TryGetValue("dist", out token))
                         {
-                            dist = (float)(float)token;
+                            dist = (float)token;
                         }
                         if (o2.TryGetValue("strokes", out token))
                         {
-                            strokes = (int)(float)(float)token;
+                            strokes = (int)(float)token;
                         }
                         if (o2.TryGetValue("type", out token))
                         {
@@ -907,7 +907,7 @@ class ActivityService : RemoteService
                         }
                         if (o2.TryGetValue("rest", out token))
                         {
-                            rest = (int)(float)(float)token == 1;
+                            rest = (int)(float)token == 1;
                         }
 
                         lap.poolLengths.Add(new FitnessActivityPoolLength(start, time, dist, strokes, type, unit, rest));
