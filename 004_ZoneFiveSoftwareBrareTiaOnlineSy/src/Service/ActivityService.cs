@@ -47,9 +47,9 @@ class ActivityService : RemoteService
 
         string uri = "";
         var response = Newtonsoft.Json.Linq.JObject.Parse(json);
-        if (response.TryGetValue("uris", out Newtonsoft.Json.Linq.JToken nidToken))
+        if (response.TryGetValue("uris", out Newtonsoft.Json.Linq.JToken urisToken))
         {
-            if (nidToken is Newtonsoft.Json.Linq.JArray uriArray)
+            if (urisToken is Newtonsoft.Json.Linq.JArray uriArray)
             {
                 if (uriArray.Count > 0)
                 {
@@ -626,8 +626,8 @@ class ActivityService : RemoteService
                 {
                     foreach (var o in jarray)
                     {
-                        var o2 = (Newtonsoft.Json.Linq.JObject)o;
-                        FitnessActivityLapData lap = FitnessActivityLapData.Create(o2);
+                        var jlap = (Newtonsoft.Json.Linq.JObject)o;
+                        FitnessActivityLapData lap = FitnessActivityLapData.Create(jlap);
                         if (lap != null)
                         {
                             laps.Add(lap);
@@ -797,10 +797,10 @@ class ActivityService : RemoteService
     /// </summary>
     public class FitnessActivityLapData
     {
-        public static FitnessActivityLapData Create(Newtonsoft.Json.Linq.JObject o)
+        public static FitnessActivityLapData Create(Newtonsoft.Json.Linq.JObject jlap)
         {
-            if (!o.TryGetValue("start_time", out Newtonsoft.Json.Linq.JToken startTimeToken) ||
-                !o.TryGetValue("duration", out Newtonsoft.Json.Linq.JToken durationToken) ||
+            if (!jlap.TryGetValue("start_time", out Newtonsoft.Json.Linq.JToken startTimeToken) ||
+                !jlap.TryGetValue("duration", out Newtonsoft.Json.Linq.JToken durationToken) ||
                 (float)durationToken == 0)
             {
                 return null;
@@ -808,70 +808,70 @@ class ActivityService : RemoteService
 
             var lap = new FitnessActivityLapData((DateTime)startTimeToken, (float)durationToken);
 
-            if (o.TryGetValue("type", out Newtonsoft.Json.Linq.JToken token))
+            if (jlap.TryGetValue("type", out Newtonsoft.Json.Linq.JToken token))
             {
                 lap.rest = token.ToString().Equals("rest", System.StringComparison.InvariantCultureIgnoreCase);
             }
-            if (o.TryGetValue("notes", out token))
+            if (jlap.TryGetValue("notes", out token))
             {
                 lap.notes = token.ToString();
             }
-            if (o.TryGetValue("distance", out token))
+            if (jlap.TryGetValue("distance", out token))
             {
                 lap.distance = (float)token;
             }
-            if (o.TryGetValue("calories", out token))
+            if (jlap.TryGetValue("calories", out token))
             {
                 lap.kilojoules = (float)token;
             }
-            if (o.TryGetValue("elevation_gain", out token))
+            if (jlap.TryGetValue("elevation_gain", out token))
             {
                 lap.elevationGain = (float)token;
             }
-            if (o.TryGetValue("elevation_loss", out token))
+            if (jlap.TryGetValue("elevation_loss", out token))
             {
                 lap.elevationLoss = (float)token;
             }
-            if (o.TryGetValue("avg_speed", out token))
+            if (jlap.TryGetValue("avg_speed", out token))
             {
                 lap.avgSpeed = (float)token;
             }
-            if (o.TryGetValue("max_speed", out token))
+            if (jlap.TryGetValue("max_speed", out token))
             {
                 lap.maxSpeed = (float)token;
             }
-            if (o.TryGetValue("avg_heartrate", out token))
+            if (jlap.TryGetValue("avg_heartrate", out token))
             {
                 lap.avgHeartRate = (float)token;
             }
-            if (o.TryGetValue("max_heartrate", out token))
+            if (jlap.TryGetValue("max_heartrate", out token))
             {
                 lap.maxHeartRate = (float)token;
             }
-            if (o.TryGetValue("avg_cadence", out token))
+            if (jlap.TryGetValue("avg_cadence", out token))
             {
                 lap.avgCadence = (float)token;
             }
-            if (o.TryGetValue("max_cadence", out token))
+            if (jlap.TryGetValue("max_cadence", out token))
             {
                 lap.maxCadence = (float)token;
             }
-            if (o.TryGetValue("avg_power", out token))
+            if (jlap.TryGetValue("avg_power", out token))
             {
                 lap.avgPower = (float)token;
             }
-            if (o.TryGetValue("max_power", out token))
+            if (jlap.TryGetValue("max_power", out token))
             {
                 lap.maxPower = (float)token;
             }
 
-            if (o.TryGetValue("pool_lengths", out token))
+            if (jlap.TryGetValue("pool_lengths", out token))
             {
                 if (token is Newtonsoft.Json.Linq.JArray jarray)
                 {
                     foreach (var p in jarray)
                     {
-                        var o2 = (Newtonsoft.Json.Linq.JObject)p;
+                        var jpoolLength = (Newtonsoft.Json.Linq.JObject)p;
 
                         float start = 0;
                         float time = 0;
@@ -881,31 +881,31 @@ class ActivityService : RemoteService
                         string unit = "";
                         bool rest = false;
 
-                        if (o2.TryGetValue("start", out token))
+                        if (jpoolLength.TryGetValue("start", out token))
                         {
                             start = (float)token;
                         }
-                        if (o2.TryGetValue("time", out token))
+                        if (jpoolLength.TryGetValue("time", out token))
                         {
                             time = (float)token;
                         }
-                        if (o2.TryGetValue("dist", out token))
+                        if (jpoolLength.TryGetValue("dist", out token))
                         {
                             dist = (float)token;
                         }
-                        if (o2.TryGetValue("strokes", out token))
+                        if (jpoolLength.TryGetValue("strokes", out token))
                         {
                             strokes = (int)(float)token;
                         }
-                        if (o2.TryGetValue("type", out token))
+                        if (jpoolLength.TryGetValue("type", out token))
                         {
                             type = token.ToString();
                         }
-                        if (o2.TryGetValue("unit", out token))
+                        if (jpoolLength.TryGetValue("unit", out token))
                         {
                             unit = (string)token;
                         }
-                        if (o2.TryGetValue("rest", out token))
+                        if (jpoolLength.TryGetValue("rest", out token))
                         {
                             rest = (int)(float)token == 1;
                         }
