@@ -50,7 +50,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                 //This indicates an interim period where we would update sessions which had virtual speed data or intensity information.
                 foreach (IActivity historyActivity in logbook.Activities)
                 {
-                    ActivitySyncInfo r = new ActivitySyncInfo(historyActivity);
+                    ActivitySyncInfo syncInfo = new ActivitySyncInfo(historyActivity);
                     bool is_swimming = false;
                     bool found_virtual = false;
                     foreach (ILapInfo lap in historyActivity.Laps)
@@ -61,8 +61,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                         }
                     is_swimming = is_swimming || found_virtual;
                     is_swimming = is_swimming || historyActivity.Intensity > 0;
-                    if (is_swimming && r.RemoteId > 0L && !pullActivities.ContainsKey(r.RemoteId))
-                        pullActivities.Add(r.RemoteId, historyActivity);
+                    if (is_swimming && syncInfo.RemoteId > 0L && !pullActivities.ContainsKey(syncInfo.RemoteId))
+                        pullActivities.Add(syncInfo.RemoteId, historyActivity);
                 }
             }
             else if (LoadedVersion < 3)
@@ -70,11 +70,11 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                 //This period we update for activities which had intensity information.
                 foreach (IActivity historyActivity in logbook.Activities)
                 {
-                    ActivitySyncInfo r = new ActivitySyncInfo(historyActivity);
+                    ActivitySyncInfo syncInfo = new ActivitySyncInfo(historyActivity);
                     bool is_bike_run_with_data = false;
                     is_bike_run_with_data = is_bike_run_with_data || historyActivity.Intensity > 0;
-                    if (is_bike_run_with_data && r.RemoteId > 0L && !pullActivities.ContainsKey(r.RemoteId))
-                        pullActivities.Add(r.RemoteId, historyActivity);
+                    if (is_bike_run_with_data && syncInfo.RemoteId > 0L && !pullActivities.ContainsKey(syncInfo.RemoteId))
+                        pullActivities.Add(syncInfo.RemoteId, historyActivity);
                 }
             }
 
@@ -85,26 +85,26 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
 
             foreach (IActivity historyActivity in logbook.Activities)
             {
-                ActivitySyncInfo r = new ActivitySyncInfo(historyActivity);
-                if (r.RemoteId == 0L)
+                ActivitySyncInfo syncInfo = new ActivitySyncInfo(historyActivity);
+                if (syncInfo.RemoteId == 0L)
                 {
                     if (ShouldSyncToServer(historyActivity))
                         createActivities.Add(historyActivity);
                 }
-                else if (r.RemoteId > 0L)
+                else if (syncInfo.RemoteId > 0L)
                 {
-                    if (!prevActivities.ContainsKey(r.RemoteId))
-                        prevActivities.Add(r.RemoteId, historyActivity);
+                    if (!prevActivities.ContainsKey(syncInfo.RemoteId))
+                        prevActivities.Add(syncInfo.RemoteId, historyActivity);
 
-                    bool recalculate = pullActivities.ContainsKey(r.RemoteId);
+                    bool recalculate = pullActivities.ContainsKey(syncInfo.RemoteId);
                     DateTime modified = historyActivity.Metadata.Modified;
-                    if (!r.SyncDate.HasValue || modified > r.SyncDate.Value)
+                    if (!syncInfo.SyncDate.HasValue || modified > syncInfo.SyncDate.Value)
                         recalculate = true;
 
                     if (recalculate)
                         updateActivities.Add(historyActivity);
                 }
-                else if (r.RemoteId < 0L)
+                else if (syncInfo.RemoteId < 0L)
                 {
                     adoptActivities.Add(historyActivity);
                 }
@@ -112,8 +112,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
 
             foreach (IActivity adopt in adoptActivities)
             {
-                ActivitySyncInfo r = new ActivitySyncInfo(adopt);
-                if (!prevActivities.ContainsKey(-r.RemoteId))
+                ActivitySyncInfo syncInfo = new ActivitySyncInfo(adopt);
+                if (!prevActivities.ContainsKey(-syncInfo.RemoteId))
                     createActivities.Add(adopt);
             }
 
@@ -164,20 +164,20 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                     ActivityService.CreateFitnessActivity(LoginCookie, activity);
 
                 DateTime now = DateTime.Now.ToUniversalTime();
-                ActivitySyncInfo r = new ActivitySyncInfo(activity);
-                r.RemoteId = response.Id;
-                r.SyncDate = now;
-                if (r.RemoteId == 0L)
+                ActivitySyncInfo syncInfo = new ActivitySyncInfo(activity);
+                syncInfo.RemoteId = response.Id;
+                syncInfo.SyncDate = now;
+                if (syncInfo.RemoteId == 0L)
                 {
                     throw new Exception(ResourceLookup.UI_Text_ProblemAddingActivity);
                 }
-                if (!AddExistingActivity(r.RemoteId, activity))
+                if (!AddExistingActivity(syncInfo.RemoteId, activity))
                 {
                     //The technical way to indicate AddExistingActivity was called
                     //and the existing activity needs to be adopted since we deleted it already.
-                    r.RemoteId = -r.RemoteId;
+                    syncInfo.RemoteId = -syncInfo.RemoteId;
                 }
-                r.Save();
+                syncInfo.Save();
             }
             catch (Exception e)
             {
@@ -199,31 +199,31 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
             Synchronizer.Instance.TaskText = string.Format(ResourceLookup.UI_Text_UpdatingExistingActivityProgress, start, step + 1, count);
             try
             {
-                ActivitySyncInfo r = new ActivitySyncInfo(activity);
+                ActivitySyncInfo syncInfo = new ActivitySyncInfo(activity);
                 if (ShouldSyncToServer(activity))
                 {
                     Trace.WriteLine("SERVER> update workout " + activity.ReferenceId + " (" +
                                     activity.StartTime.ToShortDateString() + " - " +
                                     activity.StartTime.ToShortTimeString() + ")");
-                    if (r.RemoteId != 0L)
+                    if (syncInfo.RemoteId != 0L)
                     {
-                        ActivityService.UpdateFitnessActivity(LoginCookie, r.RemoteId, activity);
+                        ActivityService.UpdateFitnessActivity(LoginCookie, syncInfo.RemoteId, activity);
                     }
-                    r.SyncDate = DateTime.Now.ToUniversalTime();
+                    syncInfo.SyncDate = DateTime.Now.ToUniversalTime();
                 }
                 else
                 {
                     Trace.WriteLine("SERVER> delete workout " + activity.ReferenceId + " (" +
                                     activity.StartTime.ToShortDateString() + " - " +
                                     activity.StartTime.ToShortTimeString() + ")");
-                    if (r.RemoteId != 0L)
+                    if (syncInfo.RemoteId != 0L)
                     {
-                        ActivityService.DeleteFitnessActivity(LoginCookie, r.RemoteId);
+                        ActivityService.DeleteFitnessActivity(LoginCookie, syncInfo.RemoteId);
                     }
-                    r.RemoteId = 0L;
-                    r.SyncDate = DateTime.Now.ToUniversalTime();
+                    syncInfo.RemoteId = 0L;
+                    syncInfo.SyncDate = DateTime.Now.ToUniversalTime();
                 }
-                r.Save();
+                syncInfo.Save();
             }
             catch (Exception e)
             {
@@ -279,8 +279,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
             {
                 return false;
             }
-            ActivityCategorySyncInfo r = new ActivityCategorySyncInfo(activity.Category);
-            ActivityCategorySyncInfo.Sharing? share_type = r.Share;
+            ActivityCategorySyncInfo syncInfo = new ActivityCategorySyncInfo(activity.Category);
+            ActivityCategorySyncInfo.Sharing? share_type = syncInfo.Share;
 
             if (share_type.HasValue && share_type.Value == ActivityCategorySyncInfo.Sharing.Private)
             {
@@ -304,25 +304,25 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
 
             foreach (IEquipmentItem historyItem in logbook.Equipment)
             {
-                EquipmentSyncInfo r = new EquipmentSyncInfo(historyItem);
-                if (r.RemoteId == 0L)
+                EquipmentSyncInfo syncInfo = new EquipmentSyncInfo(historyItem);
+                if (syncInfo.RemoteId == 0L)
                 {
                     createItems.Add(historyItem);
-                } else if (r.RemoteId > 0L)
+                } else if (syncInfo.RemoteId > 0L)
                 {
-                    if (!previousItems.ContainsKey(r.RemoteId))
-                        previousItems.Add(r.RemoteId, historyItem);
+                    if (!previousItems.ContainsKey(syncInfo.RemoteId))
+                        previousItems.Add(syncInfo.RemoteId, historyItem);
 
                     bool recalculate = false;
                     DateTime modified = historyItem.Metadata.Modified;
-                    if (!r.SyncDate.HasValue || modified > r.SyncDate.Value)
+                    if (!syncInfo.SyncDate.HasValue || modified > syncInfo.SyncDate.Value)
                         recalculate = true;
 
                     if (recalculate)
                         updateItems.Add(historyItem);
 
                     string photo_url = ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Service.GearService.PhotoUrl(historyItem);
-                    if (photo_url != r.PhotoUrl)
+                    if (photo_url != syncInfo.PhotoUrl)
                         //Don't upload photos that were downloaded and not changed (When photos aren't cheap)
                         if (photo_url == null ||
                             (photo_url.IndexOf(ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Service.RemoteService.ApiBaseDomain) == -1 &&
@@ -396,16 +396,16 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                     GearService.CreateGear(LoginCookie, item);
 
                 DateTime now = DateTime.Now.ToUniversalTime();
-                EquipmentSyncInfo r = new EquipmentSyncInfo(item);
-                r.RemoteId = response.Id;
-                r.SyncDate = now;
-                r.PhotoUrl = GearService.PhotoUrl(item);
-                if (r.RemoteId == 0L)
+                EquipmentSyncInfo syncInfo = new EquipmentSyncInfo(item);
+                syncInfo.RemoteId = response.Id;
+                syncInfo.SyncDate = now;
+                syncInfo.PhotoUrl = GearService.PhotoUrl(item);
+                if (syncInfo.RemoteId == 0L)
                 {
                     throw new Exception(ResourceLookup.UI_Text_ProblemAddingEquipment);
                 }
-                r.RefreshLocalActivities();
-                r.Save();
+                syncInfo.RefreshLocalActivities();
+                syncInfo.Save();
             }
             catch (Exception e)
             {
@@ -425,15 +425,15 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
             Synchronizer.Instance.TaskText = string.Format(ResourceLookup.UI_Text_UpdatingExistingEquipmentProgress, name, step + 1, count);
             try
             {
-                EquipmentSyncInfo r = new EquipmentSyncInfo(item);
+                EquipmentSyncInfo syncInfo = new EquipmentSyncInfo(item);
                 Trace.WriteLine("SERVER> update gear " + name);
-                if (r.RemoteId != 0L)
+                if (syncInfo.RemoteId != 0L)
                 {
-                    GearService.UpdateGear(LoginCookie, r.RemoteId, item);
+                    GearService.UpdateGear(LoginCookie, syncInfo.RemoteId, item);
                 }
-                r.RefreshLocalActivities();
-                r.SyncDate = DateTime.Now.ToUniversalTime();
-                r.Save();
+                syncInfo.RefreshLocalActivities();
+                syncInfo.SyncDate = DateTime.Now.ToUniversalTime();
+                syncInfo.Save();
             }
             catch (Exception e)
             {
@@ -449,14 +449,14 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
             Synchronizer.Instance.TaskText = string.Format(ResourceLookup.UI_Text_UpdatingExistingEquipmentProgress, name, step + 1, count);
             try
             {
-                EquipmentSyncInfo r = new EquipmentSyncInfo(item);
+                EquipmentSyncInfo syncInfo = new EquipmentSyncInfo(item);
                 Trace.WriteLine("SERVER> update gear photo " + name);
-                if (r.RemoteId != 0L)
+                if (syncInfo.RemoteId != 0L)
                 {
-                    GearService.SetPhoto(LoginCookie, r.RemoteId, item);
+                    GearService.SetPhoto(LoginCookie, syncInfo.RemoteId, item);
                 }
-                r.PhotoUrl = GearService.PhotoUrl(item);
-                r.Save();
+                syncInfo.PhotoUrl = GearService.PhotoUrl(item);
+                syncInfo.Save();
             }
             catch (Exception e)
             {
