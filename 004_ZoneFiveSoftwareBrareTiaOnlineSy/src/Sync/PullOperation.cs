@@ -262,7 +262,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
             {
                 Form mainForm = app.MainWindow;
 
-                MethodInvoker performCreate = delegate
+                MethodInvoker performRemove = delegate
                 {
                     Trace.WriteLine("<LOCAL delete " + activity.ReferenceId + " (" + activity.StartTime.ToShortDateString() + " - " + activity.StartTime.ToShortTimeString() + ")");
 
@@ -272,7 +272,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                     // it is gone from the server already: not to be deleted there
                     RemoveDeletedActivity(new ActivitySyncInfo(activity).RemoteId);
                 };
-                mainForm.BeginInvoke(performCreate);
+                mainForm.BeginInvoke(performRemove);
             }
         }
 
@@ -359,10 +359,10 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                     else
                     {
                         double dYard = Length.Convert(poolLength.TotalDistanceMeters, Length.Units.Meter, Length.Units.Yard);
-                        double errYards = Math.Abs(poolLength.TotalDistanceMeters - Math.Round(poolLength.TotalDistanceMeters));
+                        double errMeters = Math.Abs(poolLength.TotalDistanceMeters - Math.Round(poolLength.TotalDistanceMeters));
                         double errYardsConverted = Math.Abs(dYard - Math.Round(dYard));
 
-                        poolLength.DistanceUnits = errYardsConverted < errYards
+                        poolLength.DistanceUnits = errYardsConverted < errMeters
                                                  ? Length.Units.Yard
                                                  : Length.Units.Meter;
                     }
@@ -786,7 +786,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
             {
                 Form mainForm = app.MainWindow;
 
-                MethodInvoker performCreate = delegate
+                MethodInvoker performRemove = delegate
                 {
                     Trace.WriteLine("<LOCAL delete equipment " + item.Name);
 
@@ -796,7 +796,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                     // it is gone from the server already: not to be deleted there
                     RemoveDeletedEquipment(new EquipmentSyncInfo(item).RemoteId);
                 };
-                mainForm.BeginInvoke(performCreate);
+                mainForm.BeginInvoke(performRemove);
             }
         }
 

@@ -335,16 +335,16 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
             float req_count = createItems.Count + updateItems.Count + deleteItems.Count + updatePhotos.Count;
             float step = 0;
             //Items that are not part of another item are created first.
-            IList<IEquipmentItem> part_createItems = new List<IEquipmentItem>();
             IList<IEquipmentItem> nonpart_createItems = new List<IEquipmentItem>();
+            IList<IEquipmentItem> part_createItems = new List<IEquipmentItem>();
             foreach (IEquipmentItem newitem in createItems)
             {
                 if (newitem.PartOf == null)
-                    part_createItems.Add(newitem);
-                else
                     nonpart_createItems.Add(newitem);
+                else
+                    part_createItems.Add(newitem);
             }
-            IList<IEquipmentItem>[] lists = new IList<IEquipmentItem>[] { part_createItems, nonpart_createItems };
+            IList<IEquipmentItem>[] lists = new IList<IEquipmentItem>[] { nonpart_createItems, part_createItems };
             foreach (IList<IEquipmentItem> part_nonpart_lists in lists)
             {
                 foreach (IEquipmentItem newitem in part_nonpart_lists)
