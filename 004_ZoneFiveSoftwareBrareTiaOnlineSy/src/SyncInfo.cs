@@ -457,9 +457,9 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             
             foreach (long id in removedEquipment.Keys)
             {
-               XmlElement nodeActivity = xmlDoc.CreateElement (SyncInfo.xmlTags.gear);
-               nodeDeleted.AppendChild (nodeActivity);
-               nodeActivity.SetAttribute (SyncInfo.xmlTags.id, id.ToString());
+               XmlElement nodeGear = xmlDoc.CreateElement (SyncInfo.xmlTags.gear);
+               nodeDeleted.AppendChild (nodeGear);
+               nodeGear.SetAttribute (SyncInfo.xmlTags.id, id.ToString());
             }
          }
 
@@ -586,9 +586,9 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             // deleted equipment sublist (for two-way sync)
             deletedList = nodeRoot.SelectNodes (SyncInfo.xmlTags.deletedGear + "/" + SyncInfo.xmlTags.gear);
             removedEquipment.Clear();
-            foreach (XmlElement deletedActivity in deletedList)
+            foreach (XmlElement deletedGear in deletedList)
             {
-               long id = XmlConvert.ToInt64 (deletedActivity.GetAttribute (SyncInfo.xmlTags.id));
+               long id = XmlConvert.ToInt64 (deletedGear.GetAttribute (SyncInfo.xmlTags.id));
                if (!removedEquipment.ContainsKey (id))
                   removedEquipment.Add (id, true);
             }
@@ -607,8 +607,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
       {
          userMetricCache.Remove (metric);
          userMetricCache.Add (metric, new List<MetricCacheEntry>());
-         XmlNodeList deletedList = nodeRoot.SelectNodes (SyncInfo.xmlTags.userMetrics + "/" + metric + "/" + SyncInfo.xmlTags.metric);
-         foreach (XmlElement entry in deletedList)
+         XmlNodeList metricList = nodeRoot.SelectNodes (SyncInfo.xmlTags.userMetrics + "/" + metric + "/" + SyncInfo.xmlTags.metric);
+         foreach (XmlElement entry in metricList)
          {
             string utc = entry.GetAttribute (SyncInfo.xmlTags.utc);
             string local = entry.GetAttribute (SyncInfo.xmlTags.local);
