@@ -56,8 +56,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
                     myCategory = cat;
 
             if (myCategory != null)
-                foreach (IActivityCategory cat2 in myCategory.SubCategories)
-                    rows.Add(new CategorySettingRow(cat2));
+                foreach (IActivityCategory subCategory in myCategory.SubCategories)
+                    rows.Add(new CategorySettingRow(subCategory));
 
             RowData = rows;
         }
@@ -146,9 +146,9 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
             {
                 get
                 {
-                    String s = Sport;
-                    if (s == null || s.Length == 0) s = "Other";
-                    return s;
+                    String sport = Sport;
+                    if (sport == null || sport.Length == 0) sport = "Other";
+                    return sport;
                 }
             }
             public string Privacy 
@@ -171,7 +171,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
         }
 
         #region Sport cell click events
-		DateTime clicked = DateTime.MinValue;
+		DateTime ignoreClicksUntil = DateTime.MinValue;
         private CategorySettingRow OverSportColumn(Point mouseLocation)
         {
             RowHitState hitState;
@@ -204,7 +204,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
         }
         private void OnTreeClick(object sender, EventArgs e)
         {
-            if (DateTime.Now < clicked) return;
+            if (DateTime.Now < ignoreClicksUntil) return;
 
             Point pt = PointToClient(Cursor.Position);
             CategorySettingRow row = OverSportColumn(pt);
@@ -217,7 +217,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
                 if (dlg.ShowDialog() == DialogResult.OK)
                     if (dlg.Sport != row.Sport)
                     {
-                        clicked = DateTime.Now.AddSeconds(1);
+                        ignoreClicksUntil = DateTime.Now.AddSeconds(1);
                         string oldSport = row.ApparentSport;
                         SetCategorySport(row, dlg.Sport);
 

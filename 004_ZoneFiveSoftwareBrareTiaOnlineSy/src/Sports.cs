@@ -9,8 +9,8 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
         public static Bitmap SportImage(string sport) {
             sport = sport.Replace(" ", "");
             sport = sport.Replace(':', '_');
-            object o = Properties.Resources.ResourceManager.GetObject("Sport_Icon_" + sport, Properties.Resources.Culture);
-            return o as Bitmap;
+            object image = Properties.Resources.ResourceManager.GetObject("Sport_Icon_" + sport, Properties.Resources.Culture);
+            return image as Bitmap;
         }
 
         public static string SportName(string sport) {
