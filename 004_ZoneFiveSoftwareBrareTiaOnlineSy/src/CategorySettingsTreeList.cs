@@ -147,7 +147,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin
                 get
                 {
                     String sport = Sport;
-                    if (sport == null || sport.Length == 0) sport = "Other";
+                    if (sport == null || sport.Length == 0) sport = ActivityCategorySyncInfo.DefaultSport;
                     return sport;
                 }
             }
