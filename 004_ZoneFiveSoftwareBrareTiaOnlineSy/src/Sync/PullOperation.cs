@@ -28,7 +28,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
 
         #region ISyncOperation Members
 
-        public new void Do()
+        public void Do()
         {
             if (Logbook.ReadOnly) return;
 

@@ -629,7 +629,7 @@ namespace ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Sync
                 upload_list.Add(ZoneFiveSoftware.BrareTia.OnlineSyncPlugin.Service.UserMetricService.MetricValue.DeletedValue(remain.utc));
                 cache.Remove(remain);
             }
-            return upload_list; ;
+            return upload_list;
         }
     }
 }
