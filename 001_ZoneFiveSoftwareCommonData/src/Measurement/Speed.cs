@@ -137,26 +137,26 @@ namespace ZoneFiveSoftware.Common.Data.Measurement
             }
 
             //Compute the string for the certain formats.
-            string unitsunits = speedUnits == Speed.Units.Pace ? Time.LabelAbbr(Time.TimeRange.Minute) : "";
-            string formatstring = "/";
-            string quantityunits = "";
+            string minuteLabel = speedUnits == Speed.Units.Pace ? Time.LabelAbbr(Time.TimeRange.Minute) : "";
+            string separator = "/";
+            string quantity = "";
             if (value != 1)
             {
                 if (hideMinutes)
                 {
-                    unitsunits = "";
-                    formatstring = "";
+                    minuteLabel = "";
+                    separator = "";
                 }
-                quantityunits = value.ToString() + " ";
+                quantity = value.ToString() + " ";
             }
 
             //Finalized the string with the distance type inserted.
             switch (speedUnits)
             {
                 case Speed.Units.Speed:
-                    return string.Format(Properties.Resources.Measurement_Speed_Speed_Format, quantityunits, Length.LabelAbbr(units), Time.LabelAbbr(Time.TimeRange.Hour));
+                    return string.Format(Properties.Resources.Measurement_Speed_Speed_Format, quantity, Length.LabelAbbr(units), Time.LabelAbbr(Time.TimeRange.Hour));
                 case Speed.Units.Pace:
-                    return string.Format(Properties.Resources.Measurement_Speed_Pace_Format, quantityunits, Length.LabelAbbr(units), unitsunits, formatstring);
+                    return string.Format(Properties.Resources.Measurement_Speed_Pace_Format, quantity, Length.LabelAbbr(units), minuteLabel, separator);
             }
 
             return "";
